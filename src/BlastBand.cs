@@ -1,0 +1,13 @@
+namespace WeaponsOfMassDestruction
+{
+    /// <summary>
+    /// Nothing is the first value, so it is the default of BlastBand.
+    /// </summary>
+    public enum BlastBand
+    {
+        None,
+        Push,
+        Damage,
+        Vaporise,
+    }
+}

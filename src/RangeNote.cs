@@ -1,0 +1,15 @@
+namespace WeaponsOfMassDestruction
+{
+    /// <summary>
+    /// AsAimed is the first value, so it is the default.
+    /// </summary>
+    public enum RangeNote
+    {
+        AsAimed,
+        TooClose,
+        TooFar,
+        Sky,
+        NoRoom,
+        BadSettings,
+    }
+}
