@@ -1,0 +1,18 @@
+// Stand-in for BepInEx.BepInPlugin: declarations the plug-in calls.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.Rendering;
+using BepInEx.Configuration;
+using BepInEx.Logging;
+using UnityEngine.SceneManagement;
+using Object = UnityEngine.Object;
+using Random = UnityEngine.Random;
+
+namespace BepInEx
+{
+    public partial class BepInPlugin : Attribute
+    {
+        public BepInPlugin(string p0, string p1, string p2) { }
+    }
+}

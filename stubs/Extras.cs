@@ -1,0 +1,78 @@
+// Stand-in for types of Unity, BepInEx and Valheim that the plug-in uses only through other members.
+using System;
+
+namespace UnityEngine
+{
+    public class ScriptableObject : Object
+    {
+    }
+
+    public class Sprite : Object
+    {
+    }
+
+    public enum CameraClearFlags
+    {
+        Skybox, Color, SolidColor, Depth, Nothing
+    }
+
+    public enum RenderingPath
+    {
+        UsePlayerSettings, VertexLit, Forward, DeferredLighting, DeferredShading
+    }
+
+    public enum GradientMode
+    {
+        Blend, Fixed
+    }
+
+    public partial class Application
+    {
+        public delegate void LogCallback(string condition, string stackTrace, LogType type);
+    }
+}
+
+namespace UnityEngine.Rendering
+{
+    public enum LightProbeUsage
+    {
+        Off, BlendProbes, UseProxyVolume, CustomProvided
+    }
+
+    public enum ReflectionProbeUsage
+    {
+        Off, BlendProbes, BlendProbesAndSkybox, Simple
+    }
+}
+
+namespace BepInEx.Configuration
+{
+    public abstract class AcceptableValueBase
+    {
+    }
+}
+
+namespace BepInEx.Bootstrap
+{
+    public static class Chainloader
+    {
+    }
+}
+
+public class StatusEffect : UnityEngine.ScriptableObject
+{
+}
+
+public struct PlatformUserID
+{
+}
+
+public class PopupBase
+{
+}
+
+public delegate void PopupButtonCallback();
+
+public class StaticTarget : UnityEngine.MonoBehaviour
+{
+}

@@ -1,0 +1,21 @@
+// Stand-in for Jotunn.Configs.RequirementConfig: declarations the plug-in calls.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.Rendering;
+using BepInEx.Configuration;
+using BepInEx.Logging;
+using UnityEngine.SceneManagement;
+using Object = UnityEngine.Object;
+using Random = UnityEngine.Random;
+using Jotunn.Configs;
+using Jotunn.Entities;
+using Jotunn.Utils;
+
+namespace Jotunn.Configs
+{
+    public partial class RequirementConfig
+    {
+        public RequirementConfig(string p0, int p1, int p2, bool p3) { }
+    }
+}

@@ -1,0 +1,22 @@
+// Stand-in for Jotunn.Managers.CommandManager: declarations the plug-in calls.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.Rendering;
+using BepInEx.Configuration;
+using BepInEx.Logging;
+using UnityEngine.SceneManagement;
+using Object = UnityEngine.Object;
+using Random = UnityEngine.Random;
+using Jotunn.Configs;
+using Jotunn.Entities;
+using Jotunn.Utils;
+
+namespace Jotunn.Managers
+{
+    public partial class CommandManager
+    {
+        public static CommandManager Instance { get; set; }
+        public void AddConsoleCommand(ConsoleCommand p0) { }
+    }
+}

@@ -1,0 +1,21 @@
+// Stand-in for UnityEngine.CapsuleCollider: declarations the plug-in calls.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.Rendering;
+using BepInEx.Configuration;
+using BepInEx.Logging;
+using UnityEngine.SceneManagement;
+using Object = UnityEngine.Object;
+using Random = UnityEngine.Random;
+
+namespace UnityEngine
+{
+    public partial class CapsuleCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public int direction { get; set; }
+        public float height { get; set; }
+        public float radius { get; set; }
+    }
+}

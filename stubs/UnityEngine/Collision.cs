@@ -1,0 +1,19 @@
+// Stand-in for UnityEngine.Collision: declarations the plug-in calls.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.Rendering;
+using BepInEx.Configuration;
+using BepInEx.Logging;
+using UnityEngine.SceneManagement;
+using Object = UnityEngine.Object;
+using Random = UnityEngine.Random;
+
+namespace UnityEngine
+{
+    public partial class Collision
+    {
+        public Vector3 relativeVelocity { get; set; }
+        public Rigidbody rigidbody { get; set; }
+    }
+}

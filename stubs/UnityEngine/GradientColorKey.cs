@@ -1,0 +1,19 @@
+// Stand-in for UnityEngine.GradientColorKey: declarations the plug-in calls.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.Rendering;
+using BepInEx.Configuration;
+using BepInEx.Logging;
+using UnityEngine.SceneManagement;
+using Object = UnityEngine.Object;
+using Random = UnityEngine.Random;
+
+namespace UnityEngine
+{
+    public partial struct GradientColorKey
+    {
+        public GradientColorKey(Color p0, float p1) { }
+        public Color color { get; set; }
+    }
+}

@@ -1,0 +1,18 @@
+// Stand-in for UnityEngine.ParticleSystemGradientMode: declarations the plug-in calls.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.Rendering;
+using BepInEx.Configuration;
+using BepInEx.Logging;
+using UnityEngine.SceneManagement;
+using Object = UnityEngine.Object;
+using Random = UnityEngine.Random;
+
+namespace UnityEngine
+{
+    public enum ParticleSystemGradientMode
+    {
+        Color, Gradient, RandomColor, TwoColors, TwoGradients
+    }
+}

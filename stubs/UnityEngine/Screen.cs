@@ -1,0 +1,19 @@
+// Stand-in for UnityEngine.Screen: declarations the plug-in calls.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.Rendering;
+using BepInEx.Configuration;
+using BepInEx.Logging;
+using UnityEngine.SceneManagement;
+using Object = UnityEngine.Object;
+using Random = UnityEngine.Random;
+
+namespace UnityEngine
+{
+    public static partial class Screen
+    {
+        public static int height { get; set; }
+        public static int width { get; set; }
+    }
+}

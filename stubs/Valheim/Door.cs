@@ -1,0 +1,16 @@
+// Stand-in for Valheim.Door: declarations the plug-in calls.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.Rendering;
+using BepInEx.Configuration;
+using BepInEx.Logging;
+using UnityEngine.SceneManagement;
+using Object = UnityEngine.Object;
+using Random = UnityEngine.Random;
+
+public partial class Door : MonoBehaviour
+{
+    public EffectList m_closeEffects;
+    public EffectList m_openEffects;
+}

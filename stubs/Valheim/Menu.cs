@@ -1,0 +1,15 @@
+// Stand-in for Valheim.Menu: declarations the plug-in calls.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.Rendering;
+using BepInEx.Configuration;
+using BepInEx.Logging;
+using UnityEngine.SceneManagement;
+using Object = UnityEngine.Object;
+using Random = UnityEngine.Random;
+
+public partial class Menu : MonoBehaviour
+{
+    public static bool IsVisible() { return default; }
+}

@@ -1,0 +1,18 @@
+// Stand-in for Valheim.TerrainOp: declarations the plug-in calls.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.Rendering;
+using BepInEx.Configuration;
+using BepInEx.Logging;
+using UnityEngine.SceneManagement;
+using Object = UnityEngine.Object;
+using Random = UnityEngine.Random;
+
+public partial class TerrainOp : MonoBehaviour
+{
+    public static bool m_forceDisableTerrainOps;
+    public partial class Settings
+    {
+    }
+}
