@@ -16,5 +16,6 @@ namespace WeaponsOfMassDestruction
         Creature,
         Item,
         Ragdoll,
+        Scenery,
     }
 }

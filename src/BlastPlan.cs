@@ -15,5 +15,10 @@ namespace WeaponsOfMassDestruction
         public long Id;
         public long Shooter;
         public BlastParts Parts;
+
+        /// <summary>
+        /// The crater kind its maker chose. The default is a bowl.
+        /// </summary>
+        public CraterKind CraterKind;
     }
 }

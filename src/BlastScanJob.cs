@@ -5,62 +5,6 @@ using UnityEngine;
 
 namespace WeaponsOfMassDestruction
 {
-    // What a scan read: the targets, how many there would have been, what was
-    // spared and why.
-    internal sealed class BlastScanResult
-    {
-        public const int Kinds = 12;
-        public const int Bands = 4;
-        public const int Reasons = 9;
-
-        public Vector3 Center;
-        public float Radius;
-        public float Speed;
-        public BlastSettings Settings;
-        public readonly List<BlastTarget> Targets = new List<BlastTarget>(1024);
-        public readonly HashSet<ZDOID> Seen = new HashSet<ZDOID>();
-        public readonly List<Ward> Wards = new List<Ward>();
-        public readonly List<ProtectedDisc> Sacred = new List<ProtectedDisc>();
-        public readonly int[,] Counts = new int[Kinds, Bands];
-        public readonly int[] Spared = new int[Reasons];
-        public readonly Dictionary<string, int> NeverNames = new Dictionary<string, int>();
-        public int Scanned;
-        public int NoOwner;
-        public int BeyondActiveArea;
-        public int SparedBuiltBeyond;
-        public double Milliseconds;
-        public double AheadMs;
-        public int AheadCalls;
-        public int ReadLate;
-        public bool FromTable;
-        public int FallenTreeBudget;
-        public int TreesThatWouldFall;
-        public int TreesToBurn;
-
-        /// <summary>
-        /// True when any built thing was spared, whether in the bands or where it would only have
-        /// been pushed.
-        /// </summary>
-        public bool SparesBuilt { get { return Spared[(int)SpareReason.Piece] + Spared[(int)SpareReason.Workbench] + Spared[(int)SpareReason.Furnace] + Spared[(int)SpareReason.Container] + Spared[(int)SpareReason.Ship] + SparedBuiltBeyond > 0; } }
-
-        public int SparedTotal
-        {
-            get
-            {
-                int n = 0;
-                // Slot 0 is left out of the total.
-                for (int i = 1; i < Reasons; i++) { n += Spared[i]; }
-                return n;
-            }
-        }
-
-        /// <summary>
-        /// The Push band is not part of a kind's count.
-        /// </summary>
-        public int CountOf(BlastKind kind) { return Counts[(int)kind, (int)BlastBand.Vaporise] + Counts[(int)kind, (int)BlastBand.Flatten] + Counts[(int)kind, (int)BlastBand.Damage]; }
-        public int CountIn(BlastBand band) { int n = 0; for (int k = 0; k < Kinds; k++) { n += Counts[k, (int)band]; } return n; }
-    }
-
     // Reading what is in the world, a little every frame, ahead of the flash;
     // the blast takes what was found when the flash lands.
     internal sealed class BlastScanJob

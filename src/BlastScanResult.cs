@@ -6,7 +6,7 @@ namespace WeaponsOfMassDestruction
     /// <summary>What a scan found: the targets it will strike and what it counted.</summary>
     internal sealed class BlastScanResult
     {
-        public const int Kinds = 11;
+        public const int Kinds = 12;
         public const int Bands = 4;
         public const int Reasons = 9;
 
@@ -68,7 +68,7 @@ namespace WeaponsOfMassDestruction
         public readonly List<Ward> Wards = new List<Ward>();
         public readonly List<ProtectedDisc> Sacred = new List<ProtectedDisc>();
         /// <summary>
-        /// Indexed by kind, then band: 11 kinds by 4 bands.
+        /// Indexed by kind, then band: 12 kinds by 4 bands.
         /// </summary>
         public readonly int[,] Counts = new int[Kinds, Bands];
         public readonly int[] Spared = new int[Reasons];

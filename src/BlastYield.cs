@@ -484,6 +484,21 @@ namespace WeaponsOfMassDestruction
         internal readonly float MadeAt;
         internal bool Used;
 
+        /// <summary>
+        /// The plan still being made over the next frames, or null when the check made all of it.
+        /// </summary>
+        internal Crater.Looker Unfinished;
+
+        /// <summary>
+        /// The terrain job the dig queued, or null before the dig.
+        /// </summary>
+        internal CraterRebuilds.Job Job;
+
+        /// <summary>
+        /// Whether the refusal that ended the plan has been logged, so it is logged once.
+        /// </summary>
+        internal bool EndSaid;
+
         internal CraterTicket(Crater.Survey survey)
         {
             Survey = survey;

@@ -10,5 +10,10 @@ namespace WeaponsOfMassDestruction
         public double Radius;
         public int Reason;
         public bool PaintToo;
+
+        /// <summary>
+        /// The blast shield's shelter. When it exists, the keep is this wedge and not the disc.
+        /// </summary>
+        public Shelter Wedge;
     }
 }

@@ -68,6 +68,20 @@ namespace WeaponsOfMassDestruction
         }
 
         /// <summary>
+        /// How many queued jobs have left the queue, done or dropped, since the game started.
+        /// </summary>
+        public static int Ended { get; private set; }
+
+        /// <summary>
+        /// Whether a job is still in the queue, its write or some of its zones yet to come.
+        /// </summary>
+        public static bool Holds(Job job)
+        {
+            CraterRebuilds driver = s_driver;
+            return driver != null && driver.jobs.Contains(job);
+        }
+
+        /// <summary>
         /// Queues a job, first commit first. False when the driver cannot be
         /// set up: the caller says so and does the work now, its own way.
         /// </summary>
@@ -136,6 +150,7 @@ namespace WeaponsOfMassDestruction
                     // The world closed before every turn came: the job is
                     // dropped.
                     jobs.RemoveAt(0);
+                    Ended++;
                     Finish(job, "the world closed");
                     return;
                 }
@@ -160,6 +175,7 @@ namespace WeaponsOfMassDestruction
                 if (job.Next >= job.Maps.Length)
                 {
                     jobs.RemoveAt(0);
+                    Ended++;
                     Finish(job, null);
                 }
             }
@@ -167,7 +183,11 @@ namespace WeaponsOfMassDestruction
             {
                 // Remove rather than RemoveAt(0), because Write may already have removed the job
                 // before the exception.
-                jobs.Remove(job);
+                if (jobs.Remove(job))
+                {
+                    Ended++;
+                }
+
                 WeaponsOfMassDestructionPlugin.Log?.LogError(
                     "[Blast] " + job.Title + ": " + (job.Committed
                         ? "rebuilding stopped after " + job.Rebuilt + " of " + (job.Maps?.Length ?? 0) + " zone(s): "
@@ -238,6 +258,7 @@ namespace WeaponsOfMassDestruction
             {
                 // No rebuild to wait for: the job ends here.
                 jobs.Remove(job);
+                Ended++;
             }
         }
 

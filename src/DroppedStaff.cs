@@ -63,11 +63,11 @@ namespace WeaponsOfMassDestruction
                 WeaponsOfMassDestructionPlugin.Log.LogWarning("[Summon] the staff's world script could not be put on its prefab (" + error.GetType().Name + ": " + error.Message + "): the sea will not take a staff and a delivered one will not stand.");
             }
         }
-        internal static bool StandNew(Vector3 spot, Vector3 toward, out string note)
+        internal static bool StandNew(Vector3 spot, Vector3 toward, bool big, out string note)
         {
             try
             {
-                GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab("WMD_RocketStaff") : null;
+                GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(Content.NameOf(big)) : null;
                 if (prefab == null || ZNet.instance == null) { note = "the world does not know the Rocket Staff"; return false; }
                 toward.y = 0f;
                 // A direction with no horizontal part cannot be normalized, so it falls back to

@@ -290,6 +290,12 @@ namespace WeaponsOfMassDestruction
 
         internal static bool Holds(long id) => Find(id) != null;
 
+        /// <summary>
+        /// Whether a zone stays loaded for a blast: the game keeps a zone of its own near area,
+        /// and a held zone is kept here until it is let go.
+        /// </summary>
+        internal static bool Keeps(Vector2s zone) => IsNear(zone) || (s_zones.TryGetValue(zone, out Zone held) && !held.Leaving);
+
         // True when every zone a disc touches is loaded and, for a zone beyond
         // the game's own near area, held, passed over at least once and with
         // no objects of it still to come.

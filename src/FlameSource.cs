@@ -14,6 +14,7 @@ namespace WeaponsOfMassDestruction
 		private const string FlameOwnerName = "Fader";
 		private const string SmokeOwnerName = "fx_CinderFire_Burn";
 		private const string SmokeChildName = "Big Smoke";
+		private const string ClearSmokeOwnerName = "Ghost";
 		private const string WhistleChildPath = "misc/sfx_expl";
 		private const string RumbleChildPath = "SFX_rumble";
 		private const float RetryAfter = 10f;
@@ -33,6 +34,8 @@ namespace WeaponsOfMassDestruction
 		private static GameObject smoke;
 		private static float nextSmokeLookup;
 		private static bool smokeMissLogged;
+		private static GameObject clearSmoke;
+		private static float nextClearSmokeLookup;
 		private static GameObject whistle;
 		private static float nextWhistleLookup;
 		private static bool whistleMissLogged;
@@ -191,6 +194,43 @@ namespace WeaponsOfMassDestruction
 			}
 		}
 
+		/// <summary>
+		/// The smoke without fog that the beam's smoke, the mushroom cloud and the titan's lift-off
+		/// copy their puffs from: the first particle system of the <c>Ghost</c> prefab with "smoke"
+		/// in its name, or <c>null</c> before it is known. The callers say when it is missing.
+		/// </summary>
+		public static GameObject ClearSmoke()
+		{
+			try
+			{
+				if (!SameSession())
+				{
+					return null;
+				}
+				if (clearSmoke != null || Time.unscaledTime < nextClearSmokeLookup)
+				{
+					return clearSmoke;
+				}
+				GameObject owner = FxLocal.FindPrefab(ClearSmokeOwnerName);
+				ParticleSystem[] systems = owner != null ? owner.GetComponentsInChildren<ParticleSystem>(true) : new ParticleSystem[0];
+				for (int i = 0; i < systems.Length; i++)
+				{
+					if (systems[i] != null && systems[i].gameObject.name.IndexOf("smoke", StringComparison.OrdinalIgnoreCase) >= 0)
+					{
+						clearSmoke = systems[i].gameObject;
+						return clearSmoke;
+					}
+				}
+				nextClearSmokeLookup = Time.unscaledTime + RetryAfter;
+				return null;
+			}
+			catch (Exception e)
+			{
+				WeaponsOfMassDestructionPlugin.Log?.LogWarning("[Plume] smoke without fog lookup failed: " + e.GetType().Name + ": " + e.Message);
+				return null;
+			}
+		}
+
 		/// <summary>Fader's breath sound prefab, or <c>null</c> when <c>ZNetScene</c> does not have it.</summary>
 		public static GameObject Roar()
 		{
@@ -330,6 +370,8 @@ namespace WeaponsOfMassDestruction
 				smoke = null;
 				nextSmokeLookup = 0f;
 				smokeMissLogged = false;
+				clearSmoke = null;
+				nextClearSmokeLookup = 0f;
 				whistle = null;
 				whistleName = "none";
 				nextWhistleLookup = 0f;

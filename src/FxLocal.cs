@@ -17,6 +17,7 @@ namespace WeaponsOfMassDestruction
             Sound = 1,
             Lights = 2,
             SelfDestruct = 4,
+            Colliders = 8,
         }
 
         /// <summary>
@@ -279,7 +280,10 @@ namespace WeaponsOfMassDestruction
             // Joints go before colliders and rigidbodies because a joint requires a Rigidbody, and
             // Unity refuses to destroy a component another one depends on.
             removed += RemoveAll<Joint>(root, dormant);
-            removed += RemoveAll<Collider>(root, dormant);
+            if ((keep & Keep.Colliders) == 0)
+            {
+                removed += RemoveAll<Collider>(root, dormant);
+            }
             removed += RemoveAll<Rigidbody>(root, dormant);
 
             if ((keep & Keep.Sound) == 0)

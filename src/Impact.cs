@@ -134,7 +134,7 @@ namespace WeaponsOfMassDestruction
                 }
 
                 float now = Time.time;
-                bool gentle = Settings.ReduceFlashingLights;
+                bool gentle = global::Settings.ReduceFlashingLights;
                 bool hasListener = FxLocal.TryGetListener(out UnityEngine.Vector3 listener);
                 float viewer = hasListener ? UnityEngine.Vector3.Distance(listener, point) : 0f;
                 float shockSpeed = Settings.ShockSpeed != null ? Settings.ShockSpeed.Value : 30f;

@@ -214,7 +214,7 @@ namespace WeaponsOfMassDestruction
 			FlightSample s = default(FlightSample);
 			// Boost runs before tb, coast from tb to tr, and burn after. Smooth saturates, so the
 			// throttle holds at 0.3 once the cut ramp ends and at 1 after the relight ramp.
-			s.Phase = t < m_tb ? FlightPhase.Boost : t < m_tr ? FlightPhase.Coast : FlightPhase.Burn;
+			s.Phase = t < m_tb ? FlightPhase.Boost : t < m_tr ? FlightPhase.Coast : FlightPhase.Descent;
 			s.Throttle = s.Phase == FlightPhase.Boost
 				? 1f
 				: s.Phase == FlightPhase.Coast

@@ -132,6 +132,15 @@ namespace WeaponsOfMassDestruction {
 		float glowRest;
 
 		PlumeTrail trail;
+		float trailTimes = 1F;
+		/// <summary>A stack's own hang time for the trail; negative when the setting decides it.</summary>
+		float trailSeconds = -1F;
+		/// <summary>Where the trail is measured from, when that is not where the plume was attached.</summary>
+		Vector3? trailFrom;
+
+		/// <summary>Keeps the full trail of the climb through the coast over the top of the arc,
+		/// rather than the thin coast trail: a barrel of a stack leaves one.</summary>
+		public bool FullTrailOverTheTop { get; set; }
 
 		GameObject roarPrefab;
 		Sound roar;
@@ -193,10 +202,34 @@ namespace WeaponsOfMassDestruction {
 
 		/// <summary>Attach the plume to the rocket's nozzle.  <paramref name="nozzle"/> is the body's top
 		/// centre transform; the plume parents itself to it and resets its own scale (the body is scaled,
-		/// and a child of a scaled body would otherwise be scaled twice).</summary>
-		public static Plume Attach(Transform nozzle, float rocketLength) {
+		/// and a child of a scaled body would otherwise be scaled twice).  The smoke trail hangs
+		/// <paramref name="trailTimes"/> times the TrailSeconds setting; at 0 there is no trail.</summary>
+		public static Plume Attach(Transform nozzle, float rocketLength, float trailTimes) {
+			return Attach(nozzle, rocketLength, trailTimes, -1F, null, 0F, null);
+		}
+
+		/// <summary>Attach the plume of a barrel of a stack, whose smoke trail hangs
+		/// <paramref name="trailSeconds"/> s whatever the TrailSeconds setting.</summary>
+		public static Plume AttachStack(Transform nozzle, float rocketLength, float trailSeconds) {
+			return Attach(nozzle, rocketLength, 1F, trailSeconds, null, 0F, null);
+		}
+
+		/// <summary>Attach the plume to a nozzle that is no bench-built rocket's: the flame's colours and
+		/// the nozzle's height above the ground it lands on are given, and the trail's puffs grow with
+		/// the distance from <paramref name="spot"/>, where it is watched from, rather than from where
+		/// the plume was attached.</summary>
+		public static Plume AttachWith(Transform nozzle, float rocketLength, float trailTimes, PlumeLook look,
+			float padClearance, Vector3 spot) {
+			return Attach(nozzle, rocketLength, trailTimes, -1F, look, padClearance, spot);
+		}
+
+		static Plume Attach(Transform nozzle, float rocketLength, float trailTimes, float trailSeconds,
+			PlumeLook? look, float padClearance, Vector3? spot) {
 			var go = new GameObject("WMD_Plume");
 			var plume = go.AddComponent<Plume>();
+			plume.trailTimes = trailTimes;
+			plume.trailSeconds = trailSeconds;
+			plume.trailFrom = spot;
 			try {
 				if (nozzle != null) {
 					// Parented without keeping world position, so the plume sits exactly at the
@@ -217,6 +250,10 @@ namespace WeaponsOfMassDestruction {
 						plume.look = model.Flame;
 						plume.padClearance = model.NozzleAbovePad;
 					}
+				}
+				if (look.HasValue) {
+					plume.look = look.Value;
+					plume.padClearance = padClearance;
 				}
 				plume.Build(nozzle != null, rocketLength);
 			} catch (Exception e) {
@@ -362,7 +399,11 @@ namespace WeaponsOfMassDestruction {
 			// the smoke rides the jet, so it is built after that is
 			var smoke = "smoke=none, ground wash=none";
 			try {
-				trail = PlumeTrail.Create(this, FlameSource.Smoke(), jet, size, nozzleRadius);
+				// no trail at all for a plume whose trail hangs for no time
+				trail = trailTimes > 0F
+					? PlumeTrail.Create(this, FlameSource.Smoke(), jet, size, nozzleRadius, trailTimes, trailSeconds,
+						trailFrom ?? transform.position)
+					: null;
 				if (trail != null) {
 					smoke = trail.Describe();
 				}
@@ -798,12 +839,12 @@ namespace WeaponsOfMassDestruction {
 				var spill = Mathf.Max(0F,
 					Mathf.Min(FlashSeconds * flameLength * Mathf.Lerp(0.25F, 1F, t),
 						groundDistance - 0.5F));
-				// Trail mode: 0 before any phase and in the burning phases, 1 in the coast, 2 in
-				// the descent.
+				// Trail mode: 0 before any phase and in the burning phases, 1 in the coast (0 with
+				// FullTrailOverTheTop), 2 in the descent.
 				var driveRate = !hasPhase
 					? 0
 					: phase == FlightPhase.Coast
-						? 1
+						? (FullTrailOverTheTop ? 0 : 1)
 						: phase == FlightPhase.Descent ? 2 : 0;
 				trail.Drive(transform.position + transform.forward * spill, transform.rotation, t, wash, hasGround,
 					groundPoint, groundNormal, driveRate);

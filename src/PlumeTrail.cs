@@ -49,6 +49,10 @@ namespace WeaponsOfMassDestruction
         private const int FireCap = 60;
         private const float WashAboveGround = 0.4f;
 
+        // The scene's light: the ambient brightness counted as full daylight, and the least share.
+        private const float DaylightAmbient = 0.5f;
+        private const float LeastSceneLight = 0.2f;
+
         private readonly struct Look
         {
             public readonly float Width;   // Multiplier of the trail size.
@@ -127,7 +131,13 @@ namespace WeaponsOfMassDestruction
                 + ", cut and relight puffs=" + (puff != null ? "on" : "none") + ", ground wash=" + wash;
         }
 
-        internal static PlumeTrail Create(Plume owner, GameObject smokeTemplate, ParticleSystem jet, float size, float nozzleRadius)
+        /// <summary>
+        /// Builds the trail. It hangs <paramref name="seconds"/> when that is above zero, otherwise
+        /// <paramref name="times"/> times the TrailSeconds setting; its puffs grow with the distance
+        /// from <paramref name="from"/>.
+        /// </summary>
+        internal static PlumeTrail Create(Plume owner, GameObject smokeTemplate, ParticleSystem jet, float size, float nozzleRadius,
+            float times, float seconds, Vector3 from)
         {
             var host = new GameObject("WMD_PlumeTrail");
             // Built inactive so the copied systems can't start before they are reconfigured.
@@ -136,13 +146,14 @@ namespace WeaponsOfMassDestruction
 
             var trail = host.AddComponent<PlumeTrail>();
             trail.owner = owner;
-            trail.origin = owner.transform.position;
+            trail.origin = from;
             // A non-finite size falls back to the minimum. Any size below 5 is raised to 5.
             trail.trailSize = Mathf.Max(MinTrailSize, FxLocal.IsFinite(size) ? size : MinTrailSize);
-            float seconds = Settings.TrailSeconds != null ? Settings.TrailSeconds.Value : 12f;
+            float setting = Settings.TrailSeconds != null ? Settings.TrailSeconds.Value : 12f;
             // A missing setting means 12 s. A non-finite one means 11 s, and anything else is held
-            // to 3..30 s.
-            trail.life = FxLocal.IsFinite(seconds) ? Mathf.Clamp(seconds, 3f, 30f) : 11f;
+            // to 3..30 s before it is multiplied.
+            trail.life = seconds > 0f ? seconds
+                : (FxLocal.IsFinite(setting) ? Mathf.Clamp(setting, 3f, 30f) : 11f) * times;
 
             if (smokeTemplate != null)
             {
@@ -362,6 +373,19 @@ namespace WeaponsOfMassDestruction
         {
             // Example: 60 m gives 1, 360 m gives 3.
             return Mathf.Max(1f, Vector3.Distance(at, origin) / FarFrom);
+        }
+
+        /// <summary>
+        /// How much light the scene has, from the game's ambient light: 1 by day, down to a fifth at
+        /// night or under a dark sky. Smoke drawn in plain colours is tinted by it, so it darkens
+        /// with the sky; it is meant to be read about once a second.
+        /// </summary>
+        internal static float SceneLight()
+        {
+            Color sky = RenderSettings.ambientLight;
+            // The ambient colour's brightness as the eye weighs it. A non-finite one counts as day.
+            float seen = 0.299f * sky.r + 0.587f * sky.g + 0.114f * sky.b;
+            return FxLocal.IsFinite(seen) ? Mathf.Clamp(seen / DaylightAmbient, LeastSceneLight, 1f) : 1f;
         }
 
         private int FarStep(Vector3 at)

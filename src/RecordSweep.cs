@@ -404,7 +404,7 @@ namespace WeaponsOfMassDestruction
             // Structures is None, or when the location is vital.
             if (system.m_locationInstances != null
                 && system.m_locationInstances.TryGetValue(id, out ZoneSystem.LocationInstance located)
-                && (settings.KeepSpecial || settings.Structures == PersonalStructures.None
+                && (settings.KeepSpecial || settings.Structures == StructureRule.None
                     || Protection.IsVital(located.m_location)))
             {
                 return false;
@@ -601,7 +601,7 @@ namespace WeaponsOfMassDestruction
         private static void JudgePlace(ZDOMan records, ZDO record, Vector3 at, float away)
         {
             if (s_settings.KeepSpecial) return;
-            if (!(s_settings.ObjectDamage > 0f) || s_settings.Structures == PersonalStructures.None) return;
+            if (!(s_settings.ObjectDamage > 0f) || s_settings.Structures == StructureRule.None) return;
             // Places beyond the Clear distance are left alone; the negated test also leaves a
             // place whose distance is NaN.
             if (!(away <= s_settings.Clear)) return;
@@ -1045,5 +1045,13 @@ namespace WeaponsOfMassDestruction
             // 31.9 gives 0, x = 32 gives 1, x = -32 gives 0 and x = -32.1 gives -1.
             return Mathf.FloorToInt((coordinate + ZoneSize / 2f) / ZoneSize);
         }
+    }
+
+    /// <summary>Drives the work on the records, one step per frame. Destroyed with its scene, it stops
+    /// the sweep so nothing is left running against a destroyed scene.</summary>
+    public sealed class RecordSweepRunner : MonoBehaviour
+    {
+        void Update() { RecordSweep.Tick(this); }
+        void OnDestroy() { RecordSweep.RunnerGone(this); }
     }
 }

@@ -541,7 +541,7 @@ namespace WeaponsOfMassDestruction
         Pose(visual, sample, (float)elapsed);
       }
 
-      if (sample.Phase != FlightPhase.Pad)
+      if (sample.Phase != FlightPhase.OnPad)
       {
         m_topSpeed = Mathf.Max(m_topSpeed, sample.Speed);
         m_highest = Mathf.Max(m_highest, sample.Height);
@@ -553,7 +553,7 @@ namespace WeaponsOfMassDestruction
     private void Pose(Transform visual, FlightSample sample, float elapsed)
     {
       float depth = 0f;
-      if (sample.Phase == FlightPhase.Pad && elapsed < m_riseSeconds)
+      if (sample.Phase == FlightPhase.OnPad && elapsed < m_riseSeconds)
       {
         float eased = 1f - Mathf.Clamp01(elapsed / m_riseSeconds);
         // The rocket starts a full length deep and comes up quadratically. Halfway through the
@@ -563,7 +563,7 @@ namespace WeaponsOfMassDestruction
 
       // The shudder follows the throttle on the pad and fades out after lift-off.
       float effort = 0f;
-      if (sample.Phase == FlightPhase.Pad || sample.Phase == FlightPhase.Boost)
+      if (sample.Phase == FlightPhase.OnPad || sample.Phase == FlightPhase.Boost)
       {
         float throttle = Mathf.Clamp01(sample.Throttle);
         effort = throttle * throttle;
@@ -682,7 +682,7 @@ namespace WeaponsOfMassDestruction
         quake = RiseSwing * (1f - elapsed / m_riseSeconds);
         rate = RiseHertz;
       }
-      if (sample.Phase == FlightPhase.Pad)
+      if (sample.Phase == FlightPhase.OnPad)
       {
         quake = Mathf.Max(quake, PadSwing * Mathf.Clamp01(sample.Throttle));
       }

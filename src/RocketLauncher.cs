@@ -270,7 +270,7 @@ namespace WeaponsOfMassDestruction
             message = LaunchRules.Message(decision, limits.Far);
             // The creature name is shown only when the range was not changed. A backed-up aim
             // keeps the range message.
-            if (aim.Creature != null && decision.Note == RangeNote.Ok)
+            if (aim.Creature != null && decision.Note == RangeNote.AsAimed)
             {
                 message = "Rocket called in on " + aim.Creature + ", " + decision.Distance.ToString("0", CultureInfo.InvariantCulture) + " m away.";
             }
@@ -512,8 +512,8 @@ namespace WeaponsOfMassDestruction
             var builds = default(Builds);
             try
             {
-                var mode = Settings.StructureDamage != null ? Settings.StructureDamage.Value : StructureDamageMode.Off;
-                if (mode == StructureDamageMode.Off || mode == StructureDamageMode.WorldOnly)
+                var mode = Settings.StructureDamage != null ? Settings.StructureDamage.Value : StructureDamageMode.None;
+                if (mode == StructureDamageMode.None || mode == StructureDamageMode.WorldOnly)
                 {
                     builds.Skipped = "StructureDamage=" + mode;
                     return builds;
@@ -618,8 +618,8 @@ namespace WeaponsOfMassDestruction
         private static Builds CountBuildsFar(Vector3 target, float blast)
         {
             var builds = default(Builds);
-            var mode = Settings.StructureDamage != null ? Settings.StructureDamage.Value : StructureDamageMode.Off;
-            if (mode == StructureDamageMode.Off || mode == StructureDamageMode.WorldOnly)
+            var mode = Settings.StructureDamage != null ? Settings.StructureDamage.Value : StructureDamageMode.None;
+            if (mode == StructureDamageMode.None || mode == StructureDamageMode.WorldOnly)
             {
                 builds.Skipped = "StructureDamage=" + mode;
                 return builds;

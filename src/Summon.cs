@@ -202,7 +202,7 @@ namespace WeaponsOfMassDestruction
                 // cost no ground sampling.
                 if (SummonRules.AsksForSpot(facts))
                 {
-                    look = Targeting.Ahead(player).Look;
+                    look = Targeting.Ahead(player, Settings.SpawnDistance.Value).Look;
                     spot = big
                         ? Targeting.Pad(player, look, TrollStackRules.Wider(Settings.SpawnDistance.Value), plannedLength)
                         : Targeting.Pad(player, look);

@@ -1,21 +1,5 @@
 namespace WeaponsOfMassDestruction
 {
-	/// <summary>
-	/// The checks that gate one summon, with the reason it was refused.
-	/// </summary>
-	public enum SummonRefusal
-	{
-		/// <summary>
-		/// None is zero, so default(SummonDecision) reads as allowed with no wait.
-		/// </summary>
-		None,
-		LevelTooLow,
-		NeedsOneStar,
-		NotInWorld,
-		PlayerWaiting,
-		HostWaiting,
-	}
-
 	public readonly struct SummonDecision
 	{
 		public SummonDecision(SummonRefusal refusal, double waitSeconds)

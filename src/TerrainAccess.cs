@@ -547,6 +547,13 @@ namespace WeaponsOfMassDestruction
             public int Waiting, Records;
             public string FirstWaiting;
             public TerrainComp Record;
+
+            /// <summary>
+            /// Building pieces in the zone whose objects are not loaded, those of them built by
+            /// players, and the name of the first.
+            /// </summary>
+            public int Unloaded, UnloadedByPlayers;
+            public string FirstUnloaded;
         }
     }
 }

@@ -70,7 +70,7 @@ namespace WeaponsOfMassDestruction
                     ? TrollCamSide.Left
                     : (TrollCamSide)Settings.TrollCamWindow.Value;
                 // None still gets a window, on the left.
-                if (side == TrollCamSide.None)
+                if (side == TrollCamSide.Off)
                     side = TrollCamSide.Left;
                 float size = TrollCamRules.Size(Settings.TrollCamSize == null
                     ? 0.26f : Settings.TrollCamSize.Value);

@@ -232,7 +232,7 @@ namespace WeaponsOfMassDestruction
             bool lost = sinceLost >= 0f;
 
             if (!gone)
-                return new TrollCamState { Phase = lost ? TrollCamPhase.Gone : TrollCamPhase.Hidden, Shown = 0f };
+                return new TrollCamState { Phase = lost ? TrollCamPhase.Gone : TrollCamPhase.Waiting, Shown = 0f };
 
             float rising = Ease(sinceOpen / SlideSeconds);
 
@@ -262,7 +262,7 @@ namespace WeaponsOfMassDestruction
             TrollCamSide side, float size, float shown)
         {
             // A NaN screen size fails the test as well and gives an empty window.
-            if (side == TrollCamSide.None ||
+            if (side == TrollCamSide.Off ||
                 !(screenWidth >= 1f) || !(screenHeight >= 1f) ||
                 float.IsInfinity(screenWidth) || float.IsInfinity(screenHeight))
                 return default;

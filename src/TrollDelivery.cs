@@ -295,9 +295,9 @@ public sealed class TrollDelivery : MonoBehaviour
         if (m_elapsed >= 0 && sample.Phase != LandingPhase.Done)
             m_topSpeed = Mathf.Max(m_topSpeed, sample.Speed);
 
-        // Taken once: m_touched keeps a later frame of Settle or Stand from bursting and shaking
+        // Taken once: m_touched keeps a later frame of Stand or Done from bursting and shaking
         // again.
-        if (!m_touched && sample.Phase >= LandingPhase.Settle)
+        if (!m_touched && sample.Phase >= LandingPhase.Stand)
         {
             m_touched = true;
             Touchdown(sample.Phase == LandingPhase.Stand);
@@ -501,7 +501,7 @@ public sealed class TrollDelivery : MonoBehaviour
         // Before the start, or on the frame the picture was built, the plume sits on the pad with
         // no throttle.
         if (off || m_elapsed < 0) { plumePhase = FlightPhase.OnPad; throttle = 0f; }
-        else if (sample.Phase == LandingPhase.Descent ||
+        else if (sample.Phase == LandingPhase.Approach ||
                  sample.Phase == LandingPhase.Turn && m_elapsed < m_path.TurnTime +
                      Mathf.Min(DiveVoiceFade, 0.5f * (m_path.BurnTime - m_path.TurnTime)))
             plumePhase = FlightPhase.Descent;
@@ -512,7 +512,7 @@ public sealed class TrollDelivery : MonoBehaviour
             m_lit = true;
             plumePhase = FlightPhase.Descent;
         }
-        else plumePhase = sample.Phase >= LandingPhase.Settle ? FlightPhase.OnPad : FlightPhase.Flight;
+        else plumePhase = sample.Phase >= LandingPhase.Stand ? FlightPhase.OnPad : FlightPhase.Boost;
 
         try
         {

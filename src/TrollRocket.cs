@@ -711,7 +711,7 @@ public static class TrollRocket
             float beyond = FingertipBeyond * (tip - rig.Finger2[side].position).magnitude;
             m.Top = Mathf.Max(m.Top, Vector3.Dot(tip - at, up) + beyond);
         }
-        Quaternion turned = rig.Head.rotation * (Quaternion.Inverse(rig.HeadBefore) * rig.Visual.forward);
+        Vector3 turned = rig.Head.rotation * (Quaternion.Inverse(rig.HeadBefore) * rig.Visual.forward);
         // 0 means level, 90 means straight up, and a negative value means the face points down.
         m.FaceUp = 90f - Vector3.Angle(turned, up);
         return m;

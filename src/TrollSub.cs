@@ -126,7 +126,7 @@ namespace WeaponsOfMassDestruction
         private bool m_mapOurs;
         private bool m_clickArmed;
         private Vector3 m_clickFrom;
-        private const float ClickSlack = 12f;
+        internal const float ClickSlack = 12f;
         private bool m_aimValid;
         private Vector3 m_aim;
         private GUIStyle m_labelStyle;
@@ -294,21 +294,17 @@ namespace WeaponsOfMassDestruction
                     return false;
                 }
                 float size = SubRules.Size(Settings.SubSize != null ? Settings.SubSize.Value : 3.5f);
-                SubFacts facts = new SubFacts
-                {
-                    Enabled = Settings.SubEnabled == null || Settings.SubEnabled.Value,
-                    Shouted = shouted,
-                    WorldRunning = ZNet.instance != null && ZNetScene.instance != null && ZoneSystem.instance != null,
-                    Indoors = player.InInterior(),
-                };
+                SubFacts facts = new SubFacts(Settings.SubEnabled == null || Settings.SubEnabled.Value, shouted,
+                    ZNet.instance != null && ZNetScene.instance != null && ZoneSystem.instance != null,
+                    player.InInterior(), false, false);
                 // Only a summoning that clears the other conditions looks for the sea
                 Vector3 spot = Vector3.zero;
                 Vector3 heading = Vector3.forward;
                 string found = "not looked for";
                 if (SubRules.AsksForSea(facts))
                 {
-                    facts.SeaLookedFor = true;
-                    facts.SeaFound = FindSea(player, size, out spot, out heading, out found);
+                    facts = new SubFacts(facts.Enabled, facts.Shouted, facts.WorldRunning, facts.Indoors, true,
+                        FindSea(player, size, out spot, out heading, out found));
                 }
                 SubRefusal refusal = SubRules.Decide(facts);
                 message = SubRules.Message(refusal);
@@ -1769,7 +1765,7 @@ namespace WeaponsOfMassDestruction
         }
 
         /// <summary>Clears the map's own left-click time so that its click handling does not act.</summary>
-        private static void ForgetMapClick()
+        internal static void ForgetMapClick()
         {
             try
             {
@@ -2059,7 +2055,7 @@ namespace WeaponsOfMassDestruction
         }
 
         /// <summary>Forgets the map's own drag state.</summary>
-        private static void ClearMapDrag()
+        internal static void ClearMapDrag()
         {
             try
             {
@@ -2077,7 +2073,7 @@ namespace WeaponsOfMassDestruction
         }
 
         /// <summary>The point on the ground under the cursor, read off the big map's own mouse-to-world mapping.</summary>
-        private static bool ScreenToWorld(out Vector3 point)
+        internal static bool ScreenToWorld(out Vector3 point)
         {
             point = Vector3.zero;
             if (!MapBound() || Minimap.instance == null)

@@ -589,11 +589,11 @@ namespace WeaponsOfMassDestruction
             m_figure.Stand = TitanRules.StandAt(m_elapsed - m_path.BurnTime, m_path.TouchdownTime - m_path.BurnTime);
             m_figure.LookAt(sample.Look > 0.5f && player != null ? (Vector3?)player.GetHeadPoint() : null);
 
-            FlightPhase phase = sample.Phase == LandingPhase.Coast ? FlightPhase.Coast
-                        : sample.Phase >= LandingPhase.Landed ? FlightPhase.OnPad : FlightPhase.Cruise;
+            FlightPhase phase = sample.Phase == LandingPhase.Turn ? FlightPhase.Coast
+                        : sample.Phase >= LandingPhase.Stand ? FlightPhase.OnPad : FlightPhase.Boost;
             // The touchdown burn is lit once, on its first frame.
             if (sample.Phase == LandingPhase.Burn && !m_relit) { m_relit = true; phase = FlightPhase.Descent; }
-            DrivePlume(sample.Phase >= LandingPhase.Landed ? 0f : sample.Throttle, phase, sample.Speed);
+            DrivePlume(sample.Phase >= LandingPhase.Stand ? 0f : sample.Throttle, phase, sample.Speed);
 
             if (m_elapsed >= m_path.TouchdownTime)
             {
@@ -795,7 +795,7 @@ namespace WeaponsOfMassDestruction
             bool flying = m_elapsed > 4.0;
             // The plume's speed grows 2.5 m/s each second after lift-off: 10 m/s at 8 s.
             float speed = flying ? (float)(2.5 * (m_elapsed - 4.0)) : 0f;
-            DrivePlume(flying ? 1f : Mathf.Clamp01((float)m_elapsed / 1.5f), flying ? FlightPhase.Ascent : FlightPhase.OnPad, speed);
+            DrivePlume(flying ? 1f : Mathf.Clamp01((float)m_elapsed / 1.5f), flying ? FlightPhase.Boost : FlightPhase.OnPad, speed);
             if (TitanRules.LeaveGone(m_elapsed)) Remove("left");
         }
 
@@ -957,7 +957,7 @@ namespace WeaponsOfMassDestruction
             m_figure.Stand = TitanFlight.StandClimbing(time);
             m_figure.ArmsOut = TitanFlight.ArmsOutClimbing(time);
             SpinHands(Time.deltaTime, m_figure.ArmsOut);
-            DrivePlume(TitanFlight.ClimbThrottle(time), m_tip < 0.5f ? FlightPhase.Ascent : FlightPhase.Cruise, TitanFlight.ClimbSpeed(time, m_climbRise));
+            DrivePlume(TitanFlight.ClimbThrottle(time), m_tip < 0.5f ? FlightPhase.Boost : FlightPhase.Boost, TitanFlight.ClimbSpeed(time, m_climbRise));
             // The climb takes 30 s from the end of the shudder.
             if (time >= 30.0) BeginOrbit(player);
         }
@@ -1399,10 +1399,10 @@ namespace WeaponsOfMassDestruction
                 m_figure.HandSpin = m_handSpin;
             }
 
-            FlightPhase phase = sample.Phase == LandingPhase.Coast ? FlightPhase.Coast
-                        : sample.Phase >= LandingPhase.Landed ? FlightPhase.OnPad : FlightPhase.Cruise;
+            FlightPhase phase = sample.Phase == LandingPhase.Turn ? FlightPhase.Coast
+                        : sample.Phase >= LandingPhase.Stand ? FlightPhase.OnPad : FlightPhase.Boost;
             if (sample.Phase == LandingPhase.Burn && !m_relit) { m_relit = true; phase = FlightPhase.Descent; }
-            DrivePlume(sample.Phase >= LandingPhase.Landed ? 0f : sample.Throttle, phase, sample.Speed);
+            DrivePlume(sample.Phase >= LandingPhase.Stand ? 0f : sample.Throttle, phase, sample.Speed);
             if (time >= m_landPath.TouchdownTime) LandAgain(player);
         }
 

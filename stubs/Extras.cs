@@ -45,20 +45,6 @@ namespace UnityEngine.Rendering
     }
 }
 
-namespace BepInEx.Configuration
-{
-    public abstract class AcceptableValueBase
-    {
-    }
-}
-
-namespace BepInEx.Bootstrap
-{
-    public static class Chainloader
-    {
-    }
-}
-
 public class StatusEffect : UnityEngine.ScriptableObject
 {
 }
@@ -66,12 +52,6 @@ public class StatusEffect : UnityEngine.ScriptableObject
 public struct PlatformUserID
 {
 }
-
-public class PopupBase
-{
-}
-
-public delegate void PopupButtonCallback();
 
 public class StaticTarget : UnityEngine.MonoBehaviour
 {

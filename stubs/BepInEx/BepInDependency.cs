@@ -1,18 +1,18 @@
-// Stand-in for BepInEx.BepInDependency: declarations the plug-in calls.
+// Stand-in for BepInEx.BepInDependency: the attribute that names a plug-in another one needs.
 using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 namespace BepInEx
 {
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public partial class BepInDependency : Attribute
     {
-        public BepInDependency(string p0, string p1) { }
+        public BepInDependency(string DependencyGUID, string MinimumVersion)
+        {
+            this.DependencyGUID = DependencyGUID;
+            this.MinimumVersion = MinimumVersion;
+        }
+
+        public string DependencyGUID { get; }
+        public string MinimumVersion { get; }
     }
 }

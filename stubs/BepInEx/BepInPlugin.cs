@@ -1,18 +1,20 @@
-// Stand-in for BepInEx.BepInPlugin: declarations the plug-in calls.
+// Stand-in for BepInEx.BepInPlugin: the attribute that names a plug-in, its GUID and its version.
 using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 namespace BepInEx
 {
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = false)]
     public partial class BepInPlugin : Attribute
     {
-        public BepInPlugin(string p0, string p1, string p2) { }
+        public BepInPlugin(string GUID, string Name, string Version)
+        {
+            this.GUID = GUID;
+            this.Name = Name;
+            this.Version = Version;
+        }
+
+        public string GUID { get; }
+        public string Name { get; }
+        public string Version { get; }
     }
 }

@@ -1,19 +1,21 @@
-// Stand-in for BepInEx.Configuration.ConfigDescription: declarations the plug-in calls.
+// Stand-in for BepInEx.Configuration.ConfigDescription: a setting's description, its value rule and its tags.
 using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 namespace BepInEx.Configuration
 {
     public partial class ConfigDescription
     {
-        public ConfigDescription(string p0, AcceptableValueBase p1 = default, params object[] p2) { }
-        public AcceptableValueBase AcceptableValues { get; set; }
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
+        {
+            Description = description ?? throw new ArgumentNullException(nameof(description));
+            AcceptableValues = acceptableValues;
+            Tags = tags ?? new object[0];
+        }
+
+        public static ConfigDescription Empty { get; } = new ConfigDescription("");
+
+        public string Description { get; }
+        public AcceptableValueBase AcceptableValues { get; }
+        public object[] Tags { get; }
     }
 }

@@ -1,21 +1,13 @@
-// Stand-in for Jotunn.Main: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
+// Stand-in for Jotunn.Main: Jotunn's plug-in GUID and its log source.
 using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-using Jotunn.Configs;
-using Jotunn.Entities;
-using Jotunn.Utils;
 
 namespace Jotunn
 {
     public partial class Main
     {
-        public const float ModGuid = 0f;
+        public const string ModGuid = "com.jotunn.jotunn";
+
+        /// <summary>Jotunn's own log lines (warnings about rejected items, prefabs and commands).</summary>
+        internal static readonly ManualLogSource Log = new ManualLogSource("Jotunn");
     }
 }

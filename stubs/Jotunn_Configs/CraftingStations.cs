@@ -1,21 +1,8 @@
-// Stand-in for Jotunn.Configs.CraftingStations: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-using Jotunn.Configs;
-using Jotunn.Entities;
-using Jotunn.Utils;
-
+// Stand-in for Jotunn.Configs.CraftingStations: the prefab names of the game's crafting stations.
 namespace Jotunn.Configs
 {
     public static partial class CraftingStations
     {
-        public static string GaldrTable { get; set; }
+        public const string GaldrTable = "piece_magetable";
     }
 }

@@ -1,24 +1,14 @@
-// Stand-in for Jotunn.Configs.ItemConfig: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-using Jotunn.Configs;
-using Jotunn.Entities;
-using Jotunn.Utils;
-
+// Stand-in for Jotunn.Configs.ItemConfig: an item's recipe: station, station level and requirements.
 namespace Jotunn.Configs
 {
     public partial class ItemConfig
     {
-        public ItemConfig() { }
+        public ItemConfig()
+        {
+        }
+
         public string CraftingStation { get; set; }
-        public int MinStationLevel { get; set; }
-        public RequirementConfig[] Requirements { get; set; }
+        public int MinStationLevel { get; set; } = 1;
+        public RequirementConfig[] Requirements { get; set; } = new RequirementConfig[0];
     }
 }

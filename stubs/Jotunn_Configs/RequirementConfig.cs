@@ -1,21 +1,19 @@
-// Stand-in for Jotunn.Configs.RequirementConfig: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-using Jotunn.Configs;
-using Jotunn.Entities;
-using Jotunn.Utils;
-
+// Stand-in for Jotunn.Configs.RequirementConfig: one ingredient of a recipe.
 namespace Jotunn.Configs
 {
     public partial class RequirementConfig
     {
-        public RequirementConfig(string p0, int p1, int p2, bool p3) { }
+        public RequirementConfig(string item = "", int amount = 1, int amountPerLevel = 0, bool recover = false)
+        {
+            Item = item;
+            Amount = amount;
+            AmountPerLevel = amountPerLevel;
+            Recover = recover;
+        }
+
+        public string Item { get; set; }
+        public int Amount { get; set; }
+        public int AmountPerLevel { get; set; }
+        public bool Recover { get; set; }
     }
 }

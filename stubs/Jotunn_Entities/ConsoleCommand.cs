@@ -1,25 +1,23 @@
-// Stand-in for Jotunn.Entities.ConsoleCommand: declarations the plug-in calls.
-using System;
+// Stand-in for Jotunn.Entities.ConsoleCommand: a console command that CommandManager adds and Terminal runs.
 using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-using Jotunn.Configs;
-using Jotunn.Entities;
-using Jotunn.Utils;
 
 namespace Jotunn.Entities
 {
     public abstract partial class ConsoleCommand
     {
-        public List<string> CommandOptionList() { return default; }
-        public string Help { get; set; }
-        public bool IsCheat { get; set; }
-        public string Name { get; set; }
-        public void Run(string[] p0, Terminal p1) { }
+        public abstract string Name { get; }
+        public abstract string Help { get; }
+        public virtual bool IsCheat { get; }
+
+        /// <summary>The words offered to complete the command's first argument.</summary>
+        public virtual List<string> CommandOptionList() => new List<string>();
+
+        /// <summary>Runs the command with the words typed after its name.</summary>
+        public virtual void Run(string[] args)
+        {
+        }
+
+        /// <summary>Runs the command from a console or chat; by default the one without the terminal.</summary>
+        public virtual void Run(string[] args, Terminal context) => Run(args);
     }
 }

@@ -1,22 +1,28 @@
-// Stand-in for Jotunn.Entities.CustomItem: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
+// Stand-in for Jotunn.Entities.CustomItem: an item prefab with its recipe, for ItemManager.
 using Jotunn.Configs;
-using Jotunn.Entities;
-using Jotunn.Utils;
+using UnityEngine;
 
 namespace Jotunn.Entities
 {
     public partial class CustomItem
     {
-        public CustomItem(GameObject p0, bool p1) { }
-        public CustomItem(GameObject p0, bool p1, ItemConfig p2) { }
+        public CustomItem(GameObject itemPrefab, bool fixReference)
+        {
+            ItemPrefab = itemPrefab;
+            ItemDrop = itemPrefab != null ? itemPrefab.GetComponent<ItemDrop>() : null;
+            FixReference = fixReference;
+        }
+
+        public CustomItem(GameObject itemPrefab, bool fixReference, ItemConfig itemConfig) : this(itemPrefab, fixReference)
+        {
+            ItemConfig = itemConfig;
+        }
+
+        public GameObject ItemPrefab { get; }
+        public ItemDrop ItemDrop { get; }
+        public bool FixReference { get; }
+
+        /// <summary>The recipe; null for an item that cannot be crafted.</summary>
+        public ItemConfig ItemConfig { get; }
     }
 }

@@ -1,21 +1,17 @@
-// Stand-in for Jotunn.Entities.CustomPrefab: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
+// Stand-in for Jotunn.Entities.CustomPrefab: a prefab for PrefabManager to register with the game.
 using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-using Jotunn.Configs;
-using Jotunn.Entities;
-using Jotunn.Utils;
 
 namespace Jotunn.Entities
 {
     public partial class CustomPrefab
     {
-        public CustomPrefab(GameObject p0, bool p1) { }
+        public CustomPrefab(GameObject prefab, bool fixReference)
+        {
+            Prefab = prefab;
+            FixReference = fixReference;
+        }
+
+        public GameObject Prefab { get; }
+        public bool FixReference { get; }
     }
 }

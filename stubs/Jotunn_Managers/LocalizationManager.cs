@@ -1,22 +1,15 @@
-// Stand-in for Jotunn.Managers.LocalizationManager: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-using Jotunn.Configs;
+// Stand-in for Jotunn.Managers.LocalizationManager: hands out the plug-in's CustomLocalization.
 using Jotunn.Entities;
-using Jotunn.Utils;
 
 namespace Jotunn.Managers
 {
     public partial class LocalizationManager
     {
-        public static LocalizationManager Instance { get; set; }
-        public CustomLocalization GetLocalization() { return default; }
+        private static LocalizationManager s_instance;
+        private readonly CustomLocalization m_localization = new CustomLocalization();
+
+        public static LocalizationManager Instance => s_instance ?? (s_instance = new LocalizationManager());
+
+        public CustomLocalization GetLocalization() => m_localization;
     }
 }

@@ -1,21 +1,8 @@
-// Stand-in for Jotunn.Utils.CompatibilityLevel: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-using Jotunn.Configs;
-using Jotunn.Entities;
-using Jotunn.Utils;
-
+// Stand-in for Jotunn.Utils.CompatibilityLevel: who must have a mod installed in a multiplayer game.
 namespace Jotunn.Utils
 {
     public enum CompatibilityLevel
     {
-        EveryoneMustHaveMod
+        NoNeedForSync, OnlySyncWhenInstalled, EveryoneMustHaveMod, ClientMustHaveMod, ServerMustHaveMod, VersionCheckOnly, NotEnforced
     }
 }

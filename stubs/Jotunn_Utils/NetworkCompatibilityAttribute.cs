@@ -1,21 +1,18 @@
-// Stand-in for Jotunn.Utils.NetworkCompatibilityAttribute: declarations the plug-in calls.
+// Stand-in for Jotunn.Utils.NetworkCompatibilityAttribute: a plug-in's network compatibility rule (single player: only stored).
 using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-using Jotunn.Configs;
-using Jotunn.Entities;
-using Jotunn.Utils;
 
 namespace Jotunn.Utils
 {
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = false)]
     public partial class NetworkCompatibilityAttribute : Attribute
     {
-        public NetworkCompatibilityAttribute(CompatibilityLevel p0, VersionStrictness p1) { }
+        public NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceSameVersion)
+        {
+            EnforceModOnClients = enforceModOnClients;
+            EnforceSameVersion = enforceSameVersion;
+        }
+
+        public CompatibilityLevel EnforceModOnClients { get; }
+        public VersionStrictness EnforceSameVersion { get; }
     }
 }

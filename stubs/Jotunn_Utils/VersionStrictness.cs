@@ -1,21 +1,8 @@
-// Stand-in for Jotunn.Utils.VersionStrictness: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-using Jotunn.Configs;
-using Jotunn.Entities;
-using Jotunn.Utils;
-
+// Stand-in for Jotunn.Utils.VersionStrictness: how much of the version numbers must match between peers.
 namespace Jotunn.Utils
 {
     public enum VersionStrictness
     {
-        Patch
+        None, Major, Minor, Patch
     }
 }

@@ -1,18 +1,8 @@
-// Stand-in for UnityEngine.AnimationClip: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.AnimationClip: an animation, of which only its events are kept.
 namespace UnityEngine
 {
     public partial class AnimationClip : Object
     {
-        public AnimationEvent[] events { get; set; }
+        public AnimationEvent[] events { get; set; } = new AnimationEvent[0];
     }
 }

@@ -1,21 +1,35 @@
-// Stand-in for UnityEngine.AnimationCurve: declarations the plug-in calls.
+// Stand-in for UnityEngine.AnimationCurve: holds its keys.
 using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 namespace UnityEngine
 {
     public partial class AnimationCurve
     {
-        public AnimationCurve(params Keyframe[] p0) { }
-        public static AnimationCurve Linear(float p0, float p1, float p2, float p3) { return default; }
-        public int length { get; set; }
-        public void SmoothTangents(int p0, float p1) { }
+        private Keyframe[] m_keys;
+
+        public AnimationCurve(params Keyframe[] keys)
+        {
+            m_keys = keys != null ? (Keyframe[])keys.Clone() : new Keyframe[0];
+        }
+
+        /// <summary>A straight line from (timeStart, valueStart) to (timeEnd, valueEnd).</summary>
+        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
+        {
+            float tangent = timeEnd != timeStart ? (valueEnd - valueStart) / (timeEnd - timeStart) : 0f;
+            return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, tangent), new Keyframe(timeEnd, valueEnd, tangent, 0f));
+        }
+
+        public Keyframe[] keys
+        {
+            get => (Keyframe[])m_keys.Clone();
+            set => m_keys = value != null ? (Keyframe[])value.Clone() : new Keyframe[0];
+        }
+
+        public int length => m_keys.Length;
+
+        /// <summary>Does nothing here: tangents only shape how the curve is drawn.</summary>
+        public void SmoothTangents(int index, float weight)
+        {
+        }
     }
 }

@@ -1,14 +1,4 @@
-// Stand-in for UnityEngine.AudioClip: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.AudioClip: a sound, of which only the length is kept.
 namespace UnityEngine
 {
     public partial class AudioClip : Object

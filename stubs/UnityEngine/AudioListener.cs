@@ -1,18 +1,8 @@
-// Stand-in for UnityEngine.AudioListener: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.AudioListener: the ears of the scene, and the master volume.
 namespace UnityEngine
 {
     public partial class AudioListener : Behaviour
     {
-        public static float volume { get; set; }
+        public static float volume { get; set; } = 1f;
     }
 }

@@ -1,18 +1,10 @@
-// Stand-in for UnityEngine.AudioRolloffMode: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.AudioRolloffMode: how an AudioSource fades with distance (Unity's values).
 namespace UnityEngine
 {
     public enum AudioRolloffMode
     {
-        Custom, Linear
+        Logarithmic = 0,
+        Linear = 1,
+        Custom = 2
     }
 }

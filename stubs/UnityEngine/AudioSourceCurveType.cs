@@ -1,18 +1,11 @@
-// Stand-in for UnityEngine.AudioSourceCurveType: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.AudioSourceCurveType: which custom curve of an AudioSource is set (Unity's values).
 namespace UnityEngine
 {
     public enum AudioSourceCurveType
     {
-        CustomRolloff
+        CustomRolloff = 0,
+        SpatialBlend = 1,
+        ReverbZoneMix = 2,
+        Spread = 3
     }
 }

@@ -1,18 +1,9 @@
-// Stand-in for UnityEngine.Behaviour: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.Behaviour: a component that can be switched on and off.
 namespace UnityEngine
 {
     public partial class Behaviour : Component
     {
-        public bool enabled { get; set; }
+        /// <summary>Only enabled behaviours get Start, Update, LateUpdate, FixedUpdate and OnGUI.</summary>
+        public bool enabled { get; set; } = true;
     }
 }

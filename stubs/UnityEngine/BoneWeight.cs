@@ -1,14 +1,4 @@
-// Stand-in for UnityEngine.BoneWeight: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.BoneWeight: up to four bones and their weights for one vertex.
 namespace UnityEngine
 {
     public partial struct BoneWeight

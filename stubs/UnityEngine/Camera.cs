@@ -1,37 +1,41 @@
-// Stand-in for UnityEngine.Camera: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.Camera: a camera's settings; Camera.main is whatever the host sets.
 namespace UnityEngine
 {
     public partial class Camera : Behaviour
     {
+        /// <summary>The game's main camera, set by the host (null until then).</summary>
         public static Camera main { get; set; }
-        public bool allowHDR { get; set; }
-        public bool allowMSAA { get; set; }
-        public Color backgroundColor { get; set; }
-        public CameraClearFlags clearFlags { get; set; }
-        public int cullingMask { get; set; }
+
+        public float fieldOfView { get; set; } = 60f;
+        public float nearClipPlane { get; set; } = 0.3f;
+        public float farClipPlane { get; set; } = 1000f;
         public float depth { get; set; }
-        public DepthTextureMode depthTextureMode { get; set; }
-        public float farClipPlane { get; set; }
-        public float fieldOfView { get; set; }
-        public float nearClipPlane { get; set; }
+        public int cullingMask { get; set; } = -1;
         public bool orthographic { get; set; }
-        public Rect rect { get; set; }
-        public RenderingPath renderingPath { get; set; }
-        public void ResetAspect() { }
-        public void ResetCullingMatrix() { }
-        public void ResetProjectionMatrix() { }
-        public void ResetWorldToCameraMatrix() { }
+        public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
         public RenderTexture targetTexture { get; set; }
-        public bool useOcclusionCulling { get; set; }
+        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
+        public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
+        public DepthTextureMode depthTextureMode { get; set; }
+        public RenderingPath renderingPath { get; set; } = RenderingPath.UsePlayerSettings;
+        public bool allowHDR { get; set; } = true;
+        public bool allowMSAA { get; set; } = true;
+        public bool useOcclusionCulling { get; set; } = true;
+
+        public void ResetAspect()
+        {
+        }
+
+        public void ResetCullingMatrix()
+        {
+        }
+
+        public void ResetProjectionMatrix()
+        {
+        }
+
+        public void ResetWorldToCameraMatrix()
+        {
+        }
     }
 }

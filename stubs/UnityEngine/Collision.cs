@@ -1,19 +1,14 @@
-// Stand-in for UnityEngine.Collision: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.Collision: what OnCollisionEnter receives about a contact.
 namespace UnityEngine
 {
     public partial class Collision
     {
-        public Vector3 relativeVelocity { get; set; }
+        /// <summary>The other body's rigidbody, or null when it has none.</summary>
         public Rigidbody rigidbody { get; set; }
+
+        /// <summary>The collider that was struck.</summary>
+        public Collider collider { get; set; }
+
+        public Vector3 relativeVelocity { get; set; }
     }
 }

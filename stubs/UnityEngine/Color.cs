@@ -1,30 +1,52 @@
-// Stand-in for UnityEngine.Color: declarations the plug-in calls.
+// Stand-in for UnityEngine.Color: an RGBA colour of floats.
 using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
+using System.Globalization;
 
 namespace UnityEngine
 {
-    public partial struct Color
+    public partial struct Color : IEquatable<Color>
     {
-        public Color(float p0, float p1, float p2) { }
-        public Color(float p0, float p1, float p2, float p3) { }
-        public static Color black { get => default; set { } }
-        public static Color clear { get => default; set { } }
-        public static Color Lerp(Color p0, Color p1, float p2) { return default; }
-        public static Color white { get => default; set { } }
-        public static Color operator +(Color p0, Color p1) => default;
-        public static implicit operator Color32(Color v) => default;
-        public static Color operator *(Color p0, float p1) => default;
-        public float a { get; set; }
-        public float b { get; set; }
-        public float g { get; set; }
-        public float r { get; set; }
+        public float r;
+        public float g;
+        public float b;
+        public float a;
+
+        public Color(float r, float g, float b)
+        {
+            this.r = r;
+            this.g = g;
+            this.b = b;
+            a = 1f;
+        }
+
+        public Color(float r, float g, float b, float a)
+        {
+            this.r = r;
+            this.g = g;
+            this.b = b;
+            this.a = a;
+        }
+
+        public static Color white => new Color(1f, 1f, 1f, 1f);
+        public static Color black => new Color(0f, 0f, 0f, 1f);
+        public static Color clear => new Color(0f, 0f, 0f, 0f);
+
+        public static Color Lerp(Color a, Color b, float t)
+        {
+            t = Mathf.Clamp01(t);
+            return new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
+        }
+
+        public static Color operator +(Color a, Color b) => new Color(a.r + b.r, a.g + b.g, a.b + b.b, a.a + b.a);
+        public static Color operator *(Color a, float f) => new Color(a.r * f, a.g * f, a.b * f, a.a * f);
+
+        public static implicit operator Color32(Color c) => new Color32(
+            (byte)Math.Round(Mathf.Clamp01(c.r) * 255f), (byte)Math.Round(Mathf.Clamp01(c.g) * 255f),
+            (byte)Math.Round(Mathf.Clamp01(c.b) * 255f), (byte)Math.Round(Mathf.Clamp01(c.a) * 255f));
+
+        public bool Equals(Color other) => r == other.r && g == other.g && b == other.b && a == other.a;
+        public override bool Equals(object other) => other is Color c && Equals(c);
+        public override int GetHashCode() => HashCode.Combine(r, g, b, a);
+        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
     }
 }

@@ -1,24 +1,34 @@
-// Stand-in for UnityEngine.Component: declarations the plug-in calls.
-using System;
+// Stand-in for UnityEngine.Component: a part attached to a GameObject, reaching its siblings, children and parents.
 using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 namespace UnityEngine
 {
     public partial class Component : Object
     {
-        public GameObject gameObject { get; set; }
-        public T GetComponent<T>() { return default; }
-        public T GetComponentInChildren<T>(bool p0) { return default; }
-        public T GetComponentInParent<T>() { return default; }
-        public T[] GetComponentsInChildren<T>() { return default; }
-        public T[] GetComponentsInChildren<T>(bool p0) { return default; }
-        public Transform transform { get; set; }
+        internal GameObject m_gameObject;
+
+        public GameObject gameObject => m_gameObject;
+
+        public Transform transform => m_gameObject?.transform;
+
+        public T GetComponent<T>() => m_gameObject.GetComponent<T>();
+
+        public T GetComponentInChildren<T>(bool includeInactive) => m_gameObject.GetComponentInChildren<T>(includeInactive);
+
+        public T[] GetComponentsInChildren<T>() => m_gameObject.GetComponentsInChildren<T>(false);
+
+        public T[] GetComponentsInChildren<T>(bool includeInactive) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
+
+        /// <summary>The first T on this object or a parent, counting active objects only.</summary>
+        public T GetComponentInParent<T>()
+        {
+            for (Transform t = transform; t is not null; t = t.m_parent)
+            {
+                if (!t.m_gameObject.activeInHierarchy) continue;
+                T found = t.m_gameObject.GetComponent<T>();
+                if (found != null) return found;
+            }
+            return default;
+        }
     }
 }

@@ -1,18 +1,16 @@
-// Stand-in for UnityEngine.DefaultExecutionOrder: declarations the plug-in calls.
+// Stand-in for UnityEngine.DefaultExecutionOrder: the order in which EngineLoop runs a script class (lower first).
 using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 namespace UnityEngine
 {
+    [AttributeUsage(AttributeTargets.Class)]
     public sealed partial class DefaultExecutionOrder : Attribute
     {
-        public DefaultExecutionOrder(int p0) { }
+        public DefaultExecutionOrder(int order)
+        {
+            this.order = order;
+        }
+
+        public int order { get; }
     }
 }

@@ -1,18 +1,12 @@
-// Stand-in for UnityEngine.DepthTextureMode: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.DepthTextureMode: which depth textures a Camera renders (Unity's values).
 namespace UnityEngine
 {
+    [System.Flags]
     public enum DepthTextureMode
     {
-        Depth
+        None = 0,
+        Depth = 1,
+        DepthNormals = 2,
+        MotionVectors = 4
     }
 }

@@ -1,19 +1,10 @@
-// Stand-in for UnityEngine.Event: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.Event: the GUI event being handled; OnGUI always sees a repaint here.
 namespace UnityEngine
 {
     public partial class Event
     {
-        public static Event current { get; set; }
+        public static Event current { get; set; } = new Event { type = EventType.Repaint };
+
         public EventType type { get; set; }
     }
 }

@@ -1,18 +1,10 @@
-// Stand-in for UnityEngine.FilterMode: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.FilterMode: how a Texture is filtered (Unity's values).
 namespace UnityEngine
 {
     public enum FilterMode
     {
-        Bilinear, Point
+        Point = 0,
+        Bilinear = 1,
+        Trilinear = 2
     }
 }

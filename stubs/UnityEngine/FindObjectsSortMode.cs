@@ -1,18 +1,9 @@
-// Stand-in for UnityEngine.FindObjectsSortMode: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.FindObjectsSortMode: whether Object.FindObjectsByType sorts its result (Unity's values).
 namespace UnityEngine
 {
     public enum FindObjectsSortMode
     {
-        None
+        None = 0,
+        InstanceID = 1
     }
 }

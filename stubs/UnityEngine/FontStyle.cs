@@ -1,18 +1,11 @@
-// Stand-in for UnityEngine.FontStyle: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.FontStyle: the font style of a GUIStyle (Unity's values).
 namespace UnityEngine
 {
     public enum FontStyle
     {
-        Bold
+        Normal = 0,
+        Bold = 1,
+        Italic = 2,
+        BoldAndItalic = 3
     }
 }

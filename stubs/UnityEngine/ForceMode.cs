@@ -1,18 +1,11 @@
-// Stand-in for UnityEngine.ForceMode: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.ForceMode: how Rigidbody.AddForce applies its vector (Unity's values).
 namespace UnityEngine
 {
     public enum ForceMode
     {
-        VelocityChange
+        Force = 0,
+        Impulse = 1,
+        VelocityChange = 2,
+        Acceleration = 5
     }
 }

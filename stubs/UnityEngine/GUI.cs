@@ -1,24 +1,41 @@
-// Stand-in for UnityEngine.GUI: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.GUI: immediate-mode drawing calls that only keep the colour, depth and skin.
 namespace UnityEngine
 {
     public static partial class GUI
     {
-        public static Color color { get; set; }
+        private static GUISkin s_skin;
+
+        public static Color color { get; set; } = Color.white;
         public static int depth { get; set; }
-        public static void DrawTexture(Rect p0, Texture p1) { }
-        public static void DrawTexture(Rect p0, Texture p1, ScaleMode p2, bool p3) { }
-        public static void DrawTextureWithTexCoords(Rect p0, Texture p1, Rect p2, bool p3) { }
-        public static void Label(Rect p0, string p1, GUIStyle p2) { }
-        public static GUISkin skin { get; set; }
+
+        /// <summary>The current skin, made on first use.</summary>
+        public static GUISkin skin
+        {
+            get
+            {
+                if (s_skin == null)
+                {
+                    s_skin = new GUISkin { label = new GUIStyle() };
+                }
+                return s_skin;
+            }
+            set => s_skin = value;
+        }
+
+        public static void DrawTexture(Rect position, Texture image)
+        {
+        }
+
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend)
+        {
+        }
+
+        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend)
+        {
+        }
+
+        public static void Label(Rect position, string text, GUIStyle style)
+        {
+        }
     }
 }

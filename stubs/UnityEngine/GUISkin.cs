@@ -1,18 +1,8 @@
-// Stand-in for UnityEngine.GUISkin: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.GUISkin: the styles the GUI draws with.
 namespace UnityEngine
 {
     public partial class GUISkin : ScriptableObject
     {
-        public GUIStyle label { get; set; }
+        public GUIStyle label { get; set; } = new GUIStyle();
     }
 }

@@ -1,19 +1,23 @@
-// Stand-in for UnityEngine.GUIStyle: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.GUIStyle: text style settings.
 namespace UnityEngine
 {
     public partial class GUIStyle
     {
-        public GUIStyle(GUIStyle p0) { }
+        public GUIStyle()
+        {
+        }
+
+        public GUIStyle(GUIStyle other)
+        {
+            if (other != null)
+            {
+                alignment = other.alignment;
+                fontSize = other.fontSize;
+                fontStyle = other.fontStyle;
+                richText = other.richText;
+            }
+        }
+
         public TextAnchor alignment { get; set; }
         public int fontSize { get; set; }
         public FontStyle fontStyle { get; set; }

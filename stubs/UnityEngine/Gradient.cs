@@ -1,22 +1,20 @@
-// Stand-in for UnityEngine.Gradient: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.Gradient: holds its colour and alpha keys.
 namespace UnityEngine
 {
     public partial class Gradient
     {
-        public Gradient() { }
-        public GradientAlphaKey[] alphaKeys { get; set; }
-        public GradientColorKey[] colorKeys { get; set; }
+        public Gradient()
+        {
+        }
+
+        public GradientColorKey[] colorKeys { get; set; } = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
+        public GradientAlphaKey[] alphaKeys { get; set; } = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
         public GradientMode mode { get; set; }
-        public void SetKeys(GradientColorKey[] p0, GradientAlphaKey[] p1) { }
+
+        public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
+        {
+            this.colorKeys = colorKeys;
+            this.alphaKeys = alphaKeys;
+        }
     }
 }

@@ -1,18 +1,15 @@
-// Stand-in for UnityEngine.GradientAlphaKey: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.GradientAlphaKey: an alpha value at a time of a Gradient.
 namespace UnityEngine
 {
     public partial struct GradientAlphaKey
     {
-        public GradientAlphaKey(float p0, float p1) { }
+        public float alpha;
+        public float time;
+
+        public GradientAlphaKey(float alpha, float time)
+        {
+            this.alpha = alpha;
+            this.time = time;
+        }
     }
 }

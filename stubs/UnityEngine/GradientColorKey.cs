@@ -1,19 +1,15 @@
-// Stand-in for UnityEngine.GradientColorKey: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.GradientColorKey: a colour at a time of a Gradient.
 namespace UnityEngine
 {
     public partial struct GradientColorKey
     {
-        public GradientColorKey(Color p0, float p1) { }
-        public Color color { get; set; }
+        public Color color;
+        public float time;
+
+        public GradientColorKey(Color color, float time)
+        {
+            this.color = color;
+            this.time = time;
+        }
     }
 }

@@ -1,18 +1,10 @@
-// Stand-in for UnityEngine.Graphics: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.Graphics: drawing calls, which do nothing without a graphics card.
 namespace UnityEngine
 {
     public static partial class Graphics
     {
-        public static void Blit(Texture p0, RenderTexture p1) { }
+        public static void Blit(Texture source, RenderTexture dest)
+        {
+        }
     }
 }

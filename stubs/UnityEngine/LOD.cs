@@ -1,18 +1,15 @@
-// Stand-in for UnityEngine.LOD: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.LOD: one level of detail, the renderers drawn at it.
 namespace UnityEngine
 {
     public partial struct LOD
     {
+        public LOD(float screenRelativeTransitionHeight, Renderer[] renderers)
+        {
+            this.screenRelativeTransitionHeight = screenRelativeTransitionHeight;
+            this.renderers = renderers;
+        }
+
+        public float screenRelativeTransitionHeight { get; set; }
         public Renderer[] renderers { get; set; }
     }
 }

@@ -1,20 +1,17 @@
-// Stand-in for UnityEngine.LODGroup: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.LODGroup: keeps the levels of detail set on it.
 namespace UnityEngine
 {
     public partial class LODGroup : Component
     {
-        public bool enabled { get; set; }
-        public LOD[] GetLODs() { return default; }
-        public void SetLODs(LOD[] p0) { }
+        private LOD[] m_lods = new LOD[0];
+
+        public bool enabled { get; set; } = true;
+
+        public LOD[] GetLODs() => (LOD[])m_lods.Clone();
+
+        public void SetLODs(LOD[] lods)
+        {
+            m_lods = lods != null ? (LOD[])lods.Clone() : new LOD[0];
+        }
     }
 }

@@ -1,23 +1,13 @@
-// Stand-in for UnityEngine.Light: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.Light: keeps a light's settings.
 namespace UnityEngine
 {
     public partial class Light : Behaviour
     {
-        public Color color { get; set; }
-        public float intensity { get; set; }
-        public float range { get; set; }
-        public LightRenderMode renderMode { get; set; }
+        public LightType type { get; set; } = LightType.Point;
+        public Color color { get; set; } = Color.white;
+        public float intensity { get; set; } = 1f;
+        public float range { get; set; } = 10f;
         public LightShadows shadows { get; set; }
-        public LightType type { get; set; }
+        public LightRenderMode renderMode { get; set; }
     }
 }

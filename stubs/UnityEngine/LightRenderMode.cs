@@ -1,18 +1,10 @@
-// Stand-in for UnityEngine.LightRenderMode: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.LightRenderMode: how a Light is rendered (Unity's values).
 namespace UnityEngine
 {
     public enum LightRenderMode
     {
-        Auto
+        Auto = 0,
+        ForcePixel = 1,
+        ForceVertex = 2
     }
 }

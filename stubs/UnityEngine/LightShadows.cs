@@ -1,18 +1,10 @@
-// Stand-in for UnityEngine.LightShadows: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.LightShadows: the shadows a Light casts (Unity's values).
 namespace UnityEngine
 {
     public enum LightShadows
     {
-        None
+        None = 0,
+        Hard = 1,
+        Soft = 2
     }
 }

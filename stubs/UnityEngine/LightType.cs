@@ -1,18 +1,10 @@
-// Stand-in for UnityEngine.LightType: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.LightType: the kind of a Light (Unity's values).
 namespace UnityEngine
 {
     public enum LightType
     {
-        Point
+        Spot = 0,
+        Directional = 1,
+        Point = 2
     }
 }

@@ -1,18 +1,9 @@
-// Stand-in for UnityEngine.LineAlignment: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.LineAlignment: which way a LineRenderer faces (Unity's values).
 namespace UnityEngine
 {
     public enum LineAlignment
     {
-        View
+        View = 0,
+        TransformZ = 1
     }
 }

@@ -1,32 +1,46 @@
-// Stand-in for UnityEngine.LineRenderer: declarations the plug-in calls.
+// Stand-in for UnityEngine.LineRenderer: keeps its points and look.
 using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 namespace UnityEngine
 {
     public partial class LineRenderer : Renderer
     {
-        public LineAlignment alignment { get; set; }
-        public Color endColor { get; set; }
-        public float endWidth { get; set; }
+        private Vector3[] m_positions = new Vector3[0];
+
+        /// <summary>How many points the line has; changing it keeps the first points.</summary>
+        public int positionCount
+        {
+            get => m_positions.Length;
+            set => Array.Resize(ref m_positions, Math.Max(0, value));
+        }
+
+        public void SetPosition(int index, Vector3 position)
+        {
+            if (index >= 0 && index < m_positions.Length)
+            {
+                m_positions[index] = position;
+            }
+        }
+
+        public Vector3 GetPosition(int index) => m_positions[index];
+
+        /// <summary>Sets the first positionCount points from the array.</summary>
+        public void SetPositions(Vector3[] positions)
+        {
+            Array.Copy(positions, m_positions, Math.Min(positions.Length, m_positions.Length));
+        }
+
+        public bool useWorldSpace { get; set; } = true;
         public bool loop { get; set; }
+        public float startWidth { get; set; } = 1f;
+        public float endWidth { get; set; } = 1f;
+        public float widthMultiplier { get; set; } = 1f;
+        public AnimationCurve widthCurve { get; set; } = new AnimationCurve(new Keyframe(0f, 1f));
+        public Color startColor { get; set; } = Color.white;
+        public Color endColor { get; set; } = Color.white;
         public int numCapVertices { get; set; }
         public int numCornerVertices { get; set; }
-        public int positionCount { get; set; }
-        public void SetPosition(int p0, Vector3 p1) { }
-        public void SetPositions(Vector3[] p0) { }
-        public Color startColor { get; set; }
-        public float startWidth { get; set; }
+        public LineAlignment alignment { get; set; }
         public LineTextureMode textureMode { get; set; }
-        public bool useWorldSpace { get; set; }
-        public AnimationCurve widthCurve { get; set; }
-        public float widthMultiplier { get; set; }
     }
 }

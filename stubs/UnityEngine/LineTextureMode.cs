@@ -1,18 +1,9 @@
-// Stand-in for UnityEngine.LineTextureMode: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.LineTextureMode: how a LineRenderer lays its texture (Unity's values).
 namespace UnityEngine
 {
     public enum LineTextureMode
     {
-        Stretch
+        Stretch = 0,
+        Tile = 1
     }
 }

@@ -1,18 +1,12 @@
-// Stand-in for UnityEngine.LogType: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.LogType: the kind of a log message (Unity's values).
 namespace UnityEngine
 {
     public enum LogType
     {
-        Error, Exception
+        Error = 0,
+        Assert = 1,
+        Warning = 2,
+        Log = 3,
+        Exception = 4
     }
 }

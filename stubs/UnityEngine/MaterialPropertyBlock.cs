@@ -1,19 +1,20 @@
-// Stand-in for UnityEngine.MaterialPropertyBlock: declarations the plug-in calls.
-using System;
+// Stand-in for UnityEngine.MaterialPropertyBlock: per-renderer values that override a material's.
 using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 namespace UnityEngine
 {
     public partial class MaterialPropertyBlock
     {
-        public MaterialPropertyBlock() { }
-        public void SetFloat(int p0, float p1) { }
+        internal Dictionary<int, float> m_floats = new Dictionary<int, float>();
+
+        public MaterialPropertyBlock()
+        {
+        }
+
+        public void SetFloat(int nameID, float value) => m_floats[nameID] = value;
+
+        public float GetFloat(int nameID) => m_floats.TryGetValue(nameID, out float f) ? f : 0f;
+
+        public void Clear() => m_floats.Clear();
     }
 }

@@ -1,23 +1,26 @@
-// Stand-in for UnityEngine.MonoBehaviour: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.MonoBehaviour: the base of scripts, whose messages and Invoke calls the EngineLoop runs.
 namespace UnityEngine
 {
     public partial class MonoBehaviour : Behaviour
     {
-        public void CancelInvoke() { }
-        public void CancelInvoke(string p0) { }
-        public void Invoke(string p0, float p1) { }
-        public void InvokeRepeating(string p0, float p1, float p2) { }
-        public void StopAllCoroutines() { }
-        public bool useGUILayout { get; set; }
+        internal bool m_awoken;
+        internal bool m_started;
+
+        public bool useGUILayout { get; set; } = true;
+
+        /// <summary>Calls the named method of this script after time game seconds.</summary>
+        public void Invoke(string methodName, float time) => EngineLoop.AddInvoke(this, methodName, time, 0f, false);
+
+        /// <summary>Calls the named method after time game seconds, then every repeatRate seconds.</summary>
+        public void InvokeRepeating(string methodName, float time, float repeatRate) => EngineLoop.AddInvoke(this, methodName, time, repeatRate, true);
+
+        public void CancelInvoke() => EngineLoop.CancelInvokes(this, null);
+
+        public void CancelInvoke(string methodName) => EngineLoop.CancelInvokes(this, methodName);
+
+        /// <summary>No coroutines are run here, so there is nothing to stop.</summary>
+        public void StopAllCoroutines()
+        {
+        }
     }
 }

@@ -1,18 +1,9 @@
-// Stand-in for UnityEngine.ParticleSystemAnimationMode: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.ParticleSystemAnimationMode: how a texture sheet animation picks frames (Unity's values).
 namespace UnityEngine
 {
     public enum ParticleSystemAnimationMode
     {
-        Grid
+        Grid = 0,
+        Sprites = 1
     }
 }

@@ -1,18 +1,11 @@
-// Stand-in for UnityEngine.ParticleSystemCullingMode: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.ParticleSystemCullingMode: what a ParticleSystem does when out of view (Unity's values).
 namespace UnityEngine
 {
     public enum ParticleSystemCullingMode
     {
-        AlwaysSimulate
+        Automatic = 0,
+        PauseAndCatchup = 1,
+        Pause = 2,
+        AlwaysSimulate = 3
     }
 }

@@ -1,18 +1,11 @@
-// Stand-in for UnityEngine.ParticleSystemCurveMode: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.ParticleSystemCurveMode: what a MinMaxCurve holds (Unity's values).
 namespace UnityEngine
 {
     public enum ParticleSystemCurveMode
     {
-        Constant, TwoConstants
+        Constant = 0,
+        Curve = 1,
+        TwoCurves = 2,
+        TwoConstants = 3
     }
 }

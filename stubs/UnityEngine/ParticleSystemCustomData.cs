@@ -1,18 +1,9 @@
-// Stand-in for UnityEngine.ParticleSystemCustomData: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.ParticleSystemCustomData: the custom data streams of a ParticleSystem (Unity's values).
 namespace UnityEngine
 {
     public enum ParticleSystemCustomData
     {
-        Custom1, Custom2
+        Custom1 = 0,
+        Custom2 = 1
     }
 }

@@ -1,18 +1,10 @@
-// Stand-in for UnityEngine.ParticleSystemCustomDataMode: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.ParticleSystemCustomDataMode: what a custom data stream holds (Unity's values).
 namespace UnityEngine
 {
     public enum ParticleSystemCustomDataMode
     {
-        Color
+        Disabled = 0,
+        Vector = 1,
+        Color = 2
     }
 }

@@ -1,18 +1,12 @@
-// Stand-in for UnityEngine.ParticleSystemGradientMode: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.ParticleSystemGradientMode: what a MinMaxGradient holds (Unity's values).
 namespace UnityEngine
 {
     public enum ParticleSystemGradientMode
     {
-        Color, Gradient, RandomColor, TwoColors, TwoGradients
+        Color = 0,
+        Gradient = 1,
+        TwoColors = 2,
+        TwoGradients = 3,
+        RandomColor = 4
     }
 }

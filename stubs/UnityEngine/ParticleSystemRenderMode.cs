@@ -1,18 +1,13 @@
-// Stand-in for UnityEngine.ParticleSystemRenderMode: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.ParticleSystemRenderMode: how particles are drawn (Unity's values).
 namespace UnityEngine
 {
     public enum ParticleSystemRenderMode
     {
-        Billboard, Stretch
+        Billboard = 0,
+        Stretch = 1,
+        HorizontalBillboard = 2,
+        VerticalBillboard = 3,
+        Mesh = 4,
+        None = 5
     }
 }

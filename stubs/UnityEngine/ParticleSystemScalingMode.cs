@@ -1,18 +1,10 @@
-// Stand-in for UnityEngine.ParticleSystemScalingMode: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.ParticleSystemScalingMode: how a ParticleSystem takes its scale (Unity's values).
 namespace UnityEngine
 {
     public enum ParticleSystemScalingMode
     {
-        Hierarchy, Local
+        Hierarchy = 0,
+        Local = 1,
+        Shape = 2
     }
 }

@@ -1,18 +1,16 @@
-// Stand-in for UnityEngine.ParticleSystemShapeType: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.ParticleSystemShapeType: the shape particles are emitted from (Unity's values).
 namespace UnityEngine
 {
     public enum ParticleSystemShapeType
     {
-        Circle, Cone, ConeShell, ConeVolume, ConeVolumeShell, Sphere
+        Sphere = 0,
+        Hemisphere = 2,
+        Cone = 4,
+        Box = 5,
+        Mesh = 6,
+        ConeShell = 7,
+        ConeVolume = 8,
+        ConeVolumeShell = 9,
+        Circle = 10
     }
 }

@@ -1,18 +1,10 @@
-// Stand-in for UnityEngine.ParticleSystemSimulationSpace: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.ParticleSystemSimulationSpace: the space particles move in (Unity's values).
 namespace UnityEngine
 {
     public enum ParticleSystemSimulationSpace
     {
-        Local, World
+        Local = 0,
+        World = 1,
+        Custom = 2
     }
 }

@@ -1,18 +1,11 @@
-// Stand-in for UnityEngine.ParticleSystemSortMode: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.ParticleSystemSortMode: the order particles are drawn in (Unity's values).
 namespace UnityEngine
 {
     public enum ParticleSystemSortMode
     {
-        Distance
+        None = 0,
+        Distance = 1,
+        OldestInFront = 2,
+        YoungestInFront = 3
     }
 }

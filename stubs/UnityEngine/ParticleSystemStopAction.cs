@@ -1,18 +1,11 @@
-// Stand-in for UnityEngine.ParticleSystemStopAction: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.ParticleSystemStopAction: what happens when a ParticleSystem stops (Unity's values).
 namespace UnityEngine
 {
     public enum ParticleSystemStopAction
     {
-        None
+        None = 0,
+        Disable = 1,
+        Destroy = 2,
+        Callback = 3
     }
 }

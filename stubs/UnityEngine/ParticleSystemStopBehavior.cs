@@ -1,18 +1,9 @@
-// Stand-in for UnityEngine.ParticleSystemStopBehavior: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.ParticleSystemStopBehavior: whether stopping a ParticleSystem clears its particles (Unity's values).
 namespace UnityEngine
 {
     public enum ParticleSystemStopBehavior
     {
-        StopEmittingAndClear
+        StopEmittingAndClear = 0,
+        StopEmitting = 1
     }
 }

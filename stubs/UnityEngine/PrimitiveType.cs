@@ -1,18 +1,13 @@
-// Stand-in for UnityEngine.PrimitiveType: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.PrimitiveType: the primitive shapes GameObject.CreatePrimitive makes (Unity's values).
 namespace UnityEngine
 {
     public enum PrimitiveType
     {
-        Cube, Cylinder
+        Sphere = 0,
+        Capsule = 1,
+        Cylinder = 2,
+        Cube = 3,
+        Plane = 4,
+        Quad = 5
     }
 }

@@ -1,18 +1,8 @@
-// Stand-in for UnityEngine.QualitySettings: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.QualitySettings: the quality settings the plug-in reads.
 namespace UnityEngine
 {
     public static partial class QualitySettings
     {
-        public static SkinWeights skinWeights { get; set; }
+        public static SkinWeights skinWeights { get; set; } = SkinWeights.FourBones;
     }
 }

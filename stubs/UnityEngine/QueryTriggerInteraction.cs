@@ -1,18 +1,10 @@
-// Stand-in for UnityEngine.QueryTriggerInteraction: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.QueryTriggerInteraction: whether physics queries report trigger colliders (Unity's values).
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction
     {
-        Ignore
+        UseGlobal = 0,
+        Ignore = 1,
+        Collide = 2
     }
 }

@@ -1,22 +1,19 @@
-// Stand-in for UnityEngine.Rect: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.Rect: a screen rectangle by position and size.
 namespace UnityEngine
 {
     public partial struct Rect
     {
-        public Rect(float p0, float p1, float p2, float p3) { }
-        public float height { get; set; }
-        public float width { get; set; }
+        public Rect(float x, float y, float width, float height)
+        {
+            this.x = x;
+            this.y = y;
+            this.width = width;
+            this.height = height;
+        }
+
         public float x { get; set; }
         public float y { get; set; }
+        public float width { get; set; }
+        public float height { get; set; }
     }
 }

@@ -1,25 +1,37 @@
-// Stand-in for UnityEngine.RenderTexture: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.RenderTexture: a render target that only remembers its settings and whether it was created.
 namespace UnityEngine
 {
     public partial class RenderTexture : Texture
     {
-        public RenderTexture(int p0, int p1, int p2, RenderTextureFormat p3) { }
+        private bool m_created;
+
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
+        {
+            this.width = width;
+            this.height = height;
+            this.depth = depth;
+            this.format = format;
+        }
+
         public static RenderTexture active { get; set; }
-        public int antiAliasing { get; set; }
-        public bool autoGenerateMips { get; set; }
-        public bool Create() { return default; }
-        public bool IsCreated() { return default; }
-        public void Release() { }
+
+        public int depth { get; set; }
+        public RenderTextureFormat format { get; set; }
+        public int antiAliasing { get; set; } = 1;
+        public bool autoGenerateMips { get; set; } = true;
         public bool useMipMap { get; set; }
+
+        public bool Create()
+        {
+            m_created = true;
+            return true;
+        }
+
+        public bool IsCreated() => m_created;
+
+        public void Release()
+        {
+            m_created = false;
+        }
     }
 }

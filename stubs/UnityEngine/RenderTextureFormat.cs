@@ -1,18 +1,10 @@
-// Stand-in for UnityEngine.RenderTextureFormat: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.RenderTextureFormat: the pixel format of a RenderTexture (Unity's values).
 namespace UnityEngine
 {
     public enum RenderTextureFormat
     {
-        ARGB32
+        ARGB32 = 0,
+        Depth = 1,
+        ARGBHalf = 2
     }
 }

@@ -1,18 +1,18 @@
-// Stand-in for UnityEngine.Resources: declarations the plug-in calls.
-using System;
+// Stand-in for UnityEngine.Resources: a search over every live object, prefab assets and inactive ones included.
 using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 namespace UnityEngine
 {
     public static partial class Resources
     {
-        public static T[] FindObjectsOfTypeAll<T>() { return default; }
+        public static T[] FindObjectsOfTypeAll<T>()
+        {
+            var found = new List<T>();
+            foreach (Object o in Object.s_live)
+            {
+                if (!o.m_destroyed && o is T t) found.Add(t);
+            }
+            return found.ToArray();
+        }
     }
 }

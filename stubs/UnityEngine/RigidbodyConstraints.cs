@@ -1,18 +1,17 @@
-// Stand-in for UnityEngine.RigidbodyConstraints: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.RigidbodyConstraints: which axes of a Rigidbody's motion are frozen (Unity's values).
 namespace UnityEngine
 {
     public enum RigidbodyConstraints
     {
-        FreezeAll
+        None = 0,
+        FreezePositionX = 2,
+        FreezePositionY = 4,
+        FreezePositionZ = 8,
+        FreezeRotationX = 16,
+        FreezeRotationY = 32,
+        FreezeRotationZ = 64,
+        FreezePosition = 14,
+        FreezeRotation = 112,
+        FreezeAll = 126
     }
 }

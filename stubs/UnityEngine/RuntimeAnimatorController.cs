@@ -1,18 +1,8 @@
-// Stand-in for UnityEngine.RuntimeAnimatorController: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.RuntimeAnimatorController: an animator controller, of which only its clips are kept.
 namespace UnityEngine
 {
     public partial class RuntimeAnimatorController : Object
     {
-        public AnimationClip[] animationClips { get; set; }
+        public AnimationClip[] animationClips { get; set; } = new AnimationClip[0];
     }
 }

@@ -1,18 +1,10 @@
-// Stand-in for UnityEngine.ScaleMode: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.ScaleMode: how GUI.DrawTexture fits a texture (Unity's values).
 namespace UnityEngine
 {
     public enum ScaleMode
     {
-        StretchToFill
+        StretchToFill = 0,
+        ScaleAndCrop = 1,
+        ScaleToFit = 2
     }
 }

@@ -1,19 +1,9 @@
-// Stand-in for UnityEngine.Screen: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.Screen: the size of the screen, 1920 by 1080 unless the host changes it.
 namespace UnityEngine
 {
     public static partial class Screen
     {
-        public static int height { get; set; }
-        public static int width { get; set; }
+        public static int width { get; set; } = 1920;
+        public static int height { get; set; } = 1080;
     }
 }

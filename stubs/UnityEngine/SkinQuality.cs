@@ -1,18 +1,11 @@
-// Stand-in for UnityEngine.SkinQuality: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.SkinQuality: how many bones move each vertex of a SkinnedMeshRenderer (Unity's values).
 namespace UnityEngine
 {
     public enum SkinQuality
     {
-        Bone1, Bone2, Bone4
+        Auto = 0,
+        Bone1 = 1,
+        Bone2 = 2,
+        Bone4 = 4
     }
 }

@@ -1,18 +1,12 @@
-// Stand-in for UnityEngine.SkinWeights: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.SkinWeights: how many bones move each vertex, as a quality setting (Unity's values).
 namespace UnityEngine
 {
     public enum SkinWeights
     {
-        OneBone, TwoBones
+        None = 0,
+        OneBone = 1,
+        TwoBones = 2,
+        FourBones = 4,
+        Unlimited = 255
     }
 }

@@ -1,23 +1,13 @@
-// Stand-in for UnityEngine.SkinnedMeshRenderer: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.SkinnedMeshRenderer: a mesh bent by bones; keeps its mesh, bones and settings.
 namespace UnityEngine
 {
     public partial class SkinnedMeshRenderer : Renderer
     {
-        public Transform[] bones { get; set; }
+        public Mesh sharedMesh { get; set; }
+        public Transform[] bones { get; set; } = new Transform[0];
+        public Transform rootBone { get; set; }
         public Bounds localBounds { get; set; }
         public SkinQuality quality { get; set; }
-        public Transform rootBone { get; set; }
-        public Mesh sharedMesh { get; set; }
         public bool updateWhenOffscreen { get; set; }
     }
 }

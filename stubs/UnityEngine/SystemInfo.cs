@@ -1,18 +1,10 @@
-// Stand-in for UnityEngine.SystemInfo: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
+// Stand-in for UnityEngine.SystemInfo: the machine has no graphics device (GraphicsDeviceType.Null) unless the host says otherwise.
 using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 namespace UnityEngine
 {
     public static partial class SystemInfo
     {
-        public static GraphicsDeviceType graphicsDeviceType { get; set; }
+        public static GraphicsDeviceType graphicsDeviceType { get; set; } = GraphicsDeviceType.Null;
     }
 }

@@ -1,18 +1,16 @@
-// Stand-in for UnityEngine.TextAnchor: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.TextAnchor: where text sits in its rectangle (Unity's values).
 namespace UnityEngine
 {
     public enum TextAnchor
     {
-        LowerRight, UpperCenter, UpperLeft
+        UpperLeft = 0,
+        UpperCenter = 1,
+        UpperRight = 2,
+        MiddleLeft = 3,
+        MiddleCenter = 4,
+        MiddleRight = 5,
+        LowerLeft = 6,
+        LowerCenter = 7,
+        LowerRight = 8
     }
 }

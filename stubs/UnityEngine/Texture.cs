@@ -1,24 +1,24 @@
-// Stand-in for UnityEngine.Texture: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.Texture: the base of textures, with size and sampling settings.
 namespace UnityEngine
 {
     public partial class Texture : Object
     {
-        public int anisoLevel { get; set; }
-        public FilterMode filterMode { get; set; }
-        public int height { get; set; }
         public int width { get; set; }
-        public TextureWrapMode wrapMode { get; set; }
+        public int height { get; set; }
+        public int anisoLevel { get; set; } = 1;
+        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapModeU { get; set; }
         public TextureWrapMode wrapModeV { get; set; }
+
+        /// <summary>The wrap mode of both directions.</summary>
+        public TextureWrapMode wrapMode
+        {
+            get => wrapModeU;
+            set
+            {
+                wrapModeU = value;
+                wrapModeV = value;
+            }
+        }
     }
 }

@@ -1,18 +1,11 @@
-// Stand-in for UnityEngine.TextureFormat: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.TextureFormat: the pixel format of a Texture2D (Unity's values).
 namespace UnityEngine
 {
     public enum TextureFormat
     {
-        RGB24, RGBA32
+        Alpha8 = 1,
+        RGB24 = 3,
+        RGBA32 = 4,
+        ARGB32 = 5
     }
 }

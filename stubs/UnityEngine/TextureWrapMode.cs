@@ -1,18 +1,11 @@
-// Stand-in for UnityEngine.TextureWrapMode: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.TextureWrapMode: how a Texture repeats (Unity's values).
 namespace UnityEngine
 {
     public enum TextureWrapMode
     {
-        Clamp, Repeat
+        Repeat = 0,
+        Clamp = 1,
+        Mirror = 2,
+        MirrorOnce = 3
     }
 }

@@ -1,14 +1,4 @@
-// Stand-in for UnityEngine.TrailRenderer: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.TrailRenderer: draws a trail behind a moving object (nothing to draw here).
 namespace UnityEngine
 {
     public partial class TrailRenderer : Renderer

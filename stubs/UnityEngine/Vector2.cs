@@ -1,29 +1,53 @@
-// Stand-in for UnityEngine.Vector2: declarations the plug-in calls.
+// Stand-in for UnityEngine.Vector2: a 2D vector with Unity's operators and conversions.
 using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
+using System.Globalization;
 
 namespace UnityEngine
 {
-    public partial struct Vector2
+    public partial struct Vector2 : IEquatable<Vector2>
     {
-        public Vector2(float p0, float p1) { }
-        public static float Dot(Vector2 p0, Vector2 p1) { return default; }
-        public static Vector2 one { get => default; set { } }
-        public static Vector2 zero { get => default; set { } }
-        public static Vector2 operator +(Vector2 p0, Vector2 p1) => default;
-        public static Vector2 operator *(Vector2 p0, float p1) => default;
-        public static Vector2 operator -(Vector2 p0, Vector2 p1) => default;
-        public static Vector2 operator -(Vector2 p0) => default;
-        public float magnitude { get; set; }
-        public Vector2 normalized { get => default; set { } }
-        public float x { get; set; }
-        public float y { get; set; }
+        public float x;
+        public float y;
+
+        public Vector2(float x, float y)
+        {
+            this.x = x;
+            this.y = y;
+        }
+
+        public static Vector2 zero => new Vector2(0f, 0f);
+        public static Vector2 one => new Vector2(1f, 1f);
+
+        public float sqrMagnitude => x * x + y * y;
+        public float magnitude => (float)Math.Sqrt(x * x + y * y);
+
+        /// <summary>The unit vector in the same direction, or zero when the vector is shorter than 1e-5.</summary>
+        public Vector2 normalized
+        {
+            get
+            {
+                float m = magnitude;
+                return m > 1e-5f ? new Vector2(x / m, y / m) : zero;
+            }
+        }
+
+        public static float Dot(Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
+
+        public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
+        public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
+        public static Vector2 operator -(Vector2 a) => new Vector2(-a.x, -a.y);
+        public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
+        public static Vector2 operator *(float d, Vector2 a) => new Vector2(a.x * d, a.y * d);
+        public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
+        public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 9.99999944E-11f;
+        public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
+
+        public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
+        public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
+
+        public bool Equals(Vector2 other) => x == other.x && y == other.y;
+        public override bool Equals(object other) => other is Vector2 v && Equals(v);
+        public override int GetHashCode() => HashCode.Combine(x, y);
+        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2})", x, y);
     }
 }

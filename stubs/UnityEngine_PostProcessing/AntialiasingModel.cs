@@ -1,26 +1,19 @@
-// Stand-in for UnityEngine.PostProcessing.AntialiasingModel: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.PostProcessing.AntialiasingModel: the antialiasing effect and its method.
 namespace UnityEngine.PostProcessing
 {
     public partial class AntialiasingModel : PostProcessingModel
     {
         public AntialiasingModel.Settings settings { get; set; }
+
         public enum Method
         {
-            Fxaa, Taa
+            Fxaa = 0,
+            Taa = 1
         }
+
         public partial struct Settings
         {
-                public AntialiasingModel.Method method { get; set; }
+            public AntialiasingModel.Method method { get; set; }
         }
     }
 }

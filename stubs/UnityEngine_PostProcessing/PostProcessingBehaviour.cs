@@ -1,14 +1,4 @@
-// Stand-in for UnityEngine.PostProcessing.PostProcessingBehaviour: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.PostProcessing.PostProcessingBehaviour: the camera script that holds a post-processing profile.
 namespace UnityEngine.PostProcessing
 {
     public sealed partial class PostProcessingBehaviour : MonoBehaviour

@@ -1,14 +1,4 @@
-// Stand-in for UnityEngine.PostProcessing.PostProcessingModel: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.PostProcessing.PostProcessingModel: one post-processing effect that can be switched on or off.
 namespace UnityEngine.PostProcessing
 {
     public abstract partial class PostProcessingModel

@@ -1,30 +1,25 @@
-// Stand-in for UnityEngine.PostProcessing.PostProcessingProfile: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.PostProcessing.PostProcessingProfile: the set of post-processing effects of a camera.
 namespace UnityEngine.PostProcessing
 {
     public partial class PostProcessingProfile : ScriptableObject
     {
-        public PostProcessingModel ambientOcclusion { get; set; }
-        public AntialiasingModel antialiasing { get; set; }
-        public PostProcessingModel bloom { get; set; }
-        public PostProcessingModel chromaticAberration { get; set; }
-        public PostProcessingModel colorGrading { get; set; }
-        public PostProcessingModel debugViews { get; set; }
-        public PostProcessingModel depthOfField { get; set; }
-        public PostProcessingModel eyeAdaptation { get; set; }
-        public PostProcessingModel fog { get; set; }
-        public PostProcessingModel grain { get; set; }
-        public PostProcessingModel motionBlur { get; set; }
-        public PostProcessingModel screenSpaceReflection { get; set; }
-        public PostProcessingModel vignette { get; set; }
+        public AntialiasingModel antialiasing { get; set; } = new AntialiasingModel();
+        public PostProcessingModel ambientOcclusion { get; set; } = new Effect();
+        public PostProcessingModel bloom { get; set; } = new Effect();
+        public PostProcessingModel chromaticAberration { get; set; } = new Effect();
+        public PostProcessingModel colorGrading { get; set; } = new Effect();
+        public PostProcessingModel debugViews { get; set; } = new Effect();
+        public PostProcessingModel depthOfField { get; set; } = new Effect();
+        public PostProcessingModel eyeAdaptation { get; set; } = new Effect();
+        public PostProcessingModel fog { get; set; } = new Effect();
+        public PostProcessingModel grain { get; set; } = new Effect();
+        public PostProcessingModel motionBlur { get; set; } = new Effect();
+        public PostProcessingModel screenSpaceReflection { get; set; } = new Effect();
+        public PostProcessingModel vignette { get; set; } = new Effect();
+
+        /// <summary>A plain effect with nothing but its switch.</summary>
+        private sealed class Effect : PostProcessingModel
+        {
+        }
     }
 }

@@ -1,18 +1,15 @@
-// Stand-in for UnityEngine.Rendering.GraphicsDeviceType: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.Rendering.GraphicsDeviceType: the graphics API in use; Null means no graphics (Unity's values).
 namespace UnityEngine.Rendering
 {
     public enum GraphicsDeviceType
     {
-        Null
+        OpenGLES2 = 8,
+        Direct3D11 = 2,
+        Null = 4,
+        OpenGLES3 = 11,
+        Metal = 16,
+        OpenGLCore = 17,
+        Direct3D12 = 18,
+        Vulkan = 21
     }
 }

@@ -1,18 +1,9 @@
-// Stand-in for UnityEngine.Rendering.IndexFormat: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.Rendering.IndexFormat: the size of a Mesh's triangle indices (Unity's values).
 namespace UnityEngine.Rendering
 {
     public enum IndexFormat
     {
-        UInt32
+        UInt16 = 0,
+        UInt32 = 1
     }
 }

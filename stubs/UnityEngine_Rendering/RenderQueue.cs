@@ -1,18 +1,13 @@
-// Stand-in for UnityEngine.Rendering.RenderQueue: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.Rendering.RenderQueue: named render queue numbers (Unity's values).
 namespace UnityEngine.Rendering
 {
     public enum RenderQueue
     {
-        GeometryLast
+        Background = 1000,
+        Geometry = 2000,
+        AlphaTest = 2450,
+        GeometryLast = 2500,
+        Transparent = 3000,
+        Overlay = 4000
     }
 }

@@ -1,18 +1,11 @@
-// Stand-in for UnityEngine.Rendering.ShadowCastingMode: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.Rendering.ShadowCastingMode: whether a Renderer casts shadows (Unity's values).
 namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode
     {
-        Off, On
+        Off = 0,
+        On = 1,
+        TwoSided = 2,
+        ShadowsOnly = 3
     }
 }

@@ -1,18 +1,21 @@
-// Stand-in for UnityEngine.Rendering.VertexAttribute: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.Rendering.VertexAttribute: the kinds of per-vertex data of a Mesh (Unity's values).
 namespace UnityEngine.Rendering
 {
     public enum VertexAttribute
     {
-        Color, TexCoord0
+        Position = 0,
+        Normal = 1,
+        Tangent = 2,
+        Color = 3,
+        TexCoord0 = 4,
+        TexCoord1 = 5,
+        TexCoord2 = 6,
+        TexCoord3 = 7,
+        TexCoord4 = 8,
+        TexCoord5 = 9,
+        TexCoord6 = 10,
+        TexCoord7 = 11,
+        BlendWeight = 12,
+        BlendIndices = 13
     }
 }

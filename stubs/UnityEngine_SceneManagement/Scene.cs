@@ -1,18 +1,10 @@
-// Stand-in for UnityEngine.SceneManagement.Scene: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for UnityEngine.SceneManagement.Scene: the scene an object lives in; prefab assets have none.
 namespace UnityEngine.SceneManagement
 {
     public partial struct Scene
     {
-        public bool IsValid() { return default; }
+        internal bool m_valid;
+
+        public bool IsValid() => m_valid;
     }
 }

@@ -1,19 +1,21 @@
-// Stand-in for Valheim.Attack: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
+// Stand-in for Valheim's Attack: an item's attack settings; a projectile attack is fired by Humanoid.StartAttack.
 using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 public partial class Attack
 {
     public Attack() { }
-    public Attack Clone() { return default; }
-    public float GetAttackEitr(Humanoid p0, ItemDrop.ItemData p1) { return default; }
+    /// <summary>A shallow copy, as the game makes one per swing.</summary>
+    public Attack Clone()
+    {
+        return (Attack)MemberwiseClone();
+    }
+
+    /// <summary>The eitr one attack costs: m_attackEitr.</summary>
+    public float GetAttackEitr(Humanoid character, ItemDrop.ItemData weapon)
+    {
+        return m_attackEitr;
+    }
+
     public bool m_attach;
     public string m_attackAnimation;
     public int m_attackChainLevels;
@@ -25,7 +27,7 @@ public partial class Attack
     public bool m_attackKillsSelf;
     public GameObject m_attackProjectile;
     public float m_attackStamina;
-    public Attack.AttackType m_attackType;
+    public Attack.AttackType m_attackType = Attack.AttackType.Projectile;
     public float m_attackUseAdrenaline;
     public float m_blockReloadTime;
     public bool m_bowDraw;
@@ -46,8 +48,8 @@ public partial class Attack
     public bool m_perBurstResourceUsage;
     public float m_projectileAccuracy;
     public float m_projectileAccuracyMin;
-    public int m_projectileBursts;
-    public int m_projectiles;
+    public int m_projectileBursts = 1;
+    public int m_projectiles = 1;
     public bool m_randomVelocity;
     public float m_recoilPushback;
     public float m_reloadEitrDrain;

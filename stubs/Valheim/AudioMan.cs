@@ -1,15 +1,12 @@
-// Stand-in for Valheim.AudioMan: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
+// Stand-in for Valheim's AudioMan: the sound manager; its presence tells the plug-in that sounds may be played.
 using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 public partial class AudioMan : MonoBehaviour
 {
-    public static AudioMan instance { get; set; }
+    public static AudioMan instance { get; private set; }
+
+    private void Awake()
+    {
+        instance = this;
+    }
 }

@@ -1,16 +1,8 @@
-// Stand-in for Valheim.BaseAI: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
+// Stand-in for Valheim's BaseAI: a creature's brain; only its sound effect lists are kept.
 using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 public partial class BaseAI : MonoBehaviour
 {
-    public EffectList m_alertedEffects;
-    public EffectList m_idleSound;
+    public EffectList m_alertedEffects = new EffectList();
+    public EffectList m_idleSound = new EffectList();
 }

@@ -1,13 +1,5 @@
-// Stand-in for Valheim.BossStone: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
+// Stand-in for Valheim's BossStone: a marker class for a boss altar stone, found with GetComponent; no behaviour.
 using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 public partial class BossStone : MonoBehaviour
 {

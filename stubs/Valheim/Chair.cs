@@ -1,16 +1,8 @@
-// Stand-in for Valheim.Chair: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
+// Stand-in for Valheim's Chair: a seat with its attach point and sitting animation.
 using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 public partial class Chair : MonoBehaviour
 {
-    public string m_attachAnimation;
+    public string m_attachAnimation = "attach_chair";
     public Transform m_attachPoint;
 }

@@ -1,16 +1,25 @@
-// Stand-in for Valheim.ClutterSystem: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
+// Stand-in for Valheim's ClutterSystem: the grass, which this world does not draw.
 using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 public partial class ClutterSystem : MonoBehaviour
 {
     public static ClutterSystem instance { get; set; }
-    public void ResetGrass(Vector3 p0, float p1) { }
+
+    private void Awake()
+    {
+        instance = this;
+    }
+
+    private void OnDestroy()
+    {
+        if (instance == this)
+        {
+            instance = null;
+        }
+    }
+
+    /// <summary>Grass is not drawn here, so there is nothing to reset.</summary>
+    public void ResetGrass(Vector3 center, float radius)
+    {
+    }
 }

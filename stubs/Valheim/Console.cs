@@ -1,15 +1,12 @@
-// Stand-in for Valheim.Console: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for Valheim's Console: the F5 console, a Terminal that the host types lines into; never shown.
 public partial class Console : Terminal
 {
-    public static bool IsVisible() { return default; }
+    public static Console instance { get; private set; }
+
+    public static bool IsVisible() => false;
+
+    private void Awake()
+    {
+        instance = this;
+    }
 }

@@ -1,13 +1,5 @@
-// Stand-in for Valheim.CreatureSpawner: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
+// Stand-in for Valheim's CreatureSpawner: a marker class for a creature spawn point, found with GetComponent; no behaviour.
 using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 public partial class CreatureSpawner : MonoBehaviour
 {

@@ -1,16 +1,14 @@
-// Stand-in for Valheim.DamageText: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
+// Stand-in for Valheim's DamageText: the floating damage numbers; only its range is kept.
 using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 public partial class DamageText : MonoBehaviour
 {
-    public static DamageText instance { get; set; }
-    public float m_maxTextDistance;
+    public static DamageText instance { get; private set; }
+
+    public float m_maxTextDistance = 30f;
+
+    private void Awake()
+    {
+        instance = this;
+    }
 }

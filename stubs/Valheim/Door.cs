@@ -1,16 +1,8 @@
-// Stand-in for Valheim.Door: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
+// Stand-in for Valheim's Door: only its open and close effect lists are kept.
 using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 public partial class Door : MonoBehaviour
 {
-    public EffectList m_closeEffects;
-    public EffectList m_openEffects;
+    public EffectList m_openEffects = new EffectList();
+    public EffectList m_closeEffects = new EffectList();
 }

@@ -1,15 +1,13 @@
-// Stand-in for Valheim.DropOnDestroyed: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
+// Stand-in for Valheim's DropOnDestroyed: the drop table an object lets out when it is destroyed.
 using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 public partial class DropOnDestroyed : MonoBehaviour
 {
-    public DropTable m_dropWhenDestroyed;
+    public DropTable m_dropWhenDestroyed = new DropTable();
+
+    /// <summary>Called by the destroy paths of pieces and destructibles: spawns the table's drops.</summary>
+    public void OnDestroyed()
+    {
+        ObjectHealth.Drop(m_dropWhenDestroyed, transform.position);
+    }
 }

@@ -1,13 +1,5 @@
-// Stand-in for Valheim.DungeonGenerator: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
+// Stand-in for Valheim's DungeonGenerator: a marker class for a dungeon's builder, found with GetComponent; no behaviour.
 using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 public partial class DungeonGenerator : MonoBehaviour
 {

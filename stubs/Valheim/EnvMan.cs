@@ -1,17 +1,19 @@
-// Stand-in for Valheim.EnvMan: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
+// Stand-in for Valheim's EnvMan: the environment; a steady wind.
 using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 public partial class EnvMan : MonoBehaviour
 {
-    public static EnvMan instance { get; set; }
-    public Vector3 GetWindDir() { return default; }
-    public float GetWindIntensity() { return default; }
+    public static EnvMan instance { get; private set; }
+
+    public Vector3 m_windDir = new Vector3(0.6f, 0f, 0.8f);
+    public float m_windIntensity = 0.5f;
+
+    private void Awake()
+    {
+        instance = this;
+    }
+
+    public Vector3 GetWindDir() => m_windDir;
+
+    public float GetWindIntensity() => m_windIntensity;
 }

@@ -1,13 +1,5 @@
-// Stand-in for Valheim.Fish: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
+// Stand-in for Valheim's Fish: a marker class for a fish in the water, found with GetComponent; no behaviour.
 using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 public partial class Fish : MonoBehaviour
 {

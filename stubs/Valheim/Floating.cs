@@ -1,15 +1,11 @@
-// Stand-in for Valheim.Floating: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
+// Stand-in for Valheim's Floating: the liquid level under a point, which is the sea everywhere here.
 using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 public partial class Floating : MonoBehaviour
 {
-    public static float GetLiquidLevel(Vector3 p0, float p1 = default, LiquidType p2 = default) { return default; }
+    /// <summary>The water level of the zone system (30 in the game), with no waves.</summary>
+    public static float GetLiquidLevel(Vector3 p, float waveFactor = 1f, LiquidType type = LiquidType.All)
+    {
+        return ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f;
+    }
 }

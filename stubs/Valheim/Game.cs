@@ -1,20 +1,28 @@
-// Stand-in for Valheim.Game: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
+// Stand-in for Valheim's Game: the running game, its world settings and the player's profile.
 using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 public partial class Game : MonoBehaviour
 {
-    public static Game instance { get; set; }
-    public static bool IsPaused() { return default; }
-    public static float m_eitrRate;
+    public static Game instance { get; private set; }
+
+    public static float m_eitrRate = 1f;
     public static int m_worldLevel;
-    public string m_StartLocation;
-    public float m_worldLevelMineHPMultiplier;
+    public string m_StartLocation = "StartTemple";
+    public float m_worldLevelMineHPMultiplier = 1f;
+    private readonly PlayerProfile m_playerProfile = new PlayerProfile();
+
+    private void Awake()
+    {
+        instance = this;
+    }
+
+    public static bool IsPaused() => false;
+
+    public PlayerProfile GetPlayerProfile() => m_playerProfile;
+
+    /// <summary>Leaving the world: the profile saves the logout point.</summary>
+    public void Logout()
+    {
+        m_playerProfile.SaveLogoutPoint();
+    }
 }

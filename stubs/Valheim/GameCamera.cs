@@ -1,18 +1,38 @@
-// Stand-in for Valheim.GameCamera: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
+// Stand-in for Valheim's GameCamera: the player's camera; each frame it puts the audio listener at the player (patched by the plug-in).
+using System.Runtime.CompilerServices;
 using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 public partial class GameCamera : MonoBehaviour
 {
-    public static GameCamera instance { get; set; }
-    public void AddShake(Vector3 p0, float p1, float p2, bool p3) { }
-    public float m_shakeFreq;
+    public static GameCamera instance { get; private set; }
+
+    public float m_shakeFreq = 10f;
     public Camera m_skyCamera;
+    private AudioListener m_listner;
+    private bool m_freeFly;
+
+    private void Awake()
+    {
+        instance = this;
+        m_listner = GetComponentInChildren<AudioListener>(true);
+    }
+
+    /// <summary>Camera shake is not simulated.</summary>
+    public void AddShake(Vector3 point, float range, float strength, bool continous)
+    {
+    }
+
+    private void LateUpdate()
+    {
+        UpdateListner();
+    }
+
+    /// <summary>Puts the audio listener at the local player, or at the camera in free fly.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void UpdateListner()
+    {
+        if (m_listner == null) return;
+        Player player = Player.m_localPlayer;
+        m_listner.transform.position = player != null && !m_freeFly ? player.transform.position + Vector3.up * 1.6f : transform.position;
+    }
 }

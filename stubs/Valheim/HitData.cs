@@ -1,19 +1,11 @@
-// Stand-in for Valheim.HitData: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
+// Stand-in for Valheim's HitData: one hit, with its damage by type, direction and push.
 using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 public partial class HitData
 {
     public HitData() { }
     public ZDOID m_attacker;
-    public float m_backstabBonus;
+    public float m_backstabBonus = 1f;
     public bool m_blockable;
     public HitData.DamageTypes m_damage;
     public Vector3 m_dir;
@@ -26,15 +18,39 @@ public partial class HitData
     public float m_pushForce;
     public bool m_ranged;
     public Skills.SkillType m_skill;
-    public float m_staggerMultiplier;
+    public float m_staggerMultiplier = 1f;
     public int m_statusEffectHash;
     public short m_toolTier;
+
+    /// <summary>The damage of every type that hurts creatures and pieces, without chop and pickaxe.</summary>
+    public float GetTotalDamage()
+    {
+        return m_damage.GetTotalDamage();
+    }
+
     public partial struct DamageTypes
     {
-            public float m_damage;
+        public float m_damage;
+        public float m_blunt;
+        public float m_slash;
+        public float m_pierce;
+        public float m_chop;
+        public float m_pickaxe;
+        public float m_fire;
+        public float m_frost;
+        public float m_lightning;
+        public float m_poison;
+        public float m_spirit;
+
+        /// <summary>The sum of the types, as the game counts it: chop and pickaxe are left out.</summary>
+        public float GetTotalDamage()
+        {
+            return m_damage + m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning + m_poison + m_spirit;
+        }
     }
+
     public enum HitType
     {
-        CinderFire, Impact
+        Impact, CinderFire
     }
 }

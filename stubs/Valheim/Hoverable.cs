@@ -1,14 +1,7 @@
-// Stand-in for Valheim.Hoverable: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
+// Stand-in for Valheim's Hoverable: what the crosshair asks of an object it rests on.
 
 public interface Hoverable
 {
+    string GetHoverText();
+    string GetHoverName();
 }

@@ -1,15 +1,7 @@
-// Stand-in for Valheim.Hud: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
+// Stand-in for Valheim's Hud: the radial menu is never open in the stand-in.
 using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 public partial class Hud : MonoBehaviour
 {
-    public static bool InRadial() { return default; }
+    public static bool InRadial() => false;
 }

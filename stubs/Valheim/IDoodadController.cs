@@ -1,14 +1,11 @@
-// Stand-in for Valheim.IDoodadController: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
+// Stand-in for Valheim's IDoodadController: something a player steers while attached to it.
 using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 public interface IDoodadController
 {
+    void OnUseStop(Player player);
+    void ApplyControlls(Vector3 moveDir, Vector3 lookDir, bool run, bool autoRun, bool block);
+    Component GetControlledComponent();
+    Vector3 GetPosition();
+    bool IsValid();
 }

@@ -1,13 +1,4 @@
-// Stand-in for Valheim.IMonoUpdater: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
+// Stand-in for Valheim's IMonoUpdater: the mark of components the game updates from its own lists.
 
 public interface IMonoUpdater
 {

@@ -1,14 +1,8 @@
-// Stand-in for Valheim.IProjectile: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
+// Stand-in for Valheim's IProjectile: the script on what an attack launches, set up by the attack.
 using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 public interface IProjectile
 {
+    void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo);
+    string GetTooltipString(int itemQuality);
 }

@@ -1,14 +1,7 @@
-// Stand-in for Valheim.Interactable: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
+// Stand-in for Valheim's Interactable: an object the player can use with the Use key.
 
 public interface Interactable
 {
+    bool Interact(Humanoid user, bool hold, bool alt);
+    bool UseItem(Humanoid user, ItemDrop.ItemData item);
 }

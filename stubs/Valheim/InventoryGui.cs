@@ -1,15 +1,7 @@
-// Stand-in for Valheim.InventoryGui: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
+// Stand-in for Valheim's InventoryGui: never open in the stand-in.
 using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 public partial class InventoryGui : MonoBehaviour
 {
-    public static bool IsVisible() { return default; }
+    public static bool IsVisible() => false;
 }

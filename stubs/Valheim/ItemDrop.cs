@@ -1,43 +1,81 @@
-// Stand-in for Valheim.ItemDrop: declarations the plug-in calls.
+// Stand-in for Valheim's ItemDrop: an item lying in the world, with its item data and the shared data of its kind.
 using System;
-using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 public partial class ItemDrop : MonoBehaviour
 {
-    public static void OnCreateNew(ItemDrop p0, bool p1) { }
-    public bool IsPiece() { return default; }
-    public bool m_autoPickup;
-    public ItemDrop.ItemData m_itemData;
-    public void SetStack(int p0) { }
+    public ItemDrop.ItemData m_itemData = new ItemDrop.ItemData();
+    public bool m_autoPickup = true;
+
+    /// <summary>True when the item is also a building piece.</summary>
+    public bool IsPiece()
+    {
+        return GetComponent<Piece>() != null;
+    }
+
+    /// <summary>Sets the stack size, from 1 to the kind's largest stack.</summary>
+    public void SetStack(int stack)
+    {
+        int most = m_itemData.m_shared != null ? Mathf.Max(1, m_itemData.m_shared.m_maxStackSize) : 1;
+        m_itemData.m_stack = Mathf.Clamp(stack, 1, most);
+    }
+
+    /// <summary>
+    /// The game's setup of a newly made drop: a sane stack and quality, and the prefab it was
+    /// made from (found in ZNetScene by name) as its drop prefab.
+    /// </summary>
+    public static void OnCreateNew(ItemDrop item, bool fromInventory)
+    {
+        if (item == null || item.m_itemData == null)
+        {
+            return;
+        }
+        ItemData data = item.m_itemData;
+        data.m_stack = Mathf.Max(1, data.m_stack);
+        data.m_quality = Mathf.Max(1, data.m_quality);
+        if (data.m_dropPrefab == null && ZNetScene.instance != null)
+        {
+            data.m_dropPrefab = ZNetScene.instance.GetPrefab(Utils.GetPrefabName(item.gameObject));
+        }
+    }
+
+    [Serializable]
     public partial class ItemData
     {
-            public ItemDrop.ItemData Clone() { return default; }
-            public GameObject m_dropPrefab;
-            public ItemDrop.ItemData.SharedData m_shared;
+        public ItemDrop.ItemData.SharedData m_shared = new ItemDrop.ItemData.SharedData();
+        public GameObject m_dropPrefab;
+        public int m_stack = 1;
+        public int m_quality = 1;
+        public int m_variant;
+        public long m_crafterID;
+        public string m_crafterName = "";
+        public bool m_pickedUp;
+        public bool m_equipped;
+
+        /// <summary>A shallow copy, as in the game: the copy shares m_shared with the original.</summary>
+        public ItemDrop.ItemData Clone()
+        {
+            return (ItemData)MemberwiseClone();
+        }
+
+        [Serializable]
         public partial class SharedData
         {
-                public string m_ammoType;
-                public Attack m_attack;
-                public float m_attackForce;
-                public StatusEffect m_attackStatusEffect;
-                public HitData.DamageTypes m_damages;
-                public HitData.DamageTypes m_damagesPerLevel;
-                public string m_description;
-                public int m_maxQuality;
-                public int m_maxStackSize;
-                public string m_name;
-                public bool m_projectileToolTip;
-                public Attack m_secondaryAttack;
-                public GameObject m_spawnOnHit;
-                public GameObject m_spawnOnHitTerrain;
-                public bool m_useDurability;
+            public string m_name = "";
+            public string m_description = "";
+            public int m_maxStackSize = 1;
+            public int m_maxQuality = 1;
+            public bool m_useDurability;
+            public string m_ammoType = "";
+            public HitData.DamageTypes m_damages;
+            public HitData.DamageTypes m_damagesPerLevel;
+            public float m_attackForce;
+            public StatusEffect m_attackStatusEffect;
+            public GameObject m_spawnOnHit;
+            public GameObject m_spawnOnHitTerrain;
+            public bool m_projectileToolTip = true;
+            public Attack m_attack = new Attack();
+            public Attack m_secondaryAttack = new Attack();
         }
     }
 }

@@ -1,14 +1,7 @@
-// Stand-in for Valheim.Leviathan: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
+// Stand-in for Valheim's Leviathan: a marker class for the huge sea creature, with the effect of its diving away.
 using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 public partial class Leviathan : MonoBehaviour
 {
+    public EffectList m_leaveEffects = new EffectList();
 }

@@ -1,15 +1,8 @@
-// Stand-in for Valheim.LiquidType: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
+// Stand-in for Valheim's LiquidType: which liquid a level is asked for.
 
 public enum LiquidType
 {
-    All
+    Water = 0,
+    Tar = 1,
+    All = 10
 }

@@ -1,13 +1,5 @@
-// Stand-in for Valheim.LocationProxy: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
+// Stand-in for Valheim's LocationProxy: the networked placeholder a location is spawned from.
 using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 public partial class LocationProxy : MonoBehaviour
 {

@@ -1,20 +1,25 @@
-// Stand-in for Valheim.MessageHud: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
+// Stand-in for Valheim's MessageHud: centre and top-left messages, printed to stdout.
 using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 public partial class MessageHud : MonoBehaviour
 {
-    public static MessageHud instance { get; set; }
-    public void ShowMessage(MessageHud.MessageType p0, string p1, int p2 = default, Sprite p3 = default) { }
+    public static MessageHud instance { get; private set; }
+
+    private void Awake()
+    {
+        instance = this;
+    }
+
+    /// <summary>Shows a message: prints "[centre] text" or "[top-left] text", with its $tokens translated.</summary>
+    public void ShowMessage(MessageHud.MessageType type, string text, int amount = 0, Sprite icon = null)
+    {
+        text = Localization.instance.Localize(text);
+        if (amount > 1) text += " x" + amount;
+        System.Console.WriteLine((type == MessageType.Center ? "[centre] " : "[top-left] ") + text);
+    }
+
     public enum MessageType
     {
-        Center, TopLeft
+        TopLeft = 1, Center
     }
 }

@@ -1,18 +1,10 @@
-// Stand-in for Valheim.MineRock: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
+// Stand-in for Valheim's MineRock: an old-style mineable rock; its area root holds the parts.
 using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 public partial class MineRock : MonoBehaviour
 {
+    public float m_health = 2f;
     public GameObject m_areaRoot;
-    public EffectList m_destroyedEffect;
-    public DropTable m_dropItems;
-    public float m_health;
+    public EffectList m_destroyedEffect = new EffectList();
+    public DropTable m_dropItems = new DropTable();
 }

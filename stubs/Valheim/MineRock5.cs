@@ -1,17 +1,9 @@
-// Stand-in for Valheim.MineRock5: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
+// Stand-in for Valheim's MineRock5: a fractured mineable rock; m_health is the health of one part.
 using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 public partial class MineRock5 : MonoBehaviour
 {
-    public EffectList m_destroyedEffect;
-    public DropTable m_dropItems;
-    public float m_health;
+    public float m_health = 2f;
+    public EffectList m_destroyedEffect = new EffectList();
+    public DropTable m_dropItems = new DropTable();
 }

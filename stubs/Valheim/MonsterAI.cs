@@ -1,15 +1,6 @@
-// Stand-in for Valheim.MonsterAI: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
+// Stand-in for Valheim's MonsterAI: a monster's brain; only its wake-up effect list is kept.
 
 public partial class MonsterAI : BaseAI
 {
-    public EffectList m_wakeupEffects;
+    public EffectList m_wakeupEffects = new EffectList();
 }

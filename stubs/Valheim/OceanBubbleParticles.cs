@@ -1,13 +1,5 @@
-// Stand-in for Valheim.OceanBubbleParticles: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
+// Stand-in for Valheim's OceanBubbleParticles: a marker class for bubbles in the sea, found with GetComponent; no behaviour.
 using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 public partial class OceanBubbleParticles : MonoBehaviour
 {

@@ -1,13 +1,5 @@
-// Stand-in for Valheim.OfferingBowl: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
+// Stand-in for Valheim's OfferingBowl: a marker class for an offering altar, found with GetComponent; no behaviour.
 using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 public partial class OfferingBowl : MonoBehaviour
 {

@@ -1,13 +1,5 @@
-// Stand-in for Valheim.ParticleDecal: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
+// Stand-in for Valheim's ParticleDecal: a marker class for particle decals, holding its particle system.
 using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 public partial class ParticleDecal : MonoBehaviour
 {

@@ -1,16 +1,8 @@
-// Stand-in for Valheim.Pickable: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
+// Stand-in for Valheim's Pickable: a plant or item picked by hand (picked state in ZDO s_picked).
 using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 public partial class Pickable : MonoBehaviour
 {
-    public int m_amount;
     public GameObject m_itemPrefab;
+    public int m_amount = 1;
 }

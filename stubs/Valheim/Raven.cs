@@ -1,13 +1,5 @@
-// Stand-in for Valheim.Raven: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
+// Stand-in for Valheim's Raven: a marker class for the ravens, Hugin and Munin, found with GetComponent; no behaviour.
 using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 public partial class Raven : MonoBehaviour
 {

@@ -1,14 +1,4 @@
-// Stand-in for Valheim.Settings: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-
+// Stand-in for Valheim's Settings: the accessibility option the plug-in reads.
 public static partial class Settings
 {
     public static bool ReduceFlashingLights { get; set; }

@@ -1,15 +1,22 @@
-// Stand-in for Valheim.StringExtensionMethods: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
+// Stand-in for Valheim's StringExtensionMethods: a stable string hash that is the same in every run.
 
 public static partial class StringExtensionMethods
 {
-    public static int GetStableHashCode(string p0) { return default; }
+    /// <summary>
+    /// A 32-bit FNV-1a hash of the string's characters. Unlike string.GetHashCode it does not
+    /// change between runs, so prefab names and ZDO keys hash to the same number every time.
+    /// </summary>
+    public static int GetStableHashCode(this string str)
+    {
+        unchecked
+        {
+            uint hash = 2166136261u;
+            for (int i = 0; i < str.Length; i++)
+            {
+                hash ^= str[i];
+                hash *= 16777619u;
+            }
+            return (int)hash;
+        }
+    }
 }

@@ -1,18 +1,10 @@
-// Stand-in for Valheim.Talker: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
+// Stand-in for Valheim's Talker: only its kinds of chat message are used.
 using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 public partial class Talker : MonoBehaviour
 {
     public enum Type
     {
-        Shout
+        Whisper, Normal, Shout, Ping
     }
 }

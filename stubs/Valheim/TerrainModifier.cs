@@ -1,13 +1,5 @@
-// Stand-in for Valheim.TerrainModifier: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
+// Stand-in for Valheim's TerrainModifier: a building's flattening of the ground, only looked for by type here.
 using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 public partial class TerrainModifier : MonoBehaviour
 {

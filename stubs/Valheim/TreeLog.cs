@@ -1,18 +1,10 @@
-// Stand-in for Valheim.TreeLog: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
+// Stand-in for Valheim's TreeLog: a felled log (its pieces and drops are only stored).
 using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 public partial class TreeLog : MonoBehaviour
 {
-    public EffectList m_destroyedEffect;
-    public DropTable m_dropWhenDestroyed;
-    public Transform[] m_subLogPoints;
+    public EffectList m_destroyedEffect = new EffectList();
+    public DropTable m_dropWhenDestroyed = new DropTable();
+    public Transform[] m_subLogPoints = new Transform[0];
     public GameObject m_subLogPrefab;
 }

@@ -1,17 +1,26 @@
-// Stand-in for Valheim.Vector2s: declarations the plug-in calls.
+// Stand-in for Valheim's Vector2s: a zone's grid coordinates as two shorts.
 using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
-public partial struct Vector2s
+public partial struct Vector2s : IEquatable<Vector2s>
 {
-    public Vector2s(int p0, int p1) { }
-    public short x { get; set; }
-    public short y { get; set; }
+    public short x;
+    public short y;
+
+    public Vector2s(int x, int y)
+    {
+        this.x = (short)x;
+        this.y = (short)y;
+    }
+
+    public static bool operator ==(Vector2s a, Vector2s b) => a.x == b.x && a.y == b.y;
+
+    public static bool operator !=(Vector2s a, Vector2s b) => !(a == b);
+
+    public bool Equals(Vector2s other) => this == other;
+
+    public override bool Equals(object obj) => obj is Vector2s other && this == other;
+
+    public override int GetHashCode() => (x << 16) ^ (ushort)y;
+
+    public override string ToString() => "(" + x.ToString(System.Globalization.CultureInfo.InvariantCulture) + ", " + y.ToString(System.Globalization.CultureInfo.InvariantCulture) + ")";
 }

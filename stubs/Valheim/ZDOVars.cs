@@ -1,23 +1,14 @@
-// Stand-in for Valheim.ZDOVars: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
+// Stand-in for Valheim's ZDOVars: the keys of the values kept in a ZDO, each the stable hash of its name.
 
 public static partial class ZDOVars
 {
-    public static int s_creator;
-    public static int s_enabled;
-    public static int s_health;
-    public static int s_items;
-    public static int s_level;
-    public static int s_maxHealth;
-    public static int s_picked;
-    public static int s_tamed;
-    public static int s_TCData;
+    public static int s_creator = "creator".GetStableHashCode();
+    public static int s_enabled = "enabled".GetStableHashCode();
+    public static int s_health = "health".GetStableHashCode();
+    public static int s_items = "items".GetStableHashCode();
+    public static int s_level = "level".GetStableHashCode();
+    public static int s_maxHealth = "max_health".GetStableHashCode();
+    public static int s_picked = "picked".GetStableHashCode();
+    public static int s_tamed = "tamed".GetStableHashCode();
+    public static int s_TCData = "TCData".GetStableHashCode();
 }

@@ -1,23 +1,50 @@
-// Stand-in for Valheim.ZInput: declarations the plug-in calls.
-using System;
+// Stand-in for Valheim's ZInput: buttons, keys and mouse buttons that the host holds, with a "down" and "up" in the frame they change.
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 public partial class ZInput
 {
-    public static bool GetButton(string p0) { return default; }
-    public static bool GetButtonDown(string p0) { return default; }
-    public static bool GetKey(KeyCode p0, bool p1 = default) { return default; }
-    public static bool GetKeyDown(KeyCode p0, bool p1 = default) { return default; }
-    public static bool GetMouseButton(int p0) { return default; }
-    public static bool GetMouseButtonDown(int p0) { return default; }
-    public static bool GetMouseButtonUp(int p0) { return default; }
-    public static float GetMouseScrollWheel() { return default; }
+    /// <summary>Per input: whether it is held and the frame in which it last changed.</summary>
+    private static readonly Dictionary<string, (bool down, int frame)> s_state = new Dictionary<string, (bool, int)>();
+
+    /// <summary>The pointer on the screen; for a click on the large map the host puts (world x, 0, world z) here.</summary>
     public static Vector3 pointerPosition { get; set; }
+
+    public static bool GetButton(string name) => Held("button:" + name);
+    public static bool GetButtonDown(string name) => Changed("button:" + name, true);
+    public static bool GetButtonUp(string name) => Changed("button:" + name, false);
+    public static bool GetKey(KeyCode key, bool logWarning = true) => Held("key:" + key);
+    public static bool GetKeyDown(KeyCode key, bool logWarning = true) => Changed("key:" + key, true);
+    public static bool GetMouseButton(int button) => Held("mouse:" + button);
+    public static bool GetMouseButtonDown(int button) => Changed("mouse:" + button, true);
+    public static bool GetMouseButtonUp(int button) => Changed("mouse:" + button, false);
+    public static float GetMouseScrollWheel() => 0f;
+
+    /// <summary>For the host: presses or releases a button by its game name ("Use", "Attack", "Jump", ...).</summary>
+    public static void SetButton(string name, bool down) => Set("button:" + name, down);
+
+    public static void SetKey(KeyCode key, bool down) => Set("key:" + key, down);
+
+    public static void SetMouseButton(int button, bool down) => Set("mouse:" + button, down);
+
+    /// <summary>For the host: releases everything.</summary>
+    public static void Reset()
+    {
+        s_state.Clear();
+        pointerPosition = Vector3.zero;
+    }
+
+    private static void Set(string input, bool down)
+    {
+        if (Held(input) == down) return;
+        // The host sets inputs between frames, so the change belongs to the next frame.
+        s_state[input] = (down, Time.frameCount + 1);
+    }
+
+    private static bool Held(string input) => s_state.TryGetValue(input, out var state) && state.down;
+
+    private static bool Changed(string input, bool down)
+    {
+        return s_state.TryGetValue(input, out var state) && state.down == down && state.frame == Time.frameCount;
+    }
 }

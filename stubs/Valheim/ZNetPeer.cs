@@ -1,13 +1,5 @@
-// Stand-in for Valheim.ZNetPeer: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
+// Stand-in for Valheim's ZNetPeer: another machine in the session (single player has none).
 using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 public partial class ZNetPeer
 {

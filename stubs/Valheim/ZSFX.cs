@@ -1,31 +1,43 @@
-// Stand-in for Valheim.ZSFX: declarations the plug-in calls.
-using System;
-using System.Collections.Generic;
+// Stand-in for Valheim's ZSFX: a sound effect's settings; nothing is played, the modifiers are stored.
 using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 public partial class ZSFX : MonoBehaviour
 {
-    public AudioClip[] m_audioClips;
-    public string m_closedCaptionToken;
-    public float m_fadeInDuration;
-    public float m_fadeOutDelay;
-    public float m_fadeOutDuration;
-    public bool m_fadeOutOnAwake;
+    public bool m_playOnAwake = true;
+    public AudioClip[] m_audioClips = new AudioClip[0];
     public int m_maxConcurrentSources;
-    public float m_maxDelay;
-    public float m_maxPitch;
-    public float m_maxVol;
+    public float m_minPitch = 1f;
+    public float m_maxPitch = 1f;
+    public float m_minVol = 1f;
+    public float m_maxVol = 1f;
     public float m_minDelay;
-    public float m_minPitch;
-    public float m_minVol;
-    public bool m_playOnAwake;
-    public string m_secondaryCaptionToken;
-    public void SetPitchModifier(float p0) { }
-    public void SetVolumeModifier(float p0) { }
+    public float m_maxDelay;
+    public float m_fadeInDuration;
+    public float m_fadeOutDuration;
+    public float m_fadeOutDelay;
+    public bool m_fadeOutOnAwake;
+    public string m_closedCaptionToken = "";
+    public string m_secondaryCaptionToken = "";
+    private float m_pitchModifier = 1f;
+    private float m_volumeModifier = 1f;
+
+    public void SetPitchModifier(float pitch)
+    {
+        m_pitchModifier = pitch;
+    }
+
+    public void SetVolumeModifier(float volume)
+    {
+        m_volumeModifier = volume;
+    }
+
+    public float GetPitchModifier()
+    {
+        return m_pitchModifier;
+    }
+
+    public float GetVolumeModifier()
+    {
+        return m_volumeModifier;
+    }
 }

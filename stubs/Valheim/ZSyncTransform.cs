@@ -1,15 +1,19 @@
-// Stand-in for Valheim.ZSyncTransform: declarations the plug-in calls.
-using System;
+// Stand-in for Valheim's ZSyncTransform: marks objects that move, listed while they exist.
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.Rendering;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
-public partial class ZSyncTransform : MonoBehaviour
+public partial class ZSyncTransform : MonoBehaviour, IMonoUpdater
 {
-    public static List<IMonoUpdater> Instances { get; set; }
+    /// <summary>Every live ZSyncTransform, in the order they woke.</summary>
+    public static List<IMonoUpdater> Instances { get; } = new List<IMonoUpdater>();
+
+    private void Awake()
+    {
+        Instances.Add(this);
+    }
+
+    private void OnDestroy()
+    {
+        Instances.Remove(this);
+    }
 }

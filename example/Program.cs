@@ -1,0 +1,22 @@
+using System.IO;
+
+namespace WeaponsOfMassDestruction.Example
+{
+    /// <summary>
+    /// The start: builds the world, loads the plug-in as BepInEx does, then plays the player's
+    /// lines from standard input, running game frames between them.
+    /// </summary>
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            Host host = Host.Start(Path.Combine(Directory.GetCurrentDirectory(), "run"));
+            string line;
+            while ((line = System.Console.In.ReadLine()) != null)
+            {
+                host.Do(line);
+            }
+            return 0;
+        }
+    }
+}

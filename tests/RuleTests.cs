@@ -1,0 +1,43 @@
+using Xunit;
+
+namespace WeaponsOfMassDestruction.Tests
+{
+    /// <summary>The range rules a launch rests on, and the shock front the sweep times its damage by.</summary>
+    public class RuleTests
+    {
+        [Theory]
+        [InlineData(true, 150f, true, 150f, RangeNote.AsAimed)]
+        [InlineData(true, 20f, true, 80f, RangeNote.TooClose)]
+        [InlineData(true, 500f, true, 152f, RangeNote.TooFar)]
+        [InlineData(false, 0f, true, 152f, RangeNote.Sky)]
+        public void A_launch_is_kept_between_the_safe_distance_and_the_loaded_area(bool hit, float aimed, bool allowed, float distance, RangeNote note)
+        {
+            LaunchDecision decision = LaunchRules.Decide(hit, aimed, 40f, 2f, 192f);
+
+            Assert.Equal(allowed, decision.Allowed);
+            Assert.Equal(distance, decision.Distance);
+            Assert.Equal(note, decision.Note);
+        }
+
+        [Fact]
+        public void A_blast_too_big_for_the_loaded_area_is_refused()
+        {
+            LaunchDecision decision = LaunchRules.Decide(true, 100f, 70f, 2f, 192f);
+
+            Assert.False(decision.Allowed);
+            Assert.Equal(RangeNote.NoRoom, decision.Note);
+            Assert.Equal(64f, LaunchRules.FitRadius(192f, 2f, 70f));
+        }
+
+        [Fact]
+        public void The_shock_front_reaches_a_point_when_its_radius_gets_there()
+        {
+            float seconds = ShockFront.Arrival(80f, 50f, 30f);
+
+            Assert.Equal(2f, seconds, 3);
+            Assert.Equal(80f, ShockFront.Radius(seconds, 50f, 30f), 3);
+            Assert.Equal(0f, ShockFront.Arrival(10f, 50f, 30f));
+            Assert.Equal(ShockFront.Arrival(80f, 50f, ShockFront.DefaultSpeed), ShockFront.Arrival(80f, 50f, float.NaN));
+        }
+    }
+}
