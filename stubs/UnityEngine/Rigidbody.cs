@@ -13,6 +13,7 @@ namespace UnityEngine
         private Vector3 m_angularVelocity;
         private bool m_sleeping;
         private Collider m_restingOn;
+        private Vector3 m_restAt;
 
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
@@ -102,21 +103,27 @@ namespace UnityEngine
         /// </summary>
         internal void Step(float dt)
         {
-            if (isKinematic || m_sleeping)
+            Transform t = transform;
+            // A sleeping body wakes when something moves it, as a teleported body does in Unity.
+            if (isKinematic || (m_sleeping && t.position == m_restAt))
             {
                 return;
             }
+            m_sleeping = false;
             int freeze = (int)constraints;
             Vector3 v = m_velocity;
             if (useGravity)
             {
                 v += Physics.gravity * dt;
             }
-            if ((freeze & (int)RigidbodyConstraints.FreezePositionX) != 0) v.x = 0f;
-            if ((freeze & (int)RigidbodyConstraints.FreezePositionY) != 0) v.y = 0f;
-            if ((freeze & (int)RigidbodyConstraints.FreezePositionZ) != 0) v.z = 0f;
+            for (int axis = 0; axis < 3; axis++)
+            {
+                if ((freeze & ((int)RigidbodyConstraints.FreezePositionX << axis)) != 0)
+                {
+                    v[axis] = 0f;
+                }
+            }
             m_velocity = v;
-            Transform t = transform;
             if ((freeze & (int)RigidbodyConstraints.FreezeRotation) == 0 && m_angularVelocity.sqrMagnitude > 1e-12f)
             {
                 t.rotation = Quaternion.AngleAxis(m_angularVelocity.magnitude * dt * Mathf.Rad2Deg, m_angularVelocity) * t.rotation;
@@ -128,6 +135,7 @@ namespace UnityEngine
                 if (v.sqrMagnitude < 1e-8f && m_angularVelocity.sqrMagnitude < 1e-8f)
                 {
                     m_sleeping = true;
+                    m_restAt = t.position;
                 }
                 return;
             }
@@ -148,6 +156,7 @@ namespace UnityEngine
             m_velocity = Vector3.zero;
             m_angularVelocity = Vector3.zero;
             m_sleeping = true;
+            m_restAt = t.position;
             if (hit.collider == m_restingOn)
             {
                 return;
@@ -156,7 +165,7 @@ namespace UnityEngine
             Send(gameObject, new Collision { rigidbody = other, collider = hit.collider, relativeVelocity = relative });
             if (other != null)
             {
-                Send(other.gameObject, new Collision { rigidbody = this, collider = null, relativeVelocity = -relative });
+                Send(other.gameObject, new Collision { rigidbody = this, collider = GetComponentInChildren<Collider>(false), relativeVelocity = -relative });
             }
         }
 
