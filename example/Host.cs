@@ -98,6 +98,8 @@ namespace WeaponsOfMassDestruction.Example
             main.AddComponent<UnifiedPopup>();
             main.AddComponent<Menu>();
             Camera.main = new GameObject("Main Camera").AddComponent<Camera>();
+            // A player's game draws on a graphics device.
+            SystemInfo.graphicsDeviceType = UnityEngine.Rendering.GraphicsDeviceType.Direct3D11;
 
             ObjectDB db = ObjectDB.instance;
             foreach (string name in new[] { "TrollHide", "Eitr", "SurtlingCore", "BlackCore", "Wood", "Stone", "Resin" })
@@ -126,6 +128,17 @@ namespace WeaponsOfMassDestruction.Example
             {
                 scene.AddPrefab(Prefab(name));
             }
+            // What the rocket's plume borrows from them: the breath's jet (a cone with colour
+            // streams), the fire's 'Big Smoke', the frost king's whistle and the leviathan's rumble.
+            ParticleSystem.CustomDataModule colours = Part(scene, "fx_fader_firebreath", "jet").AddComponent<ParticleSystem>().customData;
+            colours.enabled = true;
+            colours.SetMode(ParticleSystemCustomData.Custom1, ParticleSystemCustomDataMode.Color);
+            Part(scene, "fx_CinderFire_Burn", "Big Smoke").AddComponent<ParticleSystem>();
+            foreach (GameObject sound in new[] { Part(scene, "vfx_frozenking_death", "misc/sfx_expl"), Part(scene, "fx_leviathan_reaction", "SFX_rumble") })
+            {
+                sound.AddComponent<AudioSource>();
+                sound.AddComponent<ZSFX>().m_audioClips = new[] { new AudioClip { length = 2f } };
+            }
             foreach (string name in Sounds)
             {
                 GameObject sound = Prefab(name);
@@ -134,11 +147,14 @@ namespace WeaponsOfMassDestruction.Example
                 scene.AddPrefab(sound);
             }
             scene.AddPrefab(Troll());
+            scene.AddPrefab(Bathtub());
             scene.AddPrefab(Creature("Boar", 20f));
             scene.AddPrefab(Tree("Beech1"));
             scene.AddPrefab(Rock("rock4_coast"));
             scene.AddPrefab(Wall("woodwall"));
             scene.AddPrefab(Ward("guard_stone"));
+            scene.AddPrefab(Floor("wood_floor"));
+            scene.AddPrefab(Throne("piece_throne01"));
         }
 
         private void BuildWorld()
@@ -161,6 +177,13 @@ namespace WeaponsOfMassDestruction.Example
                 GameObject wall = Spawn("woodwall", house + turn * new Vector3(0f, 1f, 2f));
                 wall.transform.rotation = turn;
                 wall.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_creator, 77L);
+            }
+            // Its roof: two more walls laid flat on top, so one standing in the house is indoors.
+            for (int half = -1; half <= 1; half += 2)
+            {
+                GameObject roof = Spawn("woodwall", house + new Vector3(0f, 2.15f, 0.9f * half));
+                roof.transform.rotation = Quaternion.Euler(90f, 0f, 0f);
+                roof.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_creator, 77L);
             }
             ZDO ward = Spawn("guard_stone", house).GetComponent<ZNetView>().GetZDO();
             ward.Set(ZDOVars.s_creator, 77L);
@@ -212,6 +235,23 @@ namespace WeaponsOfMassDestruction.Example
             return prefab;
         }
 
+        /// <summary>A child of a registered prefab at this path (each step made when missing).</summary>
+        private static GameObject Part(ZNetScene scene, string prefab, string path)
+        {
+            Transform at = scene.GetPrefab(prefab).transform;
+            foreach (string name in path.Split('/'))
+            {
+                Transform next = at.Find(name);
+                if (next == null)
+                {
+                    next = new GameObject(name).transform;
+                    next.SetParent(at, false);
+                }
+                at = next;
+            }
+            return at.gameObject;
+        }
+
         private GameObject Item(string name, int stack)
         {
             GameObject prefab = Prefab(name);
@@ -242,6 +282,8 @@ namespace WeaponsOfMassDestruction.Example
                 m_projectileBursts = 1,
             };
             shared.m_secondaryAttack = new Attack();
+            // The staff's model sits on its 'attach' child, as the game's staff has it.
+            new GameObject("attach").transform.SetParent(staff.transform, false);
             return staff;
         }
 
@@ -258,7 +300,128 @@ namespace WeaponsOfMassDestruction.Example
             MonsterAI ai = troll.AddComponent<MonsterAI>();
             ai.m_alertedEffects = Effect("sfx_troll_alerted");
             ai.m_idleSound = Effect("sfx_troll_idle");
+            TrollVisual(troll.transform);
+            TrollSkin(troll.transform.Find("Visual"));
             return troll;
+        }
+
+        /// <summary>The hot tub, for its bubbles under '_Enabled/bubbles'.</summary>
+        private GameObject Bathtub()
+        {
+            GameObject tub = Prefab("piece_bathtub");
+            tub.AddComponent<ZNetView>();
+            Transform enabled = new GameObject("_Enabled").transform;
+            enabled.SetParent(tub.transform, false);
+            GameObject bubbles = new GameObject("bubbles");
+            bubbles.transform.SetParent(enabled, false);
+            bubbles.AddComponent<ParticleSystem>();
+            bubbles.AddComponent<ParticleSystemRenderer>();
+            return tub;
+        }
+
+        /// <summary>The troll's picture: a 'Visual' child with his skeleton and a skinned mesh, standing, facing +Z.</summary>
+        private static void TrollVisual(Transform troll)
+        {
+            Transform visual = Bone(troll, "Visual", Vector3.zero);
+            Transform hips = Bone(visual, "Hips", new Vector3(0f, 2.2f, 0f));
+            Transform spine0 = Bone(hips, "Spine0", new Vector3(0f, 2.4f, 0f));
+            Transform spine1 = Bone(spine0, "Spine1", new Vector3(0f, 2.9f, 0f));
+            Transform spine2 = Bone(spine1, "Spine2", new Vector3(0f, 3.5f, 0f));
+            Transform neck = Bone(spine2, "Neck", new Vector3(0f, 4.1f, 0.1f));
+            Transform head = Bone(neck, "Head", new Vector3(0f, 4.4f, 0.2f));
+            Bone(head, "L.Ear", new Vector3(-0.4f, 4.8f, 0.2f));
+            Bone(head, "R.Ear", new Vector3(0.4f, 4.8f, 0.2f));
+            Bone(head, "Nose", new Vector3(0f, 4.7f, 0.7f));
+            Bone(head, "LeftEye", new Vector3(-0.15f, 4.85f, 0.55f));
+            Bone(head, "RightEye", new Vector3(0.15f, 4.85f, 0.55f));
+            foreach (string side in new[] { "Left", "Right" })
+            {
+                float x = side == "Left" ? -1f : 1f;
+                Transform bone = Bone(spine2, side + "Shoulder", new Vector3(0.3f * x, 3.9f, 0f));
+                bone = Bone(bone, side + "Arm", new Vector3(0.8f * x, 3.9f, 0f));
+                bone = Bone(bone, side + "ForeArm", new Vector3(1.6f * x, 3.9f, 0f));
+                bone = Bone(bone, side + "Hand", new Vector3(2.3f * x, 3.9f, 0f));
+                bone = Bone(bone, side + "HandMiddle1", new Vector3(2.5f * x, 3.9f, 0f));
+                bone = Bone(bone, side + "HandMiddle2", new Vector3(2.65f * x, 3.9f, 0f));
+                Bone(bone, side + "HandMiddle3", new Vector3(2.8f * x, 3.9f, 0f));
+            }
+            SkinnedMeshRenderer skin = Bone(visual, "Body", Vector3.zero).gameObject.AddComponent<SkinnedMeshRenderer>();
+            skin.sharedMesh = new Mesh { name = "troll" };
+            skin.rootBone = hips;
+        }
+
+        private static Transform Bone(Transform parent, string name, Vector3 at)
+        {
+            Transform bone = new GameObject(name).transform;
+            bone.SetParent(parent, false);
+            bone.position = parent.root.position + at;
+            return bone;
+        }
+
+        /// <summary>
+        /// His skin on that skeleton: boxes for legs, belly, chest, head, eyes and arms, each vertex
+        /// on one bone, with the bind poses of the standing troll (the Troll Titan cuts its belly).
+        /// </summary>
+        private static void TrollSkin(Transform visual)
+        {
+            SkinnedMeshRenderer skin = visual.Find("Body").GetComponent<SkinnedMeshRenderer>();
+            List<Transform> bones = new List<Transform>();
+            List<Vector3> points = new List<Vector3>();
+            List<BoneWeight> weights = new List<BoneWeight>();
+            List<int> triangles = new List<int>();
+            Transform[] all = visual.GetComponentsInChildren<Transform>(true);
+            Transform Named(string name) => Array.Find(all, t => t.name == name);
+            void Box(string bone, Vector3 low, Vector3 high)
+            {
+                Transform on = Named(bone);
+                int index = bones.IndexOf(on);
+                if (index < 0)
+                {
+                    index = bones.Count;
+                    bones.Add(on);
+                }
+                int first = points.Count;
+                for (int corner = 0; corner < 8; corner++)
+                {
+                    points.Add(new Vector3((corner & 1) != 0 ? high.x : low.x, (corner & 2) != 0 ? high.y : low.y, (corner & 4) != 0 ? high.z : low.z));
+                    weights.Add(new BoneWeight { boneIndex0 = index, weight0 = 1f });
+                }
+                // Each face as two triangles wound clockwise seen from outside (Unity's front face).
+                int[] faces = { 0, 2, 3, 1, 4, 5, 7, 6, 0, 4, 6, 2, 1, 3, 7, 5, 0, 1, 5, 4, 2, 6, 7, 3 };
+                for (int face = 0; face < 24; face += 4)
+                {
+                    triangles.AddRange(new[] { first + faces[face], first + faces[face + 1], first + faces[face + 2] });
+                    triangles.AddRange(new[] { first + faces[face], first + faces[face + 2], first + faces[face + 3] });
+                }
+            }
+            Box("Hips", new Vector3(-0.65f, 0f, -0.35f), new Vector3(-0.1f, 1.3f, 0.3f));
+            Box("Hips", new Vector3(0.1f, 0f, -0.35f), new Vector3(0.65f, 1.3f, 0.3f));
+            Box("Hips", new Vector3(-0.8f, 1.3f, -0.5f), new Vector3(0.8f, 2.9f, 0.65f));
+            Box("Spine2", new Vector3(-0.8f, 2.9f, -0.5f), new Vector3(0.8f, 4.1f, 0.5f));
+            Box("Head", new Vector3(-0.45f, 4.2f, -0.2f), new Vector3(0.45f, 5.2f, 0.6f));
+            foreach (string side in new[] { "Left", "Right" })
+            {
+                Vector3 eye = Named(side + "Eye").position;
+                Box(side + "Eye", eye - Vector3.one * 0.06f, eye + Vector3.one * 0.06f);
+                string[] arm = { side + "Arm", side + "ForeArm", side + "Hand", side + "HandMiddle3" };
+                for (int i = 0; i + 1 < arm.Length; i++)
+                {
+                    Vector3 from = Named(arm[i]).position;
+                    Vector3 to = Named(arm[i + 1]).position;
+                    Box(arm[i], Vector3.Min(from, to) - Vector3.one * 0.2f, Vector3.Max(from, to) + Vector3.one * 0.2f);
+                }
+            }
+            Matrix4x4[] bind = new Matrix4x4[bones.Count];
+            for (int i = 0; i < bones.Count; i++)
+            {
+                bind[i] = bones[i].worldToLocalMatrix * skin.transform.localToWorldMatrix;
+            }
+            Mesh mesh = skin.sharedMesh;
+            mesh.vertices = points.ToArray();
+            mesh.boneWeights = weights.ToArray();
+            mesh.bindposes = bind;
+            mesh.triangles = triangles.ToArray();
+            skin.bones = bones.ToArray();
         }
 
         private EffectList Effect(string name)
@@ -328,6 +491,33 @@ namespace WeaponsOfMassDestruction.Example
             PrivateArea area = ward.AddComponent<PrivateArea>();
             area.m_radius = 10f;
             return ward;
+        }
+
+        private GameObject Floor(string name)
+        {
+            GameObject floor = Wall(name);
+            BoxCollider board = floor.GetComponent<BoxCollider>();
+            board.size = new Vector3(2f, 0.2f, 2f);
+            board.center = new Vector3(0f, -0.1f, 0f);
+            return floor;
+        }
+
+        /// <summary>A seat to sit on: a Chair with its attach point on the seat, facing +Z.</summary>
+        private GameObject Throne(string name)
+        {
+            GameObject throne = Prefab(name);
+            throne.layer = LayerMask.NameToLayer("piece");
+            throne.AddComponent<ZNetView>();
+            BoxCollider box = throne.AddComponent<BoxCollider>();
+            box.size = new Vector3(1.2f, 2f, 1f);
+            box.center = new Vector3(0f, 1f, -0.1f);
+            throne.AddComponent<Piece>();
+            Chair chair = throne.AddComponent<Chair>();
+            chair.m_attachAnimation = "attach_throne";
+            chair.m_attachPoint = new GameObject("attach").transform;
+            chair.m_attachPoint.SetParent(throne.transform, false);
+            chair.m_attachPoint.localPosition = new Vector3(0f, 0.5f, 0f);
+            return throne;
         }
 
         private static DropTable Drops(string item, int most)

@@ -752,7 +752,7 @@ namespace WeaponsOfMassDestruction
         // changes and a little past it.
         private static float AreaReach(float radius, CraterKind kind)
         {
-            return BlastRules.GroundRadius(radius, Crater.Reach(radius, kind));
+            return BlastRules.GroundRadius(radius, Crater.GroundReach(radius, kind));
         }
 
         private static int ZoneIndex(float coordinate)

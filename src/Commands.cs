@@ -159,10 +159,10 @@ namespace WeaponsOfMassDestruction
             bool big = SaysBig(args);
             string status;
             bool gone = Summon.TryBegin(Player.m_localPlayer, true, true, "console", big, out status);
-            // The distance comes from BigNuke.Length on SpawnDistance with the same big flag, so
-            // the message follows whichever troll was sent.
+            // The distance comes from TrollStackRules.Wider on SpawnDistance, as Summon looks for the
+            // big one's spot, so the message follows whichever troll was sent.
             Say(console, "wmd_summon: " + status +
-                (gone ? " He lands about " + BigNuke.Length(Settings.SpawnDistance.Value, big).ToString("0", CultureInfo.InvariantCulture) + " m in front of you." : " (nothing sent)"));
+                (gone ? " He lands about " + (big ? TrollStackRules.Wider(Settings.SpawnDistance.Value) : Settings.SpawnDistance.Value).ToString("0", CultureInfo.InvariantCulture) + " m in front of you." : " (nothing sent)"));
         }
 
         // "wmd_scan [radius]": what a blast of that radius placed under the crosshair would find and do.

@@ -184,6 +184,9 @@ namespace WeaponsOfMassDestruction
             scratch.Clear();
             // With distance (0, 0), the query covers this one sector only.
             man.FindSectorObjects(ZoneId(zone), new SimulationDistance(0, 0, false), scratch, null);
+            // Outside the zones the game keeps near, and not held for the blast, objects are not
+            // built: a piece there is not loaded rather than still loading.
+            bool kept = FarZones.Keeps(ZoneId(zone));
             for (int i = 0; i < scratch.Count; i++)
             {
                 ZDO zdo = scratch[i];
@@ -195,7 +198,13 @@ namespace WeaponsOfMassDestruction
                 // the last one with an instance.
                 if (kind == KindTerrainRecord) { sector.Records++; if (view != null) sector.Record = view.GetComponent<TerrainComp>(); }
                 // Records with no instance also count as waiting.
-                if (view == null)
+                if (view == null && kind == KindMatters && !kept)
+                {
+                    sector.Unloaded++;
+                    if (zdo.GetLong(ZDOVars.s_creator, 0L) != 0L) sector.UnloadedByPlayers++;
+                    if (sector.FirstUnloaded == null) { GameObject prefab = scene.GetPrefab(zdo.GetPrefab()); sector.FirstUnloaded = prefab != null ? prefab.name : "?"; }
+                }
+                else if (view == null)
                 {
                     sector.Waiting++; // no instance yet
                     // Only the first waiting prefab's name is kept, as an example for the reason

@@ -62,13 +62,20 @@ namespace BepInEx.Configuration
         {
             m_orphans.Clear();
             Read();
+            // Every bound key leaves the orphans before any value is set, so the saves that the
+            // changes make do not write a key twice.
+            var read = new List<(ConfigEntryBase, string)>();
             foreach (ConfigEntryBase entry in m_entries)
             {
                 if (m_orphans.TryGetValue((entry.Section, entry.Key), out string text))
                 {
                     m_orphans.Remove((entry.Section, entry.Key));
-                    entry.SetSerializedValue(text);
+                    read.Add((entry, text));
                 }
+            }
+            foreach ((ConfigEntryBase entry, string text) in read)
+            {
+                entry.SetSerializedValue(text);
             }
         }
 

@@ -22,9 +22,23 @@ public partial class GameCamera : MonoBehaviour
     {
     }
 
+    /// <summary>How far behind the player's eye the camera sits.</summary>
+    public float m_distance = 4f;
+
     private void LateUpdate()
     {
+        UpdateCamera();
         UpdateListner();
+    }
+
+    /// <summary>Follows the local player: behind the eye, looking where the player looks (free fly keeps the camera where it is).</summary>
+    private void UpdateCamera()
+    {
+        Player player = Player.m_localPlayer;
+        if (player == null || m_freeFly) return;
+        Vector3 look = player.GetLookDir();
+        transform.rotation = Quaternion.LookRotation(look);
+        transform.position = player.GetHeadPoint() - look * m_distance;
     }
 
     /// <summary>Puts the audio listener at the local player, or at the camera in free fly.</summary>

@@ -10,9 +10,12 @@ public partial class ZInput
     /// <summary>The pointer on the screen; for a click on the large map the host puts (world x, 0, world z) here.</summary>
     public static Vector3 pointerPosition { get; set; }
 
-    public static bool GetButton(string name) => Held("button:" + name);
-    public static bool GetButtonDown(string name) => Changed("button:" + name, true);
-    public static bool GetButtonUp(string name) => Changed("button:" + name, false);
+    /// <summary>The game's default bindings of buttons to mouse buttons: Attack is the left button, Block the right.</summary>
+    private static readonly Dictionary<string, string> s_bound = new Dictionary<string, string> { { "Attack", "mouse:0" }, { "Block", "mouse:1" } };
+
+    public static bool GetButton(string name) => Held("button:" + name) || s_bound.TryGetValue(name, out string bound) && Held(bound);
+    public static bool GetButtonDown(string name) => Changed("button:" + name, true) || s_bound.TryGetValue(name, out string bound) && Changed(bound, true);
+    public static bool GetButtonUp(string name) => Changed("button:" + name, false) || s_bound.TryGetValue(name, out string bound) && Changed(bound, false);
     public static bool GetKey(KeyCode key, bool logWarning = true) => Held("key:" + key);
     public static bool GetKeyDown(KeyCode key, bool logWarning = true) => Changed("key:" + key, true);
     public static bool GetMouseButton(int button) => Held("mouse:" + button);
