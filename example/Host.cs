@@ -332,6 +332,7 @@ namespace WeaponsOfMassDestruction.Example
             Bone(head, "L.Ear", new Vector3(-0.4f, 4.8f, 0.2f));
             Bone(head, "R.Ear", new Vector3(0.4f, 4.8f, 0.2f));
             Bone(head, "Nose", new Vector3(0f, 4.7f, 0.7f));
+            Bone(head, "Jaw", new Vector3(0f, 4.5f, 0.2f));
             Bone(head, "LeftEye", new Vector3(-0.15f, 4.85f, 0.55f));
             Bone(head, "RightEye", new Vector3(0.15f, 4.85f, 0.55f));
             foreach (string side in new[] { "Left", "Right" })
@@ -398,7 +399,8 @@ namespace WeaponsOfMassDestruction.Example
             Box("Hips", new Vector3(0.1f, 0f, -0.35f), new Vector3(0.65f, 1.3f, 0.3f));
             Box("Hips", new Vector3(-0.8f, 1.3f, -0.5f), new Vector3(0.8f, 2.9f, 0.65f));
             Box("Spine2", new Vector3(-0.8f, 2.9f, -0.5f), new Vector3(0.8f, 4.1f, 0.5f));
-            Box("Head", new Vector3(-0.45f, 4.2f, -0.2f), new Vector3(0.45f, 5.2f, 0.6f));
+            Box("Head", new Vector3(-0.45f, 4.45f, -0.2f), new Vector3(0.45f, 5.2f, 0.6f));
+            Box("Jaw", new Vector3(-0.4f, 4.2f, -0.1f), new Vector3(0.4f, 4.45f, 0.55f));
             foreach (string side in new[] { "Left", "Right" })
             {
                 Vector3 eye = Named(side + "Eye").position;

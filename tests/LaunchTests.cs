@@ -15,6 +15,7 @@ namespace WeaponsOfMassDestruction.Tests
         public void The_staff_calls_in_a_rocket_and_a_second_attack_in_its_flight_is_refused_with_the_eitr_given_back()
         {
             World.Play("goto 0 0");
+            Settle();
             float radius = Settings.BlastRadius.Value;
             float cost = Settings.EitrCost.Value;
             Settings.BlastRadius.Value = 10f;
@@ -48,6 +49,7 @@ namespace WeaponsOfMassDestruction.Tests
         public void Wmd_launch_fires_that_far_along_the_look_and_refuses_a_range_that_is_no_number()
         {
             World.Play("goto 0 0");
+            Settle();
             float radius = Settings.BlastRadius.Value;
             Settings.BlastRadius.Value = 10f;
             try
@@ -69,6 +71,15 @@ namespace WeaponsOfMassDestruction.Tests
             finally
             {
                 Settings.BlastRadius.Value = radius;
+            }
+        }
+
+        /// <summary>Lets a rocket or blast of an earlier test come to an end, so that this launch is not refused.</summary>
+        private static void Settle()
+        {
+            for (int i = 0; i < 120 && (RocketFlight.InFlight > 0 || Blast.Pending > 0 || Blast.SweepRunning); i++)
+            {
+                World.Play("wait 1");
             }
         }
 
