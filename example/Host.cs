@@ -134,6 +134,13 @@ namespace WeaponsOfMassDestruction.Example
             colours.enabled = true;
             colours.SetMode(ParticleSystemCustomData.Custom1, ParticleSystemCustomDataMode.Color);
             Part(scene, "fx_CinderFire_Burn", "Big Smoke").AddComponent<ParticleSystem>();
+            // The blast's smoke column and ring are drawn with that smoke; its mushroom cloud with
+            // the Ghost's smoke, which has no fog.
+            Part(scene, "fx_CinderFire_Burn", "Big Smoke").AddComponent<ParticleSystemRenderer>().sharedMaterial = new Material(Shader.Find("Custom/Particle"));
+            scene.AddPrefab(Prefab("Ghost"));
+            GameObject ghostSmoke = Part(scene, "Ghost", "smoke");
+            ghostSmoke.AddComponent<ParticleSystem>();
+            ghostSmoke.AddComponent<ParticleSystemRenderer>().sharedMaterial = new Material(Shader.Find("Custom/Particle"));
             foreach (GameObject sound in new[] { Part(scene, "vfx_frozenking_death", "misc/sfx_expl"), Part(scene, "fx_leviathan_reaction", "SFX_rumble") })
             {
                 sound.AddComponent<AudioSource>();
