@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Reflection;
 using UnityEngine;
 using UnityEngine.Rendering;
 using Object = UnityEngine.Object;
@@ -70,8 +69,6 @@ namespace WeaponsOfMassDestruction
         private static readonly List<long> s_seen = new List<long>();
         private static BlastRunner s_runner;
         private static int s_count;
-        private static MethodInfo s_pvp;
-        private static bool s_pvpLooked;
 
         /// <summary>
         /// Asked about every player the blast would hit; a player it holds is spared. Installed by
@@ -801,7 +798,7 @@ namespace WeaponsOfMassDestruction
             {
                 HurtPlayersMode others = Settings.HurtOtherPlayers != null ? Settings.HurtOtherPlayers.Value : HurtPlayersMode.PvpOnly;
                 if (others == HurtPlayersMode.Never) return where + ", spared (HurtOtherPlayers is Never)";
-                if (others == HurtPlayersMode.PvpOnly && !Pvp(player)) return where + ", spared (PvP is off and HurtOtherPlayers is PvpOnly)";
+                if (others == HurtPlayersMode.PvpOnly && !player.IsPVPEnabled()) return where + ", spared (PvP is off and HurtOtherPlayers is PvpOnly)";
             }
 
             PlayerDamageMode mode = Settings.PlayerDamage != null ? Settings.PlayerDamage.Value : PlayerDamageMode.Full;
@@ -840,24 +837,6 @@ namespace WeaponsOfMassDestruction
                 player.ApplyPushback(outward, force);
             }
             return where + (apply ? ", shoved" : ", would be shoved") + " (PlayerDamage " + mode + ")";
-        }
-
-        // Whether this player has PvP on, asked of the game by name; a game without the question
-        // counts as off.
-        private static bool Pvp(Player player)
-        {
-            if (!s_pvpLooked)
-            {
-                s_pvpLooked = true;
-                MethodInfo method = typeof(Player).GetMethod("IsPVPEnabled", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
-                s_pvp = method != null && method.ReturnType == typeof(bool) ? method : null;
-                if (s_pvp == null)
-                {
-                    WeaponsOfMassDestructionPlugin.Log?.LogWarning("[Blast] Character.IsPVPEnabled() was not found: other players count as having PvP off (said once).");
-                }
-            }
-            try { return s_pvp != null && (bool)s_pvp.Invoke(player, null); }
-            catch (Exception) { return false; }
         }
 
         // ------------------------------------------------------------------ small things

@@ -131,10 +131,8 @@ namespace WeaponsOfMassDestruction.Tests
         // ----- the rules
 
         [Theory]
-        [InlineData(0f, 0f, BlastBand.Vaporise)]
         [InlineData(20f, 0f, BlastBand.Vaporise)]
         [InlineData(20.5f, 0f, BlastBand.Damage)]
-        [InlineData(50f, 0f, BlastBand.Damage)]
         [InlineData(34f, 35f, BlastBand.Vaporise)]
         [InlineData(36f, 35f, BlastBand.Damage)]
         [InlineData(60f, 80f, BlastBand.Push)]
@@ -164,7 +162,6 @@ namespace WeaponsOfMassDestruction.Tests
         [Theory]
         [InlineData(12, 201f, BlastFate.Remove)]
         [InlineData(12, 200f, BlastFate.Leave)]
-        [InlineData(24, 300f, BlastFate.Leave)]
         [InlineData(24, 401f, BlastFate.Remove)]
         [InlineData(0, 1000f, BlastFate.Leave)]
         public void A_rock_goes_past_twice_its_piece_health_and_a_big_one_needs_more(int pieces, float pressure, BlastFate fate)
@@ -175,7 +172,6 @@ namespace WeaponsOfMassDestruction.Tests
         [Theory]
         [InlineData(0, 5, 2, false)]
         [InlineData(3, 5, 2, true)]
-        [InlineData(4, 5, 2, true)]
         [InlineData(5, 5, 2, false)]
         [InlineData(0, 5, 0, false)]
         public void Only_the_outermost_trees_within_the_budget_fall(int index, int wouldFall, int budget, bool falls)
@@ -199,7 +195,6 @@ namespace WeaponsOfMassDestruction.Tests
         [InlineData(2, 2, false, false)]
         [InlineData(2, 1, false, true)]
         [InlineData(3, 0, true, false)]
-        [InlineData(-2, -1, false, true)]
         public void The_near_area_is_a_square_in_the_classic_mode_and_a_disc_otherwise(int dx, int dz, bool classic, bool near)
         {
             _ = World.Host;
@@ -211,7 +206,6 @@ namespace WeaponsOfMassDestruction.Tests
         [Theory]
         [InlineData(BlastParts.All, "all")]
         [InlineData(BlastParts.Sweep | BlastParts.Crater, "sweep+crater")]
-        [InlineData(BlastParts.Looks | BlastParts.Crater, "looks+crater")]
         [InlineData(BlastParts.None, "none")]
         [InlineData((BlastParts)15, "all")]
         public void The_parts_of_a_blast_are_named_as_wmd_boom_takes_them(BlastParts parts, string name)

@@ -157,6 +157,8 @@ public partial class Character : MonoBehaviour
         return m_boss;
     }
 
+    public bool m_pvp;
+
     public bool IsTamed()
     {
         ZNetView view = GetComponent<ZNetView>();
@@ -166,6 +168,12 @@ public partial class Character : MonoBehaviour
     public virtual bool IsPlayer()
     {
         return false;
+    }
+
+    /// <summary>Whether this character fights other players; nobody here has turned it on.</summary>
+    public bool IsPVPEnabled()
+    {
+        return m_pvp;
     }
 
     public virtual bool IsAttached()
