@@ -49,30 +49,10 @@ public partial class Character : MonoBehaviour
         return position.y > 3000f;
     }
 
-    /// <summary>True in a dungeon, or under the roof of a building piece within 30 m above.</summary>
+    /// <summary>True in a dungeon, as the callers read it ("inside a dungeon", "in an interior").</summary>
     public bool InInterior()
     {
-        if (InInterior(transform.position))
-        {
-            return true;
-        }
-        int pieceLayer = LayerMask.NameToLayer("piece");
-        RaycastHit[] hits = Physics.RaycastAll(GetCenterPoint(), Vector3.up, 30f,
-            LayerMask.GetMask("piece", "Default", "static_solid"), QueryTriggerInteraction.Ignore);
-        if (hits == null)
-        {
-            return false;
-        }
-        foreach (RaycastHit hit in hits)
-        {
-            Collider roof = hit.collider;
-            if (roof != null && !roof.transform.IsChildOf(transform)
-                && (roof.gameObject.layer == pieceLayer || roof.GetComponentInParent<Piece>() != null))
-            {
-                return true;
-            }
-        }
-        return false;
+        return InInterior(transform.position);
     }
 
     public float GetHealth()
