@@ -39,5 +39,28 @@ namespace WeaponsOfMassDestruction.Tests
             Assert.Equal(0f, ShockFront.Arrival(10f, 50f, 30f));
             Assert.Equal(ShockFront.Arrival(80f, 50f, ShockFront.DefaultSpeed), ShockFront.Arrival(80f, 50f, float.NaN));
         }
+
+        [Fact]
+        public void A_flight_goes_pad_boost_coast_descent_and_comes_down_on_the_target_at_its_time()
+        {
+            FlightPath path = new FlightPath(150f, 36f, 30f, 200f, 3f, 14f);
+            FlightPhase last = FlightPhase.OnPad;
+            float lastFraction = 0f;
+
+            for (double t = 0d; t <= 17.5d; t += 0.05d)
+            {
+                FlightSample sample = path.At(t);
+                Assert.True(sample.Phase >= last, "the phases run in order");
+                Assert.True(sample.Fraction >= lastFraction - 1e-5f, "the rocket never flies back");
+                last = sample.Phase;
+                lastFraction = sample.Fraction;
+            }
+
+            Assert.Equal(FlightPhase.OnPad, path.At(2.9d).Phase);
+            Assert.Equal(FlightPhase.Done, last);
+            Assert.Equal(17f, path.ImpactTime, 3);
+            Assert.Equal(30f, path.At(17d).Height, 2);
+            Assert.Equal(236f, path.At(path.ApexTime).Height, 1);
+        }
     }
 }
