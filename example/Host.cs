@@ -44,6 +44,7 @@ namespace WeaponsOfMassDestruction.Example
 
         private readonly Dictionary<string, float> m_held = new Dictionary<string, float>();
         private readonly GameObject m_prefabs;
+        private string m_hover = "";
 
         public Player Player { get; private set; }
 
@@ -158,7 +159,8 @@ namespace WeaponsOfMassDestruction.Example
             scene.AddPrefab(Creature("Boar", 20f));
             scene.AddPrefab(Tree("Beech1"));
             scene.AddPrefab(Rock("rock4_coast"));
-            scene.AddPrefab(Wall("woodwall"));
+            scene.AddPrefab(Wall("woodwall", new Vector3(4f, 2f, 0.3f), Vector3.zero));
+            scene.AddPrefab(Wall("Piece_grausten_wall_4x2", new Vector3(4f, 2f, 0.5f), Vector3.zero));
             scene.AddPrefab(Ward("guard_stone"));
             scene.AddPrefab(Floor("wood_floor"));
             scene.AddPrefab(Throne("piece_throne01"));
@@ -394,13 +396,7 @@ namespace WeaponsOfMassDestruction.Example
                     points.Add(new Vector3((corner & 1) != 0 ? high.x : low.x, (corner & 2) != 0 ? high.y : low.y, (corner & 4) != 0 ? high.z : low.z));
                     weights.Add(new BoneWeight { boneIndex0 = index, weight0 = 1f });
                 }
-                // Each face as two triangles wound clockwise seen from outside (Unity's front face).
-                int[] faces = { 0, 2, 3, 1, 4, 5, 7, 6, 0, 4, 6, 2, 1, 3, 7, 5, 0, 1, 5, 4, 2, 6, 7, 3 };
-                for (int face = 0; face < 24; face += 4)
-                {
-                    triangles.AddRange(new[] { first + faces[face], first + faces[face + 1], first + faces[face + 2] });
-                    triangles.AddRange(new[] { first + faces[face], first + faces[face + 2], first + faces[face + 3] });
-                }
+                triangles.AddRange(BoxTriangles(first));
             }
             Box("Hips", new Vector3(-0.65f, 0f, -0.35f), new Vector3(-0.1f, 1.3f, 0.3f));
             Box("Hips", new Vector3(0.1f, 0f, -0.35f), new Vector3(0.65f, 1.3f, 0.3f));
@@ -431,6 +427,23 @@ namespace WeaponsOfMassDestruction.Example
             mesh.bindposes = bind;
             mesh.triangles = triangles.ToArray();
             skin.bones = bones.ToArray();
+        }
+
+        /// <summary>
+        /// The twelve triangles of a box whose eight corners start at <paramref name="first"/>, corner
+        /// bits 1, 2, 4 for high x, y, z: each face as two triangles wound clockwise seen from
+        /// outside (Unity's front face).
+        /// </summary>
+        private static int[] BoxTriangles(int first)
+        {
+            int[] faces = { 0, 2, 3, 1, 4, 5, 7, 6, 0, 4, 6, 2, 1, 3, 7, 5, 0, 1, 5, 4, 2, 6, 7, 3 };
+            List<int> triangles = new List<int>();
+            for (int face = 0; face < 24; face += 4)
+            {
+                triangles.AddRange(new[] { first + faces[face], first + faces[face + 1], first + faces[face + 2] });
+                triangles.AddRange(new[] { first + faces[face], first + faces[face + 2], first + faces[face + 3] });
+            }
+            return triangles.ToArray();
         }
 
         private EffectList Effect(string name)
@@ -481,12 +494,25 @@ namespace WeaponsOfMassDestruction.Example
             return rock;
         }
 
-        private GameObject Wall(string name)
+        /// <summary>A build piece: a solid box of this size, drawn as the game's pieces are by a mesh of the same box.</summary>
+        private GameObject Wall(string name, Vector3 size, Vector3 center)
         {
             GameObject wall = Prefab(name);
             wall.layer = LayerMask.NameToLayer("piece");
             wall.AddComponent<ZNetView>();
-            wall.AddComponent<BoxCollider>().size = new Vector3(4f, 2f, 0.3f);
+            BoxCollider box = wall.AddComponent<BoxCollider>();
+            box.size = size;
+            box.center = center;
+            Mesh mesh = new Mesh { name = name };
+            Vector3[] corners = new Vector3[8];
+            for (int corner = 0; corner < 8; corner++)
+            {
+                corners[corner] = center + Vector3.Scale(size * 0.5f, new Vector3((corner & 1) != 0 ? 1f : -1f, (corner & 2) != 0 ? 1f : -1f, (corner & 4) != 0 ? 1f : -1f));
+            }
+            mesh.vertices = corners;
+            mesh.triangles = BoxTriangles(0);
+            wall.AddComponent<MeshFilter>().sharedMesh = mesh;
+            wall.AddComponent<MeshRenderer>();
             Piece piece = wall.AddComponent<Piece>();
             piece.m_resources = new[] { new Piece.Requirement { m_resItem = ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>(), m_amount = 2, m_recover = true } };
             wall.AddComponent<WearNTear>().m_health = 400f;
@@ -495,8 +521,7 @@ namespace WeaponsOfMassDestruction.Example
 
         private GameObject Ward(string name)
         {
-            GameObject ward = Wall(name);
-            ward.GetComponent<BoxCollider>().size = new Vector3(0.5f, 1.5f, 0.5f);
+            GameObject ward = Wall(name, new Vector3(0.5f, 1.5f, 0.5f), Vector3.zero);
             PrivateArea area = ward.AddComponent<PrivateArea>();
             area.m_radius = 10f;
             return ward;
@@ -504,11 +529,7 @@ namespace WeaponsOfMassDestruction.Example
 
         private GameObject Floor(string name)
         {
-            GameObject floor = Wall(name);
-            BoxCollider board = floor.GetComponent<BoxCollider>();
-            board.size = new Vector3(2f, 0.2f, 2f);
-            board.center = new Vector3(0f, -0.1f, 0f);
-            return floor;
+            return Wall(name, new Vector3(2f, 0.2f, 2f), new Vector3(0f, -0.1f, 0f));
         }
 
         /// <summary>A seat to sit on: a Chair with its attach point on the seat, facing +Z.</summary>
@@ -549,6 +570,7 @@ namespace WeaponsOfMassDestruction.Example
                 return;
             }
             string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            float seconds = Frame;
             switch (line[0] == '/' ? "/" : words[0].ToLowerInvariant())
             {
                 case "/":
@@ -575,14 +597,29 @@ namespace WeaponsOfMassDestruction.Example
                 case "answer":
                     (UnifiedPopup.Current as YesNoPopup)?.Answer(words.Length > 1 && words[1] == "yes");
                     break;
+                case "drop":
+                    Drop(words.Length > 1 ? words[1] : "");
+                    break;
+                case "tooltip":
+                    Tooltip(words.Length > 1 ? words[1] : "");
+                    break;
                 case "wait":
-                    Step(Number(words, 1));
-                    return;
+                    seconds = Number(words, 1);
+                    break;
                 default:
                     global::Console.instance.TryRunCommand(line);
                     break;
             }
-            Step(Frame);
+            Step(seconds);
+            ShowHover();
+        }
+
+        /// <summary>Leaves the game as the menu does (Game.Logout) and prints the logout point the profile saved.</summary>
+        public void Leave()
+        {
+            Game.instance.Logout();
+            Vector3 point = Game.instance.GetPlayerProfile().LogoutPoint;
+            System.Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "Left the game. Logout point: ({0:0.0}, {1:0.0}, {2:0.0})", point.x, point.y, point.z));
         }
 
         /// <summary>Runs game frames for this many seconds of game time, letting go of held keys when their time is up.</summary>
@@ -602,18 +639,60 @@ namespace WeaponsOfMassDestruction.Example
             }
         }
 
-        private void Equip(string name)
+        /// <summary>The carried item of that prefab name, or null with the player told so.</summary>
+        private ItemDrop.ItemData Carried(string name)
         {
             foreach (ItemDrop.ItemData item in Player.GetInventory().GetAllItems())
             {
                 if (item.m_dropPrefab != null && item.m_dropPrefab.name == name)
                 {
-                    Player.EquipItem(item);
-                    System.Console.WriteLine("Equipped " + name + ".");
-                    return;
+                    return item;
                 }
             }
             System.Console.WriteLine("There is no " + name + " in the inventory.");
+            return null;
+        }
+
+        private void Equip(string name)
+        {
+            ItemDrop.ItemData item = Carried(name);
+            if (item != null)
+            {
+                Player.EquipItem(item);
+                System.Console.WriteLine("Equipped " + name + ".");
+            }
+        }
+
+        private void Drop(string name)
+        {
+            ItemDrop.ItemData item = Carried(name);
+            if (item != null && Player.DropItem(Player.GetInventory(), item, 1))
+            {
+                System.Console.WriteLine("Dropped " + name + ".");
+            }
+        }
+
+        /// <summary>The inventory's tooltip: the item's name over its tooltip text, localized.</summary>
+        private void Tooltip(string name)
+        {
+            ItemDrop.ItemData item = Carried(name);
+            if (item != null)
+            {
+                System.Console.WriteLine(Localization.instance.Localize(item.m_shared.m_name + "\n" + item.GetTooltip()));
+            }
+        }
+
+        /// <summary>The HUD's hover text: what the crosshair rests on, when it is Hoverable, printed when it changes.</summary>
+        private void ShowHover()
+        {
+            GameObject hover = Player.GetHoverObject();
+            Hoverable hoverable = hover != null ? hover.transform.GetComponentInParent<Hoverable>() : null;
+            string text = hoverable != null ? Localization.instance.Localize(hoverable.GetHoverText()) : "";
+            if (text.Length > 0 && text != m_hover)
+            {
+                System.Console.WriteLine("[hover] " + text);
+            }
+            m_hover = text;
         }
 
         private void Look(float yaw, float pitch)

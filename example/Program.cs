@@ -4,7 +4,7 @@ namespace WeaponsOfMassDestruction.Example
 {
     /// <summary>
     /// The start: builds the world, loads the plug-in as BepInEx does, then plays the player's
-    /// lines from standard input, running game frames between them.
+    /// lines from standard input, running game frames between them; when the input ends, the player leaves the game.
     /// </summary>
     public static class Program
     {
@@ -16,6 +16,7 @@ namespace WeaponsOfMassDestruction.Example
             {
                 host.Do(line);
             }
+            host.Leave();
             return 0;
         }
     }

@@ -42,6 +42,17 @@ namespace WeaponsOfMassDestruction.Tests
             Assert.InRange(Nearest(Content.BigStaffName), away - 1.5f, away + 1.5f);
         }
 
+        [Fact]
+        public void A_staff_dropped_at_sea_is_taken_by_the_sea()
+        {
+            World.Play("goto 150 0", "wmd_give");
+
+            string said = World.Play("drop " + Content.StaffName, "wait 5");
+
+            Assert.Contains("[centre] The sea takes the staff.", said);
+            Assert.Contains("[Summon] the sea took a Rocket Staff", said);
+        }
+
         [Theory]
         [InlineData("carries", SummonRefusal.CarriesStaff)]
         [InlineData("carries indoors", SummonRefusal.CarriesStaff)]

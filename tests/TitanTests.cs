@@ -26,7 +26,7 @@ namespace WeaponsOfMassDestruction.Tests
             Assert.True(World.Host.Player.transform.position.y > 300f, said);
 
             // Leaving the game up there saves the logout point on the ground below him.
-            global::Game.instance.Logout();
+            World.Host.Leave();
             Assert.True(global::Game.instance.GetPlayerProfile().LogoutPoint.y < 100f);
 
             said = World.Play("key Mouse1 3", "click 0 -420", "wait 5");

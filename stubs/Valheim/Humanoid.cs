@@ -28,6 +28,30 @@ public partial class Humanoid : Character
         }
     }
 
+    /// <summary>
+    /// Drops this many of the item from the inventory (put away first when held) a metre in front
+    /// of the character, as an item lying in the world.
+    /// </summary>
+    public bool DropItem(Inventory inventory, ItemDrop.ItemData item, int amount)
+    {
+        if (item == null || amount < 1 || !inventory.GetAllItems().Contains(item))
+        {
+            return false;
+        }
+        if (item == m_rightItem)
+        {
+            EquipItem(null);
+        }
+        amount = Mathf.Min(amount, item.m_stack);
+        item.m_stack -= amount;
+        if (item.m_stack == 0)
+        {
+            inventory.RemoveItem(item);
+        }
+        ItemDrop.DropItem(item, amount, transform.position + transform.forward + Vector3.up, transform.rotation);
+        return true;
+    }
+
     public ItemDrop.ItemData GetCurrentWeapon()
     {
         return m_rightItem;

@@ -39,6 +39,16 @@ public partial class ItemDrop : MonoBehaviour
         }
     }
 
+    /// <summary>Makes the item's drop prefab at this place: an item lying in the world with a copy of the item, this many in its stack.</summary>
+    public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
+    {
+        ItemDrop drop = UnityEngine.Object.Instantiate(item.m_dropPrefab, position, rotation).GetComponent<ItemDrop>();
+        drop.m_itemData = item.Clone();
+        drop.m_itemData.m_stack = amount;
+        drop.m_itemData.m_equipped = false;
+        return drop;
+    }
+
     [Serializable]
     public partial class ItemData
     {
@@ -56,6 +66,22 @@ public partial class ItemDrop : MonoBehaviour
         public ItemDrop.ItemData Clone()
         {
             return (ItemData)MemberwiseClone();
+        }
+
+        /// <summary>
+        /// The inventory's tooltip text under the item's name: its description and, for a projectile
+        /// attack that shows one, what the projectile adds (IProjectile.GetTooltipString).
+        /// </summary>
+        public string GetTooltip()
+        {
+            string text = m_shared.m_description;
+            GameObject shot = m_shared.m_attack != null ? m_shared.m_attack.m_attackProjectile : null;
+            IProjectile projectile = shot != null ? shot.GetComponent<IProjectile>() : null;
+            if (m_shared.m_projectileToolTip && projectile != null)
+            {
+                text += "\n\n" + projectile.GetTooltipString(m_quality);
+            }
+            return text;
         }
 
         [Serializable]

@@ -366,29 +366,35 @@ public partial class Player : Humanoid
         return (ZInput.GetButton(positive) ? 1f : 0f) - (ZInput.GetButton(negative) ? 1f : 0f);
     }
 
-    /// <summary>Uses the first thing hit by a ray from the eye along the look, if it is an Interactable.</summary>
-    private void Interact()
+    /// <summary>What the crosshair rests on within reach: the first thing a ray from the eye along the look hits, other than the player.</summary>
+    public GameObject GetHoverObject()
     {
         int mask = LayerMask.GetMask("Default", "static_solid", "piece", "piece_nonsolid", "item",
             "character", "character_net", "terrain", "vehicle");
         RaycastHit[] hits = Physics.RaycastAll(GetHeadPoint(), GetLookDir(), InteractRange, mask, QueryTriggerInteraction.Ignore);
         if (hits == null)
         {
-            return;
+            return null;
         }
         Array.Sort(hits, (a, b) => a.distance.CompareTo(b.distance));
         foreach (RaycastHit hit in hits)
         {
-            if (hit.collider == null || hit.collider.transform.IsChildOf(transform))
+            if (hit.collider != null && !hit.collider.transform.IsChildOf(transform))
             {
-                continue;
+                return hit.collider.gameObject;
             }
-            Interactable target = hit.collider.GetComponentInParent<Interactable>();
-            if (target != null)
-            {
-                target.Interact(this, false, false);
-            }
-            return;
+        }
+        return null;
+    }
+
+    /// <summary>Uses what the crosshair rests on, if it is an Interactable.</summary>
+    private void Interact()
+    {
+        GameObject hover = GetHoverObject();
+        Interactable target = hover != null ? hover.transform.GetComponentInParent<Interactable>() : null;
+        if (target != null)
+        {
+            target.Interact(this, false, false);
         }
     }
 
