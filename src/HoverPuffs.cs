@@ -71,10 +71,10 @@ namespace WeaponsOfMassDestruction
                 // Each mote is tilted up to 25° off the way, then turned at random around it,
                 // which fills a cone. If way lies along the right axis, the tilt axis falls back
                 // to forward.
-                Quaternion spray = Quaternion.AngleAxis(Rand(-Spread, Spread),
+                Quaternion spray = Quaternion.AngleAxis(Rand(0f, 360f), way)
+                    * Quaternion.AngleAxis(Rand(-Spread, Spread),
                     Vector3.Cross(way, Vector3.right).sqrMagnitude > 1e-4f
-                        ? Vector3.Cross(way, Vector3.right) : Vector3.forward)
-                    * Quaternion.AngleAxis(Rand(0f, 360f), way);
+                        ? Vector3.Cross(way, Vector3.right) : Vector3.forward);
                 motes.position = at + at_rand;
                 // Way is not normalised. Speeds are 8 to 15 times its length.
                 motes.velocity = spray * way * Rand(SpeedLow, SpeedHigh);
