@@ -132,12 +132,12 @@ namespace WeaponsOfMassDestruction
                 float distance = TrollCamRules.Distance(Settings.TrollCamDistance != null
                     ? Settings.TrollCamDistance.Value
                     : 4.5f);
-                WeaponsOfMassDestructionPlugin.Log.LogInfo(Text(
-                    $"[TrollCam] ready: a window of {layout.Width:F0} x {layout.Height:F0} px " +
-                    $"on the {sideName} of a {Screen.width} x {Screen.height} screen (TrollCamSize {size:F2}), " +
-                    $"its picture {pWidth} x {pHeight} at {FieldOfView:F0} deg, {30f:F0} a second at most; " +
-                    $"{cam.m_lookNote}; it opens when he has risen; the camera {distance:F1} m in front of his face " +
-                    $"(TrollCamDistance; the view point is at {3f:F1} m)"));
+                WeaponsOfMassDestructionPlugin.Log.LogInfo(
+                    Text($"[TrollCam] ready: a window of {layout.Width:F0} x {layout.Height:F0} px ") +
+                    Text($"on the {sideName} of a {Screen.width} x {Screen.height} screen (TrollCamSize {size:F2}), ") +
+                    Text($"its picture {pWidth} x {pHeight} at {FieldOfView:F0} deg, {30f:F0} a second at most; ") +
+                    Text($"{cam.m_lookNote}; it opens when he has risen; the camera {distance:F1} m in front of his face ") +
+                    Text($"(TrollCamDistance; the view point is at {3f:F1} m)"));
                 return cam;
             }
             catch (Exception e)
@@ -442,11 +442,9 @@ namespace WeaponsOfMassDestruction
                 // Rates are only given beyond 0.05 s, so a near-zero time cannot produce huge or
                 // infinite numbers.
                 string rate = m_frames > 0 && seconds > 0.05f
-                    ? Text(
-                        $"{m_pictures} picture(s) in {seconds:F1} s " +
-                        $"({m_pictures / seconds:F0} a second) over {m_frames} game frame(s) " +
-                        $"({m_frames / seconds:F0} a second)"
-                    )
+                    ? Text($"{m_pictures} picture(s) in {seconds:F1} s ") +
+                        Text($"({m_pictures / seconds:F0} a second) over {m_frames} game frame(s) ") +
+                        Text($"({m_frames / seconds:F0} a second)")
                     : "it never showed a picture";
                 WeaponsOfMassDestructionPlugin.Log.LogInfo(
                     "[TrollCam] window closed" + (why != null ? " (" + why + ")" : "") + ": " + rate);
