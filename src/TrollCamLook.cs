@@ -45,9 +45,9 @@ internal static class TrollCamLook
         string smoothing = "off";
         if (profile.antialiasing.enabled)
         {
-            // Only FXAA is switched off here; any other smoothing method is kept on, and the note
+            // Only temporal smoothing is switched off here; any other smoothing method is kept on, and the note
             // reports which case applied.
-            if (profile.antialiasing.settings.method == AntialiasingModel.Method.Fxaa)
+            if (profile.antialiasing.settings.method == AntialiasingModel.Method.Taa)
             {
                 profile.antialiasing.enabled = false;
                 smoothing = "off (the game's kind needs every frame)";
