@@ -109,7 +109,7 @@ namespace WeaponsOfMassDestruction
                     message = "He cannot come indoors.";
                     note = "indoors";
                 }
-                else if (s_current != null && s_current.Where(player) != Aboard.No)
+                else if (s_current != null && (s_current.Where(player) != Aboard.No || s_current.m_sitting))
                 {
                     message = "Get out of the Troll Titan first.";
                     note = "the player is aboard the titan there is (" + s_current.Where(player) + ")";
