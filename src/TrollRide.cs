@@ -595,9 +595,9 @@ public sealed class TrollRide : MonoBehaviour, IDoodadController
         // A NaN or near-zero scale would put the seat on the spine itself, so 1 is used instead.
         if (float.IsNaN(scale) || scale <= 0.01f) { scale = 1f; }
 
-        Vector3 up = visual.forward; // the back (the model is baked spine-forward)
+        Vector3 toHead = visual.forward; // along his spine (his up is laid along the rocket's forward)
 
-        Vector3 toHead = visual.up;
+        Vector3 back = visual.up;
 
         // Between the two spine bones when both were found; otherwise halfway along the model's
         // forward axis, for example 5 m out for a Length of 10.
@@ -605,11 +605,11 @@ public sealed class TrollRide : MonoBehaviour, IDoodadController
 
         // Out from the spine by 1.2 m times the body's height scale: at scale 2 the seat is 2.4 m
         // from the middle. AlongSpine is 0, so that term adds nothing.
-        seat = middle + toHead * (BackOut * scale) + up * (AlongSpine * scale);
+        seat = middle + back * (BackOut * scale) + toHead * (AlongSpine * scale);
 
         // sitting up, head first: lying on his back (face up) and level, turned to the way he is going (they ARE his)
 
-        turn = Quaternion.LookRotation(up, toHead);
+        turn = Quaternion.LookRotation(toHead, back);
 
     }
 
