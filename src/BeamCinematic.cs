@@ -406,7 +406,7 @@ namespace WeaponsOfMassDestruction
             m_order = order;
             // The shot's zero is 3.4 s of network time before the impact. Every elapsed value
             // below counts from here.
-            m_press = order.ImpactTime - 3.4f;
+            m_press = order.ImpactTime - BeamRules.StrikeSeconds;
             // A radius that is ≤ 1, NaN (NaN > 1 is false) or infinite falls back to 200.
             m_radius = order.BlastRadius > 1f && !float.IsInfinity(order.BlastRadius) ? order.BlastRadius : 200f;
             m_ground = Of(order.Target);
@@ -423,14 +423,14 @@ namespace WeaponsOfMassDestruction
             }
             else
             {
-                Vector3 f;
-                Vector3 l;
-                FxLocal.TryGetView(out f, out l);
-                l.y = 0f;
+                Vector3 eye;
+                Vector3 look;
+                FxLocal.TryGetView(out eye, out look);
+                look.y = 0f;
                 // A view straight up or down leaves no level length, so forward is used. Cross(up,
                 // ahead) is the right-hand side in Unity's left-handed axes: Cross(up, forward) =
                 // (1, 0, 0).
-                ahead = l.sqrMagnitude > 0.0001f ? l.normalized : Vector3.forward;
+                ahead = look.sqrMagnitude > 0.0001f ? look.normalized : Vector3.forward;
                 side = Vector3.Cross(Vector3.up, ahead);
             }
             m_side = Of(side);
@@ -445,7 +445,7 @@ namespace WeaponsOfMassDestruction
                 "the ground below, calm, to {2:0.0} s; his mouth as the beam bursts out, to {3:0.0} s; " +
                 "all of it from far off, to {4:0.0} s; the ground where it hits, {5:0} m from it, to {6:0.0} s; ",
                 BeamRules.Inserts ? "eight" : "six", BeamRules.BeamSeconds,
-                2.3f, 4f, 5.2f,
+                BeamRules.CalmUntil, BeamRules.MouthUntil, BeamRules.WideUntil,
                 BeamRules.TwoDistance(0, m_radius, m_domeScale), BeamRules.GroundUntil)) +
                 (BeamRules.Inserts ? Text(FormattableStringFactory.Create("his face from below, to {0:0.0} s; from above him, to {1:0.0} s; ",
                     BeamRules.FrontUntil, BeamRules.DownUntil)) : "") +
@@ -485,20 +485,20 @@ namespace WeaponsOfMassDestruction
                 }
                 double now = RocketFlight.NetSeconds(net);
                 double elapsed = now - m_press;
-                int shots = BeamRules.ShotAt(elapsed);
+                int shot = BeamRules.ShotAt(elapsed);
                 // Shot 0 means no shot. It ends the runner only once the elapsed time is past the
                 // whole cinematic, not before the first shot.
-                if (shots == 0 && elapsed >= BeamRules.CinematicSeconds)
+                if (shot == 0 && elapsed >= BeamRules.CinematicSeconds)
                 {
                     End(null);
                     return;
                 }
-                if (shots >= 1 && !m_twoSet)
+                if (shot >= 1 && !m_twoSet)
                 {
                     SetUpTwo();
                 }
                 // The highest shot reached, for the log at the end.
-                m_shotSeen = Math.Max(m_shotSeen, shots);
+                m_shotSeen = Math.Max(m_shotSeen, shot);
                 // Escape or the pad's B skips, but not in the shot's first
                 // moment.
                 if (elapsed > 0.3 &&
@@ -640,8 +640,8 @@ namespace WeaponsOfMassDestruction
             // The root is used so every collider under the titan is skipped, not only the figure's
             // own.
             Transform titan = figure != null ? figure.transform.root : null;
-            string side = Place(false, mask, titan, out m_twoSide, out m_twoFloor, out m_twoLift, out m_twoTurn);
-            string aside = Place(true, mask, titan, out m_calmSide, out m_calmFloor, out m_calmLift, out _);
+            string twoNote = Place(false, mask, titan, out m_twoSide, out m_twoFloor, out m_twoLift, out m_twoTurn);
+            string calmNote = Place(true, mask, titan, out m_calmSide, out m_calmFloor, out m_calmLift, out _);
             // The highest ground under the last shot, sampled over its beats.
             m_afterFloor = double.NegativeInfinity;
             // The last shot's ground is sampled at FinaleUntil + 0, 1.2, 2.4, 3.6 and 4.8 s (i *
@@ -651,8 +651,8 @@ namespace WeaponsOfMassDestruction
                 double until = BeamRules.FinaleUntil + i * 0.25 * 4.799;
                 m_afterFloor = Math.Max(m_afterFloor, Highest(BeamRules.AfterAt(until, m_ground, m_side, m_radius, double.NaN)));
             }
-            WeaponsOfMassDestructionPlugin.Log?.LogInfo("[Beam] cinematic, the ground below: " + aside +
-                "; the ground where it hits: " + side);
+            WeaponsOfMassDestructionPlugin.Log?.LogInfo("[Beam] cinematic, the ground below: " + calmNote +
+                "; the ground where it hits: " + twoNote);
         }
 
         // Tries each of the swing's turns round the strike: the floor is
@@ -674,9 +674,9 @@ namespace WeaponsOfMassDestruction
             // 14 samples along the line at t = 1/15 to 14/15. Neither the camera's spot nor the
             // strike itself is sampled.
             var floor = new double[14];
-            double[] suns = calm
+            double[] moments = calm
                 ? new double[]{ 0 }
-                : new double[]{ 5.2f, BeamRules.GroundUntil - 0.001 };
+                : new double[]{ BeamRules.WideUntil, BeamRules.GroundUntil - 0.001 };
             // The view is aimed 8 m over the strike for the calm shot and 2 m over it for the
             // swing.
             Vector3 target = To(m_ground) + Vector3.up * (calm ? 8f : 2f);
@@ -688,18 +688,18 @@ namespace WeaponsOfMassDestruction
                 BeamVec course = BeamRules.TurnLevel(pivot, degrees);
                 double courseFloor = double.NegativeInfinity;
                 double courseLift = 0;
-                foreach (double sun in suns)
+                foreach (double moment in moments)
                 {
                     BeamVec spot = calm
                         ? BeamRules.CalmAt(m_ground, course, double.NaN, 0)
-                        : BeamRules.TwoAt(sun, m_ground, course, m_radius, double.NaN, 0, m_domeScale);
+                        : BeamRules.TwoAt(moment, m_ground, course, m_radius, double.NaN, 0, m_domeScale);
                     courseFloor = Math.Max(courseFloor, Highest(spot));
                 }
-                foreach (double sun in suns)
+                foreach (double moment in moments)
                 {
                     BeamVec spot = calm
                         ? BeamRules.CalmAt(m_ground, course, courseFloor, 0)
-                        : BeamRules.TwoAt(sun, m_ground, course, m_radius, courseFloor, 0, m_domeScale);
+                        : BeamRules.TwoAt(moment, m_ground, course, m_radius, courseFloor, 0, m_domeScale);
                     // The ground along the line from the camera's spot to
                     // the strike, and the lift that clears it.
                     for (int i = 0; i < floor.Length; i++)
@@ -722,11 +722,11 @@ namespace WeaponsOfMassDestruction
                         break;
                     }
                     // The blocking test uses only the swing's 5.2 s spot, not its later one.
-                    string gone = Blocked(To(calm
+                    string blocker = Blocked(To(calm
                         ? BeamRules.CalmAt(m_ground, course, courseFloor, lifted)
-                        : BeamRules.TwoAt(5.2f, m_ground, course, m_radius, courseFloor, lifted, m_domeScale)),
+                        : BeamRules.TwoAt(BeamRules.WideUntil, m_ground, course, m_radius, courseFloor, lifted, m_domeScale)),
                         target, reach, mask, titan);
-                    if (gone == null)
+                    if (blocker == null)
                     {
                         bestSide = course;
                         bestFloor = courseFloor;
@@ -736,7 +736,7 @@ namespace WeaponsOfMassDestruction
                         break;
                     }
                     // Only the first obstacle met over all courses is kept for the log.
-                    least = least ?? gone;
+                    least = least ?? blocker;
                 }
                 if (found)
                 {

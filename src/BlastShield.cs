@@ -62,13 +62,13 @@ namespace WeaponsOfMassDestruction
                 double now = RocketFlight.NetSeconds(net);
                 Shelter shelter = order.Shelter;
                 // The shock speed is floored at 1 m/s, and 30 is used when the setting is absent.
-                float blastSpeed = Settings.ShockSpeed != null ? Mathf.Max(1f, Settings.ShockSpeed.Value) : 30f;
+                float blastSpeed = Settings.ShockSpeed != null ? Mathf.Max(1f, Settings.ShockSpeed.Value) : ShockFront.DefaultSpeed;
                 // This is when sinking starts: the shock wave's arrival at the shelter's distance
                 // after impact, plus StandsAfterWave (10 s).
-                double strikeAt = order.ImpactTime + ShockFront.Arrival((float)shelter.Distance, order.BlastRadius, blastSpeed) + StandsAfterWave;
+                double sinkAt = order.ImpactTime + ShockFront.Arrival((float)shelter.Distance, order.BlastRadius, blastSpeed) + StandsAfterWave;
                 // Skips a shield that would already be fully sunk, and an order starting more than
                 // 30 s from now.
-                if (now > strikeAt + SinkSeconds || order.StartTime - now > 30.0) return;
+                if (now > sinkAt + SinkSeconds || order.StartTime - now > 30.0) return;
 
                 Design design = Ready();
                 if (design == null) {
@@ -127,9 +127,9 @@ namespace WeaponsOfMassDestruction
                     return;
                 }
 
-                anchor.AddComponent<BlastShieldPicture>().Set(build, at, design.Height, order.StartTime, strikeAt, RiseSeconds, SinkSeconds);
+                anchor.AddComponent<BlastShieldPicture>().Set(build, at, design.Height, order.StartTime, sinkAt, RiseSeconds, SinkSeconds);
                 FxLocal.Activate(build);
-                WeaponsOfMassDestructionPlugin.Log.LogInfo(Text($"[Shield] blast shield '{design.Name}' at {FxLocal.Vec(at)}, {shelter.Distance:F0} m from ground zero: {raised} of {design.Parts.Count} pieces") + (failed > 0 ? ", " + failed + " FAILED" : "") + Text($", {design.HalfWidth * 2f:F1} m wide, {design.Depth:F1} m deep and {design.Height:F1} m tall (the order shelters {order.ShieldHalfWidth * 2f:F1} m), turned {turn:F0} deg; it rises over {RiseSeconds:F1} s, stands until {strikeAt - order.ImpactTime:F1} s after the flash and sinks over {SinkSeconds:F1} s; file: {design.Source}"));
+                WeaponsOfMassDestructionPlugin.Log.LogInfo(Text($"[Shield] blast shield '{design.Name}' at {FxLocal.Vec(at)}, {shelter.Distance:F0} m from ground zero: {raised} of {design.Parts.Count} pieces") + (failed > 0 ? ", " + failed + " FAILED" : "") + Text($", {design.HalfWidth * 2f:F1} m wide, {design.Depth:F1} m deep and {design.Height:F1} m tall (the order shelters {order.ShieldHalfWidth * 2f:F1} m), turned {turn:F0} deg; it rises over {RiseSeconds:F1} s, stands until {sinkAt - order.ImpactTime:F1} s after the flash and sinks over {SinkSeconds:F1} s; file: {design.Source}"));
             }
             catch (Exception e) {
                 WeaponsOfMassDestructionPlugin.Log.LogWarning("[Shield] the blast shield could not be shown on this peer (" + e.GetType().Name + ": " + e.Message + "). What it shelters is not affected.");
@@ -312,7 +312,7 @@ namespace WeaponsOfMassDestruction
             try {
                 ZNet net = ZNet.instance;
                 // Removed after 300 s of real time, whatever the network clock says.
-                if (net == null || ZNetScene.instance == null || Time.realtimeSinceStartup - m_madeAt > 300f) { UnityEngine.Object.Destroy(gameObject); return; }
+                if (net == null || ZNetScene.instance == null || Time.realtimeSinceStartup - m_madeAt > BlastShield.MaxLife) { UnityEngine.Object.Destroy(gameObject); return; }
                 double now = RocketFlight.NetSeconds(net);
                 if (now >= m_sinkAt + m_sink) { UnityEngine.Object.Destroy(gameObject); return; }
                 float up;

@@ -563,7 +563,7 @@ namespace WeaponsOfMassDestruction
                     if ((object)zdo == null || (object)view == null) continue;
 
                     Vector3 pos = zdo.GetPosition();
-                    if (pos.y > 3000f || Protection.FlatSqr(pos, center) > storedSqr) continue;
+                    if (pos.y > BlastScan.InteriorHeight || Protection.FlatSqr(pos, center) > storedSqr) continue;
                     // Marks everything that passes the position cut as seen, whatever its kind.
                     // Something that is not a log, body or item is therefore never looked at
                     // again, and nothing is handled twice by this pass and NewLogsNow.
@@ -597,7 +597,7 @@ namespace WeaponsOfMassDestruction
                     float flat = Protection.Flat(pos, center);
                     // Vertically, only things within three radii of the centre height count. With
                     // R = 40, that is 120 m above or below.
-                    if (flat > reach || pos.y > 3000f || Mathf.Abs(pos.y - center.y) > 3f * m_plan.Radius)
+                    if (flat > reach || pos.y > BlastScan.InteriorHeight || Mathf.Abs(pos.y - center.y) > 3f * m_plan.Radius)
                         continue;
 
                     switch (thing.Kind)

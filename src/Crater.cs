@@ -19,7 +19,7 @@ namespace WeaponsOfMassDestruction
     public static class Crater
     {
         /// <summary>The vertex span of one zone.</summary>
-        internal const int MostTimesListed = 64;
+        internal const int ZoneSpan = 64;
 
         /// <summary>No crater reaches farther than this.</summary>
         private const double MaxReach = 512.0d;
@@ -878,9 +878,9 @@ namespace WeaponsOfMassDestruction
             // C#'s default unchecked context. Only the sampled vertices are seen; edits are caught
             // by the operation count and the revision instead.
             var sample = 17;
-            for (var y = 0; y <= MostTimesListed; y += 8)
+            for (var y = 0; y <= ZoneSpan; y += 8)
             {
-                for (var x = 0; x <= MostTimesListed; x += 8)
+                for (var x = 0; x <= ZoneSpan; x += 8)
                 {
                     sample = sample * 31 + map.GetHeight(x, y).GetHashCode();
                 }
@@ -1368,7 +1368,7 @@ namespace WeaponsOfMassDestruction
             }
 
             // QuickState 1 is QuickUnproven. A null QuickSave counts as on.
-            var run = new WriteRun { QuickState = TerrainAccess.QuickSave != false ? 1 : 0 };
+            var run = new WriteRun { QuickState = TerrainAccess.QuickSave != false ? WriteRun.QuickUnproven : WriteRun.QuickOff };
             var edits = new List<ITerrainEdit>();
             // Pass 0 takes zones whose heights change and pass 1 zones that only get paint. Every
             // height zone therefore comes before every paint-only zone, in the commit and in the
@@ -2487,8 +2487,8 @@ namespace WeaponsOfMassDestruction
                 var zoneZ = CraterProfile.ZoneOf(worldZ);
                 // These are zone-local indices. For zone index 2 on an axis, world 100 is 100 + 32
                 // - 2 × 64 = 4.
-                x = worldX + 32 - zoneX * MostTimesListed;
-                z = worldZ + 32 - zoneZ * MostTimesListed;
+                x = worldX + HalfZone - zoneX * ZoneSpan;
+                z = worldZ + HalfZone - zoneZ * ZoneSpan;
                 // The last zone's facts are kept, so runs of vertices in one zone skip the
                 // dictionary.
                 if (zoneX != lastZoneX || zoneZ != lastZoneZ)

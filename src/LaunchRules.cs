@@ -31,7 +31,7 @@ namespace WeaponsOfMassDestruction {
     public static float LoadedRadius(int nearSimulationDistance) {
       if (nearSimulationDistance <= 0) return 0f;
       // 64 per zone, so 3 zones loaded gives 192.
-      return (float)ZoneSize * nearSimulationDistance;
+      return ZoneSize * nearSimulationDistance;
     }
 
     public static float MinSafe(float blastRadius, float safeFactor) {
@@ -73,7 +73,7 @@ namespace WeaponsOfMassDestruction {
       // A safe factor under 1 counts as 1 here.
       float safeShare = 1f + (safeFactor > 1f ? safeFactor : 1f);
       float steps = (float)Math.Floor((double)(loadedRadius / safeShare * 2f));
-      float radius = (float)steps * 0.5f;
+      float radius = steps * 0.5f;
       float chosen = blastRadius < radius ? blastRadius : radius;
       // Steps down at most eight half-metres, to absorb float rounding at the edge.
       for (int guard = 0; guard < 8 && chosen >= MinBlastRadius && MaxRange(loadedRadius, chosen) < MinSafe(chosen, safeFactor); chosen -= 0.5f, guard++) {

@@ -131,13 +131,13 @@ namespace WeaponsOfMassDestruction
 			// 1.6 + 0.08 × 8.4 = 2.272 s.
 			m_tb = BurnShare * m_tu;
 			// The fall takes what the rise leaves, never under the shortest flight.
-			double relightSpan = flight - m_tu;
+			double fallSpan = flight - m_tu;
 			// Keeps the divisor of g2 away from zero.
-			if (relightSpan < MinFlightSeconds)
+			if (fallSpan < MinFlightSeconds)
 			{
-				relightSpan = MinFlightSeconds;
+				fallSpan = MinFlightSeconds;
 			}
-			m_tr = m_tu + RelightShare * relightSpan;
+			m_tr = m_tu + RelightShare * fallSpan;
 
 			// Ascent: a parabola that comes to rest at the peak at the end of the rise.
 			m_g1 = 2.0 * rise2 / (m_tu * m_tu);
@@ -147,7 +147,7 @@ namespace WeaponsOfMassDestruction
 
 			// Descent: constant acceleration from the peak, covering the drop in the
 			// time the upward leg left over.
-			m_g2 = 2.0 * drop / (relightSpan * relightSpan);
+			m_g2 = 2.0 * drop / (fallSpan * fallSpan);
 
 			// Throttle ramps between full and the coast setting; half an interval so
 			// neither ramp crosses an end of its span.
@@ -207,9 +207,9 @@ namespace WeaponsOfMassDestruction
 			// Horizontal progress follows a half-cosine, still at the pop and at the mark and
 			// fastest at mid-flight. For 1000 units in 10 s the top horizontal speed is 1000·π/20,
 			// about 157 u/s, at 5 s.
-			double util = Math.PI * t / m_flight;
-			double frac = 0.5 * (1.0 - Math.Cos(util));
-			double horiz = m_range * (Math.PI / (2.0 * m_flight)) * Math.Sin(util);
+			double angle = Math.PI * t / m_flight;
+			double frac = 0.5 * (1.0 - Math.Cos(angle));
+			double horiz = m_range * (Math.PI / (2.0 * m_flight)) * Math.Sin(angle);
 
 			FlightSample s = default(FlightSample);
 			// Boost runs before tb, coast from tb to tr, and burn after. Smooth saturates, so the

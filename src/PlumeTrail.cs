@@ -592,7 +592,7 @@ namespace WeaponsOfMassDestruction
             limit.multiplyDragByParticleVelocity = true;
 
             // Larger trails throw their particles faster.
-            float slowing = Mathf.Sqrt(Mathf.Max(SmokeLift, size / 6f));
+            float speedScale = Mathf.Sqrt(Mathf.Max(SmokeLift, size / 6f));
 
             if (kind == Kind.Wash)
             {
@@ -601,7 +601,7 @@ namespace WeaponsOfMassDestruction
                 shape.radius = nozzleRadius * 2f;
                 shape.radiusThickness = 0.3f;
                 shape.arc = 360f;
-                main.startSpeed = new ParticleSystem.MinMaxCurve(4f * slowing, 8f * slowing);
+                main.startSpeed = new ParticleSystem.MinMaxCurve(4f * speedScale, 8f * speedScale);
                 main.startLifetime = new ParticleSystem.MinMaxCurve(1.8f, 3.2f);
                 main.startSize = new ParticleSystem.MinMaxCurve(0.35f * size, BirthSize * size);
                 main.gravityModifier = new ParticleSystem.MinMaxCurve(-0.04f);
@@ -609,7 +609,7 @@ namespace WeaponsOfMassDestruction
                 main.maxParticles = DustCap;
 
                 // Larger plumes give dust with less drag, so it travels further.
-                limit.drag = new ParticleSystem.MinMaxCurve(0.5f / slowing);
+                limit.drag = new ParticleSystem.MinMaxCurve(0.5f / speedScale);
 
                 return;
             }
@@ -663,8 +663,8 @@ namespace WeaponsOfMassDestruction
                 shape.shapeType = ParticleSystemShapeType.Sphere;
                 shape.radius = nozzleRadius * 2f;
                 // Kept so Puff can rebuild its speeds scaled by distance.
-                puffThrow = slowing;
-                main.startSpeed = new ParticleSystem.MinMaxCurve(PuffThrowLow * slowing, PuffThrowHigh * slowing);
+                puffThrow = speedScale;
+                main.startSpeed = new ParticleSystem.MinMaxCurve(PuffThrowLow * speedScale, PuffThrowHigh * speedScale);
                 main.startSize = new ParticleSystem.MinMaxCurve(0.7f * trailSize, trailSize);
                 main.startColor = new ParticleSystem.MinMaxGradient(Looks[BoostLook].Dark, Looks[BoostLook].Light);
                 main.maxParticles = PuffCap;
@@ -709,14 +709,14 @@ namespace WeaponsOfMassDestruction
                 return null;
             }
 
-            float slowing = Mathf.Sqrt(Mathf.Max(SmokeLift, size / 6f));
+            float speedScale = Mathf.Sqrt(Mathf.Max(SmokeLift, size / 6f));
 
             float fireWidth = 2f * nozzleRadius;
 
             ParticleSystem.MainModule main = system.main;
             MakeHoldable(main);
             main.simulationSpace = ParticleSystemSimulationSpace.World;
-            main.startSpeed = new ParticleSystem.MinMaxCurve(6f * slowing, 12f * slowing);
+            main.startSpeed = new ParticleSystem.MinMaxCurve(6f * speedScale, 12f * speedScale);
             main.startLifetime = new ParticleSystem.MinMaxCurve(0.3f, 0.5f);
             main.startSize = new ParticleSystem.MinMaxCurve(0.9f * fireWidth, 1.5f * fireWidth);
             // Negative, so the flame rises.

@@ -64,8 +64,8 @@ namespace WeaponsOfMassDestruction
 
             // Any count of two or more gives exactly four heads. Zero, one or a negative count
             // gives one.
-            bool atFeet = trolls >= 2;
-            int heads = atFeet ? 4 : 1;
+            bool stack = trolls >= 2;
+            int heads = stack ? 4 : 1;
             // A times that is NaN, infinite or outside (0.1, 20) falls back to 1, which gives
             // FigureHeight, 0.5 m.
             float height = FigureHeight * (FxLocal.IsFinite(times) && times > 0.1f && times < 20f ? times : 1f);
@@ -160,7 +160,7 @@ namespace WeaponsOfMassDestruction
                 {
                     // Formation spacing is a fixed fraction of his real height, so the stack keeps
                     // its shape whatever height he is shown at.
-                    float unit = first.Height / 10.49f;
+                    float unit = first.Height / TrollStackRules.TrollReal;
                     for (int k = 0; k < heads; k++)
                     {
                         // The holder's children are exactly the stack members, made in order k, so

@@ -41,8 +41,8 @@ namespace WeaponsOfMassDestruction
             if (float.IsNaN(drop) || float.IsInfinity(drop)) return LandRunLeast;
             // The drop is floored at LandDropLeast and scaled by ArrivalDistance over
             // ArrivalHeight, then the result is held between 100 and 2500.
-            float aFifth = Math.Max(drop, LandDropLeast) * TitanRules.ArrivalDistance / TitanRules.ArrivalHeight;
-            return Math.Max(LandRunLeast, Math.Min(LandRunMost, aFifth));
+            float run = Math.Max(drop, LandDropLeast) * TitanRules.ArrivalDistance / TitanRules.ArrivalHeight;
+            return Math.Max(LandRunLeast, Math.Min(LandRunMost, run));
         }
 
         // how high it is `seconds` into climbing a wall `rise` tall
@@ -161,14 +161,14 @@ namespace WeaponsOfMassDestruction
             // The floor is 80 above the ground, or 300 when the ground is unknown. It is capped at
             // the 2900 ceiling, so ground above that still gives 2900.
             float lowest = float.IsNaN(groundUnder) || float.IsInfinity(groundUnder) ? 300f : groundUnder + AboveGround;
-            float highest = 2900f;
+            float highest = TitanRules.MaxOrbitHeight;
             return Math.Max(Math.Min(lowest, highest), Math.Min(start, highest));
         }
         // the height it flies at: the asked height within bounds, but never lower than clear of the ground under it
         public static float FlyingHeight(float orbitHeight, float groundUnder)
         {
             // Unlike in HeldHeight, the ground floor here is not capped at 2900.
-            float ceiling = float.IsNaN(orbitHeight) ? 400f : Math.Max(300f, Math.Min(2900f, orbitHeight));
+            float ceiling = float.IsNaN(orbitHeight) ? TitanRules.DefaultOrbitHeight : Math.Max(TitanRules.MinOrbitHeight, Math.Min(TitanRules.MaxOrbitHeight, orbitHeight));
             if (!float.IsNaN(groundUnder) && !float.IsInfinity(groundUnder))
                 return Math.Max(ceiling, groundUnder + AboveGround);
             return ceiling;

@@ -217,13 +217,13 @@ internal static class TitanStrike
             blast = Mathf.Min(blast, LaunchRules.LoadedRadius(Targeting.NearZones()));
          }
 
-         float day = 3.4f;
+         float strikeSeconds = BeamRules.StrikeSeconds;
          BeamFx.ReadLength();
 
          order = new LaunchOrder
          {
             Pad = mouth, Target = ground,
-            StartTime = start, PadHold = 0f, FlightTime = day, Apex = 0f,
+            StartTime = start, PadHold = 0f, FlightTime = strikeSeconds, Apex = 0f,
             BlastRadius = blast,
             Shooter = shooter != null ? shooter.GetPlayerID() : 0L,
             Softness = 0.35f, CoastFlame = 0.35f, Scale = 1f, Trolls = 1f,
@@ -237,7 +237,7 @@ internal static class TitanStrike
          // BeamUnderWay rests on BeamRules.ChargeDone.
          Track(OrbitShot.Beam, order.StartTime + BeamRules.ChargeDone);
 
-         WeaponsOfMassDestructionPlugin.Log.LogInfo(Text($"[Strike] beam from his mouth at {Vec(mouth)} straight down onto {Vec(ground)} ({surface}), {mouth.y - ground.y:F0} m down: blast {blast:F0} m, the pit and broken plates, the flash in {day:F1} s, cluster {cluster:X}"));
+         WeaponsOfMassDestructionPlugin.Log.LogInfo(Text($"[Strike] beam from his mouth at {Vec(mouth)} straight down onto {Vec(ground)} ({surface}), {mouth.y - ground.y:F0} m down: blast {blast:F0} m, the pit and broken plates, the flash in {strikeSeconds:F1} s, cluster {cluster:X}"));
 
          return true;
       }

@@ -35,9 +35,9 @@ namespace WeaponsOfMassDestruction {
             if (until <= ScreamLead) {
                 double since = ScreamLead - until;
                 double rise = Ramp(since / OpenSeconds);
-                double artery = ScreamJaw * rise
+                double scream = ScreamJaw * rise
                               + ShakeDegrees * rise * Math.Sin((2.0 * Math.PI * ShakeHertz) * since);
-                jaw = Math.Max(jaw, artery);
+                jaw = Math.Max(jaw, scream);
             }
             // The loudest scream is 38 + 5 = 43 degrees, under the 45-degree cap.
             return Math.Max(0.0, Math.Min(MostJaw, jaw));
