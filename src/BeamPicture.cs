@@ -1073,7 +1073,7 @@ internal sealed class BeamPicture : MonoBehaviour
         // Ground samples lie at GroundShares times this distance, so a distance in metres divided
         // by it becomes a share along a spoke. The 1 m floor keeps a tiny radius from dividing by
         // zero.
-        float floorSpeed = Mathf.Max(1f, SparkBurstSpeed * m_radius);
+        float spokeUnit = Mathf.Max(1f, SparkBurstSpeed * m_radius);
         for (int i = 0; i < ArcPoints; i++)
         {
             double reach, way;
@@ -1095,7 +1095,7 @@ internal sealed class BeamPicture : MonoBehaviour
                 Vector3 at = m_ground + new Vector3(Mathf.Cos(sway), 0f, Mathf.Sin(sway)) * pole;
                 // The arc sits 1.8 m above the sampled ground, plus 0..0.72 m from the point's
                 // lift (60 × 0..0.012).
-                at.y = FloorAt(sway, pole / floorSpeed) + ArcGroundLift + 60f * (arc.Lift[i] - 1.015f);
+                at.y = FloorAt(sway, pole / spokeUnit) + ArcGroundLift + 60f * (arc.Lift[i] - 1.015f);
                 m_arcAt[i] = at;
             }
         }
@@ -1131,16 +1131,16 @@ internal sealed class BeamPicture : MonoBehaviour
             // The angle is measured down from the crown: 0° is a point at the top and 90° a ring
             // at the dome's foot.
             double angle = way * Math.PI / 180d;
-            float at = radial * (float)Math.Sin(angle);
-            float outward = radial * (float)Math.Cos(angle);
+            float ringRadius = radial * (float)Math.Sin(angle);
+            float height = radial * (float)Math.Cos(angle);
 
             for (int p = 0; p < RipplePoints; p++)
             {
                 float slice = p * (Mathf.PI * 2f / RipplePoints);
                 m_rippleAt[p] = new Vector3(
-                    m_ground.x + Mathf.Cos(slice) * at,
-                    m_ground.y + outward,
-                    m_ground.z + Mathf.Sin(slice) * at);
+                    m_ground.x + Mathf.Cos(slice) * ringRadius,
+                    m_ground.y + height,
+                    m_ground.z + Mathf.Sin(slice) * ringRadius);
             }
             wave.SetPositions(m_rippleAt);
             // The outermost wave is drawn wider, at 5.5% of the dome against 3.5%, and thins as it
@@ -1466,11 +1466,11 @@ internal sealed class BeamPicture : MonoBehaviour
             FxLocal.SetRolloff(src, 0.6f * m_radius, 2500f);
             src.dopplerLevel = 0f;
         }
-        foreach (ZSFX preload in burst.GetComponentsInChildren<ZSFX>(true))
+        foreach (ZSFX sfx in burst.GetComponentsInChildren<ZSFX>(true))
         {
-            preload.m_minPitch = pitch;
-            preload.m_maxPitch = pitch * 1.1f;
-            preload.m_maxConcurrentSources = 0;
+            sfx.m_minPitch = pitch;
+            sfx.m_maxPitch = pitch * 1.1f;
+            sfx.m_maxConcurrentSources = 0;
         }
 
         FxLocal.Activate(holder);
@@ -1507,13 +1507,13 @@ internal sealed class BeamPicture : MonoBehaviour
             FxLocal.SetRolloff(src, 0.5f * m_radius, 1800f);
             src.dopplerLevel = 0f;
         }
-        foreach (ZSFX preload in stroke.GetComponentsInChildren<ZSFX>(true))
+        foreach (ZSFX sfx in stroke.GetComponentsInChildren<ZSFX>(true))
         {
-            preload.m_minPitch = 0.7f;
-            preload.m_maxPitch = 0.85f;
-            preload.m_minVol = 0.55f;
-            preload.m_maxVol = 0.65f;
-            preload.m_maxConcurrentSources = 0;
+            sfx.m_minPitch = 0.7f;
+            sfx.m_maxPitch = 0.85f;
+            sfx.m_minVol = 0.55f;
+            sfx.m_maxVol = 0.65f;
+            sfx.m_maxConcurrentSources = 0;
         }
 
         FxLocal.Activate(holder);
@@ -1682,7 +1682,7 @@ internal sealed class BeamPicture : MonoBehaviour
         {
             // 110 is SmokePuffs. Each puff takes its own slot round the circle, shifted by up to
             // 0.8 of a slot.
-            m_theta[i] = (i + 0.8f * (float)m_random.NextDouble()) / 110f * Mathf.PI * 2f;
+            m_theta[i] = (i + 0.8f * (float)m_random.NextDouble()) / SmokePuffs * Mathf.PI * 2f;
             // 0.55..1.05 of the smoke's radius, so a few puffs sit just past it.
             m_depth[i] = 0.55f + 0.5f * (float)m_random.NextDouble();   // how much of the smoke's radius it's on
             m_size[i] = Mathf.Lerp(SmokeSizeLow, SmokeSizeHigh, (float)m_random.NextDouble());
@@ -1695,13 +1695,13 @@ internal sealed class BeamPicture : MonoBehaviour
         // The ground along each spoke, sampled once.
         m_groundHeights = new float[GroundWays, GroundShares.Length];
         // The spokes reach 1.3 × 1.35 × radius, which is 351 m for a 200 m blast.
-        float burstSpeed = SparkBurstSpeed * m_radius;
+        float spokeUnit = SparkBurstSpeed * m_radius;
         for (int way = 0; way < GroundWays; way++)
         {
             float about = way * Mathf.PI * 2f / GroundWays;
             for (int share = 0; share < GroundShares.Length; share++)
             {
-                Vector3 spot = m_ground + new Vector3(Mathf.Cos(about), 0f, Mathf.Sin(about)) * (GroundShares[share] * burstSpeed);
+                Vector3 spot = m_ground + new Vector3(Mathf.Cos(about), 0f, Mathf.Sin(about)) * (GroundShares[share] * spokeUnit);
                 // The samples are taken once, and no sample is lower than 30 m.
                 m_groundHeights[way, share] = Mathf.Max(GroundAt(spot, m_ground.y), 30f);
             }
@@ -1724,7 +1724,7 @@ internal sealed class BeamPicture : MonoBehaviour
         if (count <= 0) return;
 
         float radius = (float)BeamRules.SmokeRadius(since, m_radius);
-        float burstSpeed = SparkBurstSpeed * m_radius;
+        float spokeUnit = SparkBurstSpeed * m_radius;
         float last = 32f;
         float inSeconds = Mathf.Clamp01(since / 0.5f);
         // Full until 19.2 s, then fading to nothing at 32 s.
@@ -1738,7 +1738,7 @@ internal sealed class BeamPicture : MonoBehaviour
             float localRadius = radius * m_depth[i];
             Vector3 outward = new Vector3(Mathf.Cos(m_theta[i]), 0f, Mathf.Sin(m_theta[i]));
             // A distance in metres divided by the spokes' unit gives a share along them.
-            float floor = FloorAt(m_theta[i], localRadius / Mathf.Max(1f, burstSpeed));
+            float floor = FloorAt(m_theta[i], localRadius / Mathf.Max(1f, spokeUnit));
             Vector3 at = new Vector3(m_ground.x, 0f, m_ground.z) + outward * localRadius;
             at.y = floor + m_height[i] * m_radius + rise * m_depth[i];
 

@@ -1,7 +1,7 @@
 namespace WeaponsOfMassDestruction
 {
     /// <summary>
-    /// Nothing is the first value, so it is the default of BlastBand.
+    /// None is the first value, so it is the default of BlastBand.
     /// </summary>
     public enum BlastBand
     {

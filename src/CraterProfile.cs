@@ -164,7 +164,7 @@ namespace WeaponsOfMassDestruction
             double bombRadius = Math.Min((double)blastRadius, MaxBlastRadius);
             // Example: a 100 m blast reaches 91 m, and any blast of 520 m or more reaches 511 m.
             // Blasts under 29 m fall below TerraceLeastField and give no terraces.
-            double reach = Math.Min(bombRadius - 9.0, 511.0);
+            double reach = Math.Min(bombRadius - TerraceEdgeMargin, 511.0);
             double deep = IsNumber(depth) && depth > 0f ? Math.Min(depth, DigLimit) : 0.0;
             if (!(deep > 0.0) || !(reach >= TerraceLeastField)) return default(CraterShape);
 
@@ -185,7 +185,7 @@ namespace WeaponsOfMassDestruction
             double bombRadius = Math.Min((double)blastRadius, MaxBlastRadius);
             // Must stay the same formula as in MakeTerraces. A positive depth is never cut to zero
             // there, because DigLimit is at least MaxLevel.
-            double reach = Math.Min(bombRadius - 9.0, 511.0);
+            double reach = Math.Min(bombRadius - TerraceEdgeMargin, 511.0);
             return reach >= TerraceLeastField ? reach : 0.0;
         }
 
@@ -407,7 +407,7 @@ namespace WeaponsOfMassDestruction
         {
             if (distance <= shape.OuterRadius) return 1.0;
 
-            double span = 1.6 * shape.LipRadius - shape.OuterRadius;
+            double span = DirtEdgeFactor * shape.LipRadius - shape.OuterRadius;
             if (distance >= shape.OuterRadius + span) return 0.0;
 
             // The edge is in 0.25..1 and divides the fade, so dirt ends somewhere between a

@@ -125,7 +125,7 @@ namespace WeaponsOfMassDestruction
         // tau is a divisor in the timing curves, so it is kept at 0.1 or more.
         cloud.m_tau = Mathf.Max(0.1f, tau);
         cloud.m_seconds = MushroomRules.Seconds(Settings.CloudSeconds != null
-          ? Settings.CloudSeconds.Value : 75f);
+          ? Settings.CloudSeconds.Value : MushroomRules.DefaultSeconds);
         cloud.m_riseFrom = riseFrom;
         cloud.m_riseHeight = riseHeight;
         cloud.m_riseSeconds = riseSeconds;
@@ -134,7 +134,7 @@ namespace WeaponsOfMassDestruction
         cloud.m_wind = Wind();
         // 444 is the full cloud that MakePuffs splits its parts from; less room gives a smaller
         // cloud with the same proportions.
-        int count = Math.Min(444, room);
+        int count = Math.Min(MushroomRules.Puffs, room);
         if (!cloud.Build(template, count, out string problem))
         {
           UnityEngine.Object.Destroy(host);
@@ -144,7 +144,7 @@ namespace WeaponsOfMassDestruction
         // Only a built cloud is counted, so a failed Build takes no room from later clouds.
         s_live.Add(cloud);
         note = "on (" + cloud.m_puffs.Length + " puffs"
-          + (count < 444 ? ", fewer: other clouds are in the sky" : "")
+          + (count < MushroomRules.Puffs ? ", fewer: other clouds are in the sky" : "")
           + ", the cap " + FxLocal.Num((float)MushroomRules.CapRadius(cloud.m_seconds, look, cloud.m_tau) * 2f, 0) + " m across in the end, hangs "
           + FxLocal.Num(cloud.m_seconds, 0) + " s, no fog, wind " + FxLocal.Num(cloud.m_wind.magnitude, 1) + " m/s)";
         return true;
@@ -232,7 +232,7 @@ namespace WeaponsOfMassDestruction
       if (m_material.HasProperty("_SkyMask"))
         m_material.SetFloat("_SkyMask", 0f);
       if (m_material.HasProperty("_CameraFadeFactor"))
-        m_material.SetFloat("_CameraFadeFactor", 0.025f);
+        m_material.SetFloat("_CameraFadeFactor", 1f / NearFade);
       renderer.sharedMaterial = m_material;
       renderer.sortMode = ParticleSystemSortMode.Distance;
       renderer.maxParticleSize = MostOnScreen;
@@ -281,13 +281,13 @@ namespace WeaponsOfMassDestruction
       // At the full 444 the parts are 206 cap, 60 crown, 84 stem, 66 base and 28 collar. At 150
       // they come to 70, 20, 28, 22 and 10.
       float scale = count / 444f;
-      int cap = Mathf.RoundToInt(206 * scale);
-      int rim = Mathf.RoundToInt(60 * scale);
-      int stem = Mathf.RoundToInt(84 * scale);
-      int rope = Mathf.RoundToInt(66 * scale);
+      int cap = Mathf.RoundToInt(MushroomRules.CapPuffs * scale);
+      int crown = Mathf.RoundToInt(MushroomRules.CrownPuffs * scale);
+      int stem = Mathf.RoundToInt(MushroomRules.StemPuffs * scale);
+      int foot = Mathf.RoundToInt(MushroomRules.BasePuffs * scale);
       // The collar takes whatever is left, so rounding in the four parts above changes only the
       // collar count.
-      int dust = Math.Max(0, count - cap - rim - stem - rope);
+      int collar = Math.Max(0, count - cap - crown - stem - foot);
       var rng = new System.Random(Environment.TickCount);
       float R(float a, float z) { return a + (float)rng.NextDouble() * (z - a); }
       var list = new Puff[count];
@@ -307,7 +307,7 @@ namespace WeaponsOfMassDestruction
           Phase = R(0f, 360f)
         };
       }
-      for (int k = 0; k < rim && n < count; k++)
+      for (int k = 0; k < crown && n < count; k++)
         list[n++] = new Puff
         {
           Part = Part.Crown, Theta = R(0f, Mathf.PI * 2f), Depth = Mathf.Sqrt(R(0f, 1f)),
@@ -321,17 +321,17 @@ namespace WeaponsOfMassDestruction
           Size = R(StemSizeLow, StemSizeHigh), Phase = (k + R(0f, 1f)) / Math.Max(1, stem),
           Spin = R(-10f, 10f), Alpha = R(0.75f, 1f)
         };
-      for (int k = 0; k < rope && n < count; k++)
+      for (int k = 0; k < foot && n < count; k++)
         list[n++] = new Puff
         {
-          Part = Part.Base, Theta = (k + R(0f, 1f)) / Math.Max(1, rope) * Mathf.PI * 2f,
+          Part = Part.Base, Theta = (k + R(0f, 1f)) / Math.Max(1, foot) * Mathf.PI * 2f,
           Depth = R(BaseAlpha, 1.05f), Size = R(BaseSizeLow, BaseSizeHigh),
           Height = R(0.02f, 0.1f), Spin = R(-5f, 5f), Alpha = R(0.7f, 1f), Phase = R(0f, 360f)
         };
-      for (int k = 0; k < dust && n < count; k++)
+      for (int k = 0; k < collar && n < count; k++)
         list[n++] = new Puff
         {
-          Part = Part.Collar, Theta = (k + R(0f, 0.6f)) / Math.Max(1, dust) * Mathf.PI * 2f,
+          Part = Part.Collar, Theta = (k + R(0f, 0.6f)) / Math.Max(1, collar) * Mathf.PI * 2f,
           Depth = R(MostOnScreen, 1.1f), Size = R(CollarSizeLow, CollarSizeHigh),
           Height = R(-0.03f, 0.03f), Spin = R(-8f, 8f), Alpha = R(0.7f, 1f),
           Phase = R(0f, 360f)

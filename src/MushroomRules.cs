@@ -87,7 +87,7 @@ namespace WeaponsOfMassDestruction {
     public static double Roll(double t, double tau) {
       if (!(t > 0.0) || !(tau > 0.0)) return 0.0;
       double rate = RollSlows * tau;
-      return 0.5 / tau * RollSlows * tau * (1.0 - Math.Exp(-t / rate));
+      return RollRate / tau * RollSlows * tau * (1.0 - Math.Exp(-t / rate));
     }
 
     /// <summary>

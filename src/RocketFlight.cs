@@ -98,9 +98,9 @@ namespace WeaponsOfMassDestruction
             s_live.RemoveAt(i);
             continue;
           }
-          if (flight.IsOverdue(out string extinguished))
+          if (flight.IsOverdue(out string why))
           {
-            flight.Abort(extinguished);
+            flight.Abort(why);
           }
         }
         // The barrels of a stack that came apart fly on as flights of their own.
@@ -828,7 +828,7 @@ namespace WeaponsOfMassDestruction
       try
       {
         List<TrollMouth> mouths = new List<TrollMouth>();
-        List<Transform> ears = new List<Transform>();
+        List<Transform> heads = new List<Transform>();
         if (m_order.Shot == OrbitShot.Gun)
         {
           m_mouths = new TrollMouth[0];
@@ -843,7 +843,7 @@ namespace WeaponsOfMassDestruction
             {
               continue;
             }
-            ears.Add(member.Head);
+            heads.Add(member.Head);
             TrollMouth mouth = TrollMouth.Of(member);
             if (mouth != null)
             {
@@ -853,7 +853,7 @@ namespace WeaponsOfMassDestruction
         }
         else if (model.Head != null)
         {
-          ears.Add(model.Head);
+          heads.Add(model.Head);
           TrollMouth mouth = TrollMouth.Of(model);
           if (mouth != null)
           {
@@ -861,7 +861,7 @@ namespace WeaponsOfMassDestruction
           }
         }
         m_mouths = mouths.ToArray();
-        m_heads = ears.ToArray();
+        m_heads = heads.ToArray();
       }
       catch (Exception error)
       {
@@ -881,11 +881,11 @@ namespace WeaponsOfMassDestruction
         return;
       }
       // A drop from orbit roars no earlier than OrbitRoarAt, even if it lifts off sooner.
-      float ringTuner = m_orbit ? Mathf.Max(PathLiftOff, OrbitRoarAt) : PathLiftOff;
+      float roarAt = m_orbit ? Mathf.Max(PathLiftOff, OrbitRoarAt) : PathLiftOff;
       double from = m_elapsed;
       double to = PathImpactTime;
       double jaw = TrollVoiceRules.JawDegrees(
-        from, ringTuner, PathRelight, to);
+        from, roarAt, PathRelight, to);
       foreach (TrollMouth mouth in m_mouths)
       {
         mouth.Open(jaw);
@@ -896,7 +896,7 @@ namespace WeaponsOfMassDestruction
       double previous = m_voiceClock;
       m_voiceClock = from;
       bool heard = m_cam != null;
-      if (TrollVoiceRules.Crossed(previous, from, ringTuner)
+      if (TrollVoiceRules.Crossed(previous, from, roarAt)
         || (!m_stack && TrollVoiceRules.Crossed(previous, from, PathRelight)))
       {
         for (int i = 0; i < m_heads.Length; i++)

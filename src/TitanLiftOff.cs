@@ -184,7 +184,7 @@ namespace WeaponsOfMassDestruction
             m_material = new Material(renderer.sharedMaterial) { name = "WMD_TitanLiftOff" };
             if (m_material.HasProperty("_FejdFog")) m_material.SetFloat("_FejdFog", 0f);
             if (m_material.HasProperty("_SkyMask")) m_material.SetFloat("_SkyMask", 0f);
-            if (m_material.HasProperty("_CameraFadeFactor")) m_material.SetFloat("_CameraFadeFactor", 1f / 30f);
+            if (m_material.HasProperty("_CameraFadeFactor")) m_material.SetFloat("_CameraFadeFactor", 1f / NearFade);
             renderer.sharedMaterial = m_material;
             renderer.sortMode = ParticleSystemSortMode.Distance;
             // No billow may cover more than 90% of the view's height when the camera is inside the

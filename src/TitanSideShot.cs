@@ -159,7 +159,7 @@ namespace WeaponsOfMassDestruction
             m_camera.enabled = false;
             m_camera.targetTexture = m_picture;
             m_camera.rect = new Rect(0f, 0f, 1f, 1f);
-            m_camera.depth = -10f;
+            m_camera.depth = CameraDepth;
             m_camera.clearFlags = main.clearFlags;
             m_camera.backgroundColor = main.backgroundColor;
             m_camera.cullingMask = main.cullingMask;
@@ -230,7 +230,7 @@ namespace WeaponsOfMassDestruction
             int spots = 0;
             string firstStop = null;
             float side = 0f;
-            float up = soles.y;
+            float floor = soles.y;
             Vector3 at = Vector3.zero;
             // Heights go lowest first, and at each height all six sides are tried before going
             // higher; the first clear spot wins.
@@ -249,7 +249,7 @@ namespace WeaponsOfMassDestruction
                         found = true;
                         at = spot;
                         side = Sides[i];
-                        up = Mathf.Max(ground, under);
+                        floor = Mathf.Max(ground, under);
                         break;
                     }
 
@@ -266,17 +266,17 @@ namespace WeaponsOfMassDestruction
                     Heights[Heights.Length - 1], out under);
                 float ground;
                 InTheWay(at, soles, mask, out ground);
-                up = Mathf.Max(ground, under);
+                floor = Mathf.Max(ground, under);
             }
 
             m_at = at;
-            m_floor = up;
+            m_floor = floor;
             m_fromMiddle = at - center;
             transform.position = m_at;
 
             // Turns within ±90° (0, ±35) are his right side, the rest his left.
             m_note = Text(
-                $"rides with him {distance:0} m to his {(Mathf.Abs(side) <= 90f ? "right" : "left")} ({RoundToFront:0} deg toward his front{(side == 0f || side == 180f ? "" : Text($", {side:0} deg round"))}), from {m_at.y - soles.y:0} m over his soles and {m_at.y - up:0} m over what stands under it; ")
+                $"rides with him {distance:0} m to his {(Mathf.Abs(side) <= 90f ? "right" : "left")} ({RoundToFront:0} deg toward his front{(side == 0f || side == 180f ? "" : Text($", {side:0} deg round"))}), from {m_at.y - soles.y:0} m over his soles and {m_at.y - floor:0} m over what stands under it; ")
                 + (found
                     ? Text($"nothing in its way ({spots} spot(s) looked at)")
                     : Text($"NOTHING clear in {spots} spot(s) (the first: {firstStop}): the highest taken"));
@@ -322,7 +322,7 @@ namespace WeaponsOfMassDestruction
                 // A hit less than 4 m under the camera, or above it, means the spot is inside or
                 // under something. RaycastAll returns hits in no set order, so the first such hit
                 // is kept and the highest lower hit is searched for.
-                if (top > at.y - 4f)
+                if (top > at.y - ClearUnder)
                     over = over ?? "at the camera: " + NameOf(col);
                 else if (top > under)
                     under = top;
@@ -338,7 +338,7 @@ namespace WeaponsOfMassDestruction
                 // 18 m and 34 m over the soles stand for his middle and head. Each line ends short
                 // of that point so his body is not met.
                 Vector3 to = soles + Vector3.up * (i == 0 ? 18f : 34f) - at;
-                float far = to.magnitude - RoundToFront;
+                float far = to.magnitude - NearHim;
                 if (far <= NearClip)
                     continue;
                 RaycastHit[] along = Physics.RaycastAll(at, to.normalized, far, mask,

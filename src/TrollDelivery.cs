@@ -372,10 +372,10 @@ public sealed class TrollDelivery : MonoBehaviour
                     m_model.HasBody ? "a rocket (no head to turn)" : "a flame without a body";
                 m_look += Text($" of {m_length:F1} m")
                         + (m_plume != null ? "" : ", NO plume");
-                float share = Settings.CameraShake != null ? Settings.CameraShake.Value : 1f;
+                float setting = Settings.CameraShake != null ? Settings.CameraShake.Value : 1f;
                 // The carrier never drops under 0.6. With the preference at 1 it is 0.7. At 0.125
                 // the cube root is 0.5, which gives 0.35, so 0.6 is used.
-                m_carrier = Mathf.Max(ShakeCarrierMin, BurnShake * Mathf.Pow(Mathf.Max(0f, share), 1f / 3f));
+                m_carrier = Mathf.Max(ShakeCarrierMin, BurnShake * Mathf.Pow(Mathf.Max(0f, setting), 1f / 3f));
             }
             catch (Exception oops)
             {
@@ -437,11 +437,11 @@ public sealed class TrollDelivery : MonoBehaviour
         Vector3 headUp = Vector3.up * forward - m_heading * up;
 
         // Along the straight from the entry point to the spot, at the sample's height.
-        Vector3 noseAt = m_from + (m_order.Spot - m_from) * sample.Fraction;
-        noseAt.y = sample.Height;
+        Vector3 middle = m_from + (m_order.Spot - m_from) * sample.Fraction;
+        middle.y = sample.Height;
 
         ((Component)m_model).transform.SetPositionAndRotation(
-            noseAt - nose * (m_length * 0.5f), Quaternion.LookRotation(nose, headUp));
+            middle - nose * (m_length * 0.5f), Quaternion.LookRotation(nose, headUp));
     }
 
     /// <summary>Turns the head towards the aim, at the turn's own pace.</summary>
@@ -455,8 +455,8 @@ public sealed class TrollDelivery : MonoBehaviour
         if (!(look > 0f)) { head.localRotation = m_model.HeadPosed; return; }
 
         // The resting pose of the head in world space.
-        Transform up = head.parent;
-        Quaternion uprightHead = (up != null ? up.rotation : Quaternion.identity) * m_model.HeadPosed;
+        Transform parent = head.parent;
+        Quaternion uprightHead = (parent != null ? parent.rotation : Quaternion.identity) * m_model.HeadPosed;
         Vector3 toPeer = LookedAt() - head.position;
         // Under 0.1 m the direction to the peer has no meaning, so the head rests.
         if (toPeer.sqrMagnitude < 0.01f) { head.rotation = uprightHead; return; }
@@ -551,10 +551,10 @@ public sealed class TrollDelivery : MonoBehaviour
     /// shaking turned off, and at most 1.2 right at hand, scaled by the preference.</summary>
     float ShakeScale()
     {
-        float share = Settings.CameraShake != null ? Settings.CameraShake.Value : 1f;
+        float setting = Settings.CameraShake != null ? Settings.CameraShake.Value : 1f;
         GameCamera camera = GameCamera.instance;
         // Written with ! so a NaN preference also counts as off.
-        if (!(share > 0.001f) || camera == null || m_model == null || m_model.Nozzle == null) return 0f;
+        if (!(setting > 0.001f) || camera == null || m_model == null || m_model.Nozzle == null) return 0f;
 
         // By the size the picture is shown at.
         float size = BigNuke.Shown(m_order.Scale);
@@ -566,7 +566,7 @@ public sealed class TrollDelivery : MonoBehaviour
         if (!(strength > 0f)) return 0f;
         strength = Mathf.Min(strength, 1.2f);
         // The preference goes in as a cube root: 0.5 gives about 0.79.
-        return strength * Mathf.Pow(share, 1f / 3f);
+        return strength * Mathf.Pow(setting, 1f / 3f);
     }
 
     /// <summary>The touchdown burst and blow, only where the picture is shown and the
