@@ -305,7 +305,7 @@ namespace WeaponsOfMassDestruction
                 // or not that one succeeded.
                 if (_bigStaff != null)
                 {
-                    if (StaffTroll.Attach(_bigStaff, StackFigureTimes, 4, out string bigMessage)) WeaponsOfMassDestructionPlugin.Log.LogInfo("[Content] the big staff: " + bigMessage);
+                    if (StaffTroll.Attach(_bigStaff, StackFigureTimes, TrollStackRules.Count, out string bigMessage)) WeaponsOfMassDestructionPlugin.Log.LogInfo("[Content] the big staff: " + bigMessage);
                     else WeaponsOfMassDestructionPlugin.Log.LogWarning("[Content] the big staff: " + bigMessage);
                 }
             }
@@ -345,13 +345,12 @@ namespace WeaponsOfMassDestruction
             try
             {
                 // Requirements have zero amount per level, matching m_maxQuality 1.
-                CustomItem entity = new CustomItem(staff, false, new ItemConfig
+                return new CustomItem(staff, false, new ItemConfig
                 {
                     CraftingStation = CraftingStations.GaldrTable,
                     MinStationLevel = 1,
                     Requirements = new RequirementConfig[] { new RequirementConfig("TrollHide", 10, 0, true), new RequirementConfig("Eitr", 20, 0, true), new RequirementConfig("SurtlingCore", 10, 0, true), new RequirementConfig("BlackCore", 1, 0, true) }
                 });
-                return entity;
             }
             catch (Exception ex)
             {

@@ -93,10 +93,9 @@ namespace WeaponsOfMassDestruction
                     // Counts as success: a staff exists on the spot, only it does not stand.
                     return true;
                 }
-                long worldSession = WorldSession();
                 // The mark holds this world's session, so a staff saved standing and loaded in a
                 // later session no longer matches and falls over.
-                view.GetZDO().Set(s_standsKey, worldSession);
+                view.GetZDO().Set(s_standsKey, WorldSession());
                 sentry.Begin();
                 sentry.TakeUp();
                 note = string.Format(CultureInfo.InvariantCulture,
@@ -209,10 +208,10 @@ namespace WeaponsOfMassDestruction
         private bool Stands()
         {
             if (m_view == null || !m_view.IsValid()) { return false; }
-            long has_record = m_view.GetZDO().GetLong(s_standsKey, 0L);
+            long markedSession = m_view.GetZDO().GetLong(s_standsKey, 0L);
             // Zero never counts as standing, even when WorldSession also returns zero for lack of
             // a network.
-            return has_record != 0L && has_record == WorldSession();
+            return markedSession != 0L && markedSession == WorldSession();
         }
         private void TakeUp()
         {

@@ -903,7 +903,7 @@ namespace WeaponsOfMassDestruction
             // Places leave the queue from the front, in the order they were doomed.
             Location location = s_pending[0];
             s_pending.RemoveAt(0);
-            long at = BlastPerf.Start();
+            long started = BlastPerf.Start();
             try
             {
                 // The place hangs under its proxy, and the proxy's ZNetView is what gets
@@ -940,7 +940,7 @@ namespace WeaponsOfMassDestruction
                 s_queueFailed++;
                 LogRemoveFailure(e);
             }
-            BlastPerf.Note("place " + (location != null ? PrefabName(location.name) : "?"), at);
+            BlastPerf.Note("place " + (location != null ? PrefabName(location.name) : "?"), started);
             // True tells the caller that places remain for a later frame.
             if (s_pending.Count > 0)
             {

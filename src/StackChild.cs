@@ -320,9 +320,9 @@ namespace WeaponsOfMassDestruction
             if (m_model.Visual != null)
             {
                 // Before the split the roll is zero; it grows only from the split on.
-                float roll = (float)Math.Max(0d, t - m_split);
+                float sinceSplit = (float)Math.Max(0d, t - m_split);
                 m_model.Visual.localPosition = Vector3.zero;
-                m_model.Visual.localRotation = Quaternion.Euler(0f, 0f, m_turn + RollRate * roll);
+                m_model.Visual.localRotation = Quaternion.Euler(0f, 0f, m_turn + RollRate * sinceSplit);
             }
             float speed = arcVelocity.magnitude;
             if (speed > m_topSpeed) m_topSpeed = speed;

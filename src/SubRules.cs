@@ -103,7 +103,7 @@ namespace WeaponsOfMassDestruction
 
 		// Its swimming on.
 
-		/// <summary>How far it comes in its approach.</summary>
+		/// <summary>How fast it comes in on its approach, in metres a second.</summary>
 		public const float ApproachSpeed = 4f;
 		/// <summary>How close it comes to the player before it holds still.</summary>
 		public const float ApproachStop = 6f;
@@ -346,17 +346,17 @@ namespace WeaponsOfMassDestruction
 		{
 			// The result is zero or negative, an offset below sea level. A negative or NaN sink
 			// reads as at the surface.
-			float floor = -(float.IsNaN(sink) || sink < 0f ? 0f : sink);
+			float dived = -(float.IsNaN(sink) || sink < 0f ? 0f : sink);
 			if (float.IsNaN(ground) || float.IsInfinity(ground))
 			{
-				return floor;
+				return dived;
 			}
 
 			// At size 3.5 (draft 8.54), ground at -20 puts the floor at -11.46. A 15-unit dive is
 			// then held at -11.46, while a 5-unit one stays at -5. Ground at -5 or higher gives 0,
 			// so no dive at all.
 			float seafloor = Math.Min(0f, ground + Draft(size));
-			return seafloor > floor ? seafloor : floor;
+			return seafloor > dived ? seafloor : dived;
 		}
 
 		/// <summary>How many spots the choosing may look at.</summary>
@@ -413,7 +413,7 @@ namespace WeaponsOfMassDestruction
 			return 12f * (1f - TrollCamRules.Ease(seconds / EmergeSeconds));
 		}
 
-		/// <summary>How far it has come at any point of the approaching, in metres.</summary>
+		/// <summary>How fast it comes in at any point of the approaching, in metres a second.</summary>
 		public static float ApproachAt(float seconds)
 		{
 			return ApproachSpeed * TrollCamRules.Ease(seconds / 2f);

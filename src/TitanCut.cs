@@ -65,15 +65,15 @@ namespace WeaponsOfMassDestruction
         /// </summary>
         public static TitanEye[] DefaultEyes()
         {
-            float s = 5f;
+            float s = TitanRules.Scale;
             float offset = 1.68f / s;
-            float height = 33.8f / s;
-            float drop = 7.75f / s;
+            float height = TitanRules.EyeHeight / s;
+            float forward = TitanRules.EyeForward / s;
             float radius = 0.425f / s;
             return new TitanEye[]
             {
-                new TitanEye(-offset, height, drop, radius),
-                new TitanEye( offset, height, drop, radius),
+                new TitanEye(-offset, height, forward, radius),
+                new TitanEye( offset, height, forward, radius),
             };
         }
 
@@ -212,7 +212,7 @@ namespace WeaponsOfMassDestruction
                 var eyeballTriangles = new List<int>();
                 var crossed = new List<int>();
                 var outside = new List<int>();
-                var others = new List<int>();
+                var flap = new List<int>();
                 var tris = submeshes[m] ?? new int[0];
                 // A trailing one or two indices that do not make a triangle are dropped.
                 for (int t = 0; t + 2 < tris.Length; t += 3)
@@ -246,14 +246,14 @@ namespace WeaponsOfMassDestruction
                     if (!IsFront(xyz, a, b, c, nz, facing)) { Add(remaining, a, b, c); continue; }
 
                     // Split writes the cut pieces straight into Outside and Flap.
-                    switch (split.Split(a, b, c, planes, outside, others))
+                    switch (split.Split(a, b, c, planes, outside, flap))
                     {
                         case Fate.Outside:
                             Add(remaining, a, b, c);
                             break;
                         case Fate.Inside:
                             Add(crossed, a, b, c);
-                            Add(others, a, b, c);
+                            Add(flap, a, b, c);
                             result.TakenWhole++;
                             break;
                         default:
@@ -266,7 +266,7 @@ namespace WeaponsOfMassDestruction
                 result.Eyes[m] = eyeballTriangles.ToArray();
                 result.Crossed[m] = crossed.ToArray();
                 result.Outside[m] = outside.ToArray();
-                result.Flap[m] = others.ToArray();
+                result.Flap[m] = flap.ToArray();
             }
 
             result.NewCorners = split.Corners.ToArray();
@@ -295,8 +295,8 @@ namespace WeaponsOfMassDestruction
                 var e = eyes[i];
                 if (!UsableEye(e)) continue;
                 double tx = e.X - mx, ty = e.Y - my, tz = e.Z - mz;
-                double out_ = 2.0 * e.Radius;
-                if (tx * tx + ty * ty + tz * tz > out_ * out_) continue;
+                double reach = SocketReach * e.Radius;
+                if (tx * tx + ty * ty + tz * tz > reach * reach) continue;
                 if (nx * tx + ny * ty + nz * tz > 0.0) return true;
                 if (view && InTheWay(xyz, a, b, c, e, vx, vy, vz)) return true;
             }
@@ -319,9 +319,9 @@ namespace WeaponsOfMassDestruction
             if (un < 1e-9) { ux = 1.0; uz = 0.0; un = 1.0; }
             ux /= un; uz /= un;
             // The second direction is u × l, at right angles to both.
-            double vyy = uy * lz - uz * ly;
-            double vzz = uz * lx - ux * lz;
-            double vyb = ux * ly - uy * lx;
+            double wx = uy * lz - uz * ly;
+            double wy = uz * lx - ux * lz;
+            double wz = ux * ly - uy * lx;
             for (int r = 0; r <= SightRings; r++)
             {
                 int n = r == 0 ? 1 : SightPerRing;
@@ -330,9 +330,9 @@ namespace WeaponsOfMassDestruction
                 {
                     double angle = 2.0 * Math.PI * i / SightPerRing;
                     double ca = Math.Cos(angle) * off, sa = Math.Sin(angle) * off;
-                    double tx = e.X + ca * ux + sa * vyy;
-                    double ty = e.Y + ca * uy + sa * vzz;
-                    double tz = e.Z + ca * uz + sa * vyb;
+                    double tx = e.X + ca * ux + sa * wx;
+                    double ty = e.Y + ca * uy + sa * wy;
+                    double tz = e.Z + ca * uz + sa * wz;
                     // The ray's length is the distance to the sample, so t = 1 reaches the sample
                     // and a limit of 3 allows hits up to twice that distance beyond it.
                     if (Meets(xyz, a, b, c, vx, vy, vz, tx - vx, ty - vy, tz - vz, 1.0 + SightBeyond)) return true;

@@ -227,7 +227,7 @@ namespace WeaponsOfMassDestruction
         // Scales so figure.Height × fit is 10.49 before the 5 times: Height 2.1 gives fit ≈ 4.995
         // and a body scale ≈ 24.98. A height at or under SamePose leaves fit at 1.
         float fit = figure.Height > SamePose ? 10.49f / figure.Height : 1f;
-        body.localScale = Vector3.one * (5f * fit);
+        body.localScale = Vector3.one * (TitanRules.Scale * fit);
         TitanFigure titan = root.AddComponent<TitanFigure>();
         // Figure and Owned point at each other before Make, so Abandon can cut the figure's link
         // and free the assets itself.
@@ -563,7 +563,7 @@ namespace WeaponsOfMassDestruction
       }
       // The head turns at most 45 degrees per second, so a 90 degree turn takes 2 s. A zero,
       // negative or infinite frame time gives no step.
-      float step = 45f * (seconds > 0f && !float.IsInfinity(seconds) ? seconds : 0f);
+      float step = TitanRules.HeadTurnDegreesPerSecond * (seconds > 0f && !float.IsInfinity(seconds) ? seconds : 0f);
       m_turn = Quaternion.RotateTowards(m_turn, wanted, step);
       // m_turn lives in the figure's own frame and is conjugated by his world turn, so a head turn
       // stays fixed relative to him when the whole figure turns. It is laid on top of the head's
@@ -754,7 +754,7 @@ namespace WeaponsOfMassDestruction
       }
       m_hinge = new GameObject("WMD_TitanHinge").transform;
       m_hinge.SetParent(self, false);
-      m_hinge.localPosition = new Vector3(0f, 11.4f, 4.4f);
+      m_hinge.localPosition = new Vector3(0f, TitanRules.HingeHeight, TitanRules.HingeForward);
       Transform nozzle = new GameObject("WMD_TitanNozzle").transform;
       nozzle.SetParent(self, false);
       // The nozzle's forward points down from him, with its up toward his back.
@@ -803,7 +803,7 @@ namespace WeaponsOfMassDestruction
       MoveJaw(0f);
       OpenBelly();
       Draw();
-      float scale = 5f;
+      float scale = TitanRules.Scale;
       string eyeNote = eyes != null && eyes.Length == 2
         ? Text($"eyes ({eyes[0].X * scale:0.00}, {eyes[0].Y * scale:0.0}, {eyes[0].Z * scale:0.00}) and ({eyes[1].X * scale:0.00}, {eyes[1].Y * scale:0.0}, {eyes[1].Z * scale:0.00}) m, {2f * eyes[0].Radius * scale:0.00} m across")
         : "eyes not found";
@@ -900,7 +900,7 @@ namespace WeaponsOfMassDestruction
       Vector3 up = Vector3.Cross(gaze, right).normalized;
       Vector3 eyes = m_leftEye != null && m_rightEye != null
         ? 0.5f * (m_leftEye.position + m_rightEye.position)
-        : transform.TransformPoint(new Vector3(0f, 33.8f, 7.75f));
+        : transform.TransformPoint(new Vector3(0f, TitanRules.EyeHeight, TitanRules.EyeForward));
       EyePoint = MakePoint("WMD_TitanEyes", head, eyes, Quaternion.LookRotation(gaze, up));
       // Offsets are in troll-scale units: at a lossy scale of 5 the point is 5.05 m along his gaze
       // and 0.15 m up, and opening drops it a further 0.55 m.
@@ -1269,7 +1269,7 @@ namespace WeaponsOfMassDestruction
       return troll.rotation * new Vector3(outward * Mathf.Sin(radians), -Mathf.Cos(radians), forward).normalized;
     }
 
-    private bool Cut(SkinnedMeshRenderer renderer, bool skin, TitanEye[] eyesGiven, Owned owned, out Skin made, out TitanEye[] eyes, out float top, out string problem)
+    private bool Cut(SkinnedMeshRenderer renderer, bool isBody, TitanEye[] eyesGiven, Owned owned, out Skin made, out TitanEye[] eyes, out float top, out string problem)
     {
       made = null;
       eyes = eyesGiven;
@@ -1311,7 +1311,7 @@ namespace WeaponsOfMassDestruction
       float[] points = new float[3 * count];
       // TitanCut works on figure-space positions divided by 5. The same 5 is used in FlapMesh and
       // for the eye sizes in the summary, so all of them must change together.
-      float scale = 5f;
+      float scale = TitanRules.Scale;
       top = float.NegativeInfinity;
       for (int i = 0; i < count; i++)
       {
@@ -1321,7 +1321,7 @@ namespace WeaponsOfMassDestruction
         top = Mathf.Max(top, bind[i].y);
       }
       int[] labels = Eyeballs(weights, rendererBones);
-      if (skin)
+      if (isBody)
       {
         eyes = TitanCut.EyesOf(points, labels, EyeBones.Length);
       }
@@ -1331,9 +1331,9 @@ namespace WeaponsOfMassDestruction
       {
         triangles[sub] = mesh.GetTriangles(sub);
       }
-      TitanCutResult cut = TitanCut.Cut(points, triangles, skin, labels, eyes);
+      TitanCutResult cut = TitanCut.Cut(points, triangles, isBody, labels, eyes);
       // The body must give a flap; the hair may have none.
-      if (skin && cut.FlapPieces == 0)
+      if (isBody && cut.FlapPieces == 0)
       {
         problem = "'" + mesh.name + "' has no skin of his front in the flap's trapezoid (has a game update changed the troll?)";
         return false;
@@ -1367,8 +1367,8 @@ namespace WeaponsOfMassDestruction
       }
       int copied = 0;
       // Only the body's materials are made inside-lit; the hair keeps the shared ones.
-      Material[] materials = skin ? InsideLit(renderer.sharedMaterials, owned, out copied) : renderer.sharedMaterials;
-      if (skin && copied > 0)
+      Material[] materials = isBody ? InsideLit(renderer.sharedMaterials, owned, out copied) : renderer.sharedMaterials;
+      if (isBody && copied > 0)
       {
         renderer.sharedMaterials = materials;
       }
@@ -1382,7 +1382,7 @@ namespace WeaponsOfMassDestruction
         Vector3[] flapAt = SkinPoints(data.Vertices, data.Weights, palette, MostBones(renderer));
         Vector3[] flapNormals = data.Normals != null ? SkinDirections(data.Normals, data.Weights, palette, MostBones(renderer)) : null;
         Vector4[] flapTangents = data.Tangents != null ? SkinTangents(data.Tangents, data.Weights, palette, MostBones(renderer)) : null;
-        Mesh flapMesh = FlapMesh(mesh.name, cut, data, flapAt, flapNormals, flapTangents, subs, !skin, out laid);
+        Mesh flapMesh = FlapMesh(mesh.name, cut, data, flapAt, flapNormals, flapTangents, subs, !isBody, out laid);
         owned.Assets.Add(flapMesh);
         GameObject flapObject = new GameObject("WMD_TitanFlap" + mesh.name) { layer = renderer.gameObject.layer };
         flapObject.transform.SetParent(m_hinge, false);
@@ -1404,10 +1404,10 @@ namespace WeaponsOfMassDestruction
       renderer.updateWhenOffscreen = true;
       made = new Skin { Renderer = renderer, Copy = copy, States = states, Flap = flap };
       made.Note = Text($"{mesh.name}: {CountTriangles(triangles)} triangles; the flap {cut.CrossedTriangles} of them ({cut.TakenWhole} whole, {cut.CutAcross} cut along its edge) in {cut.FlapPieces} pieces, {cut.NewVertexCount} new vertices")
-        + (skin
+        + (isBody
           ? Text($"; the eye windows {cut.Eyeballs} eyeball and {cut.Sockets} socket triangles")
           : cut.Eyeballs + cut.Sockets > 0 ? Text($"; {cut.Eyeballs + cut.Sockets} at his eyes") : "")
-        + (skin
+        + (isBody
           ? (copied > 0
             ? Text($"; its inside lit as an inside ({copied} material copy with {TwoSidedNormals} 1)")
             : "; its inside lit as the game lights it (its material has no _TwoSidedNormals to set)")
@@ -1633,7 +1633,7 @@ namespace WeaponsOfMassDestruction
       // then overwritten with the baked ones below.
       data.WriteTo(mesh, pick);
       Transform self = transform;
-      float scale = 5f;
+      float scale = TitanRules.Scale;
       Vector3[] vertices = new Vector3[pick.Length];
       for (int i = 0; i < pick.Length; i++)
       {

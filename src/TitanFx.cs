@@ -179,13 +179,13 @@ namespace WeaponsOfMassDestruction
                                 Voice(sfx,
                                     opening ? GrindPitchOpenLow : GrindPitchCloseLow,
                                     opening ? GrindPitchOpenHigh : GrindPitchCloseHigh,
-                                    1f, GrindFullWithin, 220f, true);
+                                    1f, GrindFullWithin, GrindCarries, true);
                                 // Voice makes the scrape loop, and Last ends it with a fade.
                                 Last(sfx, seconds);
                             }
                         });
                 else Missing("the stone door's scrape (dvergrtown_secretdoor's Door effects)");
-                Rumble(at, seconds, GrindRumbleVolume, GrindRumblePitch, GrindFullWithin, 220f);
+                Rumble(at, seconds, GrindRumbleVolume, GrindRumblePitch, GrindFullWithin, GrindCarries);
             }
             catch (Exception e) { Failed("grind", e); }
         }
