@@ -133,11 +133,11 @@ namespace WeaponsOfMassDestruction
             try
             {
                 // A missing setting gives the 8 s default.
-                BeamRules.BeamSeconds = Settings.TitanBeamSeconds != null ? Settings.TitanBeamSeconds.Value : 8f;
+                BeamRules.BeamSeconds = Settings.TitanBeamSeconds != null ? Settings.TitanBeamSeconds.Value : BeamRules.DefaultBeamSeconds;
             }
             catch (Exception)
             {
-                BeamRules.BeamSeconds = 8f;
+                BeamRules.BeamSeconds = BeamRules.DefaultBeamSeconds;
             }
         }
 

@@ -379,19 +379,19 @@ namespace WeaponsOfMassDestruction
             if (now.y > 3000f || Mathf.Abs(now.y - at.y) > m_vertical) { return; }
             float distance = Protection.Flat(now, at);
             BlastBand band = BlastRules.BandAt(m_radius, distance, m_settings.Clear);
-            bool hither = BlastScan.Concerns(info.Kind, band);
+            bool concerns = BlastScan.Concerns(info.Kind, band);
             // Pieces, and anything with a piece that is not an item, are still judged in the Push
             // band even when nothing else there concerns the blast.
             bool thrown = band == BlastBand.Push && (info.Kind == BlastKind.Piece || (info.HasPiece && info.Kind != BlastKind.Item));
 
-            if (!hither && !thrown) { return; }
+            if (!concerns && !thrown) { return; }
 
             // Wards and sheltered places are asked about where the object is now.
             bool warded = m_wardsCount && Protection.InsideWard(r.Wards, now);
             bool sacred = Protection.InsideDisc(r.Sacred, now) || (m_shelter.Exists && ShelterRules.Covers(m_shelter, now.x, now.z));
             SpareReason spared = Protection.Judge(info, view, warded, sacred, ref m_settings);
 
-            if (!hither)
+            if (!concerns)
             {
                 // It would only have been pushed; a spared building there is counted apart.
                 if (spared != SpareReason.None) { r.SparedBuiltBeyond++; }

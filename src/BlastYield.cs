@@ -68,14 +68,14 @@ namespace WeaponsOfMassDestruction
                         break;
                     case BlastKind.Rock:
                         // Without a rock of its own, the rock inside its Destructible is read.
-                        MineRock5 down = view.GetComponent<MineRock5>();
+                        MineRock5 fractured = view.GetComponent<MineRock5>();
                         // MineRock is looked up only when there is no MineRock5, so at most one of
                         // the two is ever set.
-                        MineRock mock = down == null ? view.GetComponent<MineRock>() : null;
-                        if (down == null && mock == null)
-                            down = Protection.RockInside(view.GetComponent<Destructible>());
-                        Rock(down != null ? down.m_dropItems
-                            : mock != null ? mock.m_dropItems
+                        MineRock old = fractured == null ? view.GetComponent<MineRock>() : null;
+                        if (fractured == null && old == null)
+                            fractured = Protection.RockInside(view.GetComponent<Destructible>());
+                        Rock(fractured != null ? fractured.m_dropItems
+                            : old != null ? old.m_dropItems
                             : null, info.RockPieces);
                         break;
                     case BlastKind.Small:
@@ -308,9 +308,10 @@ namespace WeaponsOfMassDestruction
         // Past this, the rest is left out and said so.
         private const float Limit = 60f;
 
-        // Stacks are made this far above the ground they land on.
+        // How many random points in the band are tried for dry ground.
         private const int SpotTries = 8;
 
+        // Stacks are made this far above the ground they land on.
         private const float DropHeight = 0.6f;
 
         // Ground must be at least this far above the water to count as dry.

@@ -43,7 +43,7 @@ public readonly struct CraterZone : IEquatable<CraterZone>
 /// </summary>
 public readonly struct CraterShape
 {
-    /// <summary>The crater's middle, where east runs with x and south with z.</summary>
+    /// <summary>The crater's middle, where east runs with x and north with z.</summary>
     public readonly double CenterX;
 
     /// <summary>The crater's middle, north and south.</summary>

@@ -684,7 +684,7 @@ namespace WeaponsOfMassDestruction
             }
             bool iswarded = s_wardsCount && Protection.InsideWard(s_wards, at);
 
-            float target;
+            float health;
             float pressure;
             float creatureDeal;
             // Built pieces: one rule for the pieces somebody made and for those that came with the world.
@@ -734,15 +734,15 @@ namespace WeaponsOfMassDestruction
                 return;
             }
 
-            target = 0f;
+            health = 0f;
             pressure = 0f;
             creatureDeal = 0f;
             switch (known.Kind)
             {
                 case RecordKind.Small:
-                    // A pileable dies the moment any damage lands, so the pressure that matters here
-                    // is whether the settings deal any at all.
-                    target = record.GetFloat(ZDOVars.s_health, Recipes.WorldHealth(info.BaseHealth));
+                    // A small thing breaks when the pressure reaches its health, raised by the world
+                    // level as for a live one.
+                    health = record.GetFloat(ZDOVars.s_health, Recipes.WorldHealth(info.BaseHealth));
                     pressure = BlastRules.ObjectPressure(s_radius, away, s_settings.ObjectDamage);
                     break;
                 case RecordKind.Creature:
@@ -751,18 +751,18 @@ namespace WeaponsOfMassDestruction
                     // When the record has no max health, it falls back to base health times level,
                     // with a level below 2 counting as 1. Base 100 at level 3 gives 300.
                     float max = record.GetFloat(ZDOVars.s_maxHealth, info.BaseHealth * (level > 1 ? level : 1));
-                    target = record.GetFloat(ZDOVars.s_health, max);
+                    health = record.GetFloat(ZDOVars.s_health, max);
                     creatureDeal = BlastRules.CreatureDamage(s_radius, away, s_settings.CreatureDamage);
                     break;
                 }
                 default:
                     // Trees, logs, pickables, rocks and pieces break at their own health.
-                    target = record.GetFloat(ZDOVars.s_health, info.BaseHealth);
+                    health = record.GetFloat(ZDOVars.s_health, info.BaseHealth);
                     pressure = BlastRules.ObjectPressure(s_radius, away, s_settings.ObjectDamage);
                     break;
             }
 
-            if (!BlastRules.RecordGoes(known.Kind, band, s_settings.ObjectDamage, pressure, target,
+            if (!BlastRules.RecordGoes(known.Kind, band, s_settings.ObjectDamage, pressure, health,
                     info.Material, info.RockPieces, Recipes.WorldHealth(info.RockPieceHealth), creatureDeal))
             {
                 s_standing++;

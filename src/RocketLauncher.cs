@@ -177,7 +177,7 @@ namespace WeaponsOfMassDestruction
             // staff's maximum range.
             if (limits.Far)
             {
-                limits.Loaded = LaunchRules.FarLoadedRadius(SubRules.Range(Settings.SubRange?.Value ?? 1800f), wanted);
+                limits.Loaded = LaunchRules.FarLoadedRadius(SubRules.Range(Settings.SubRange?.Value ?? SubRules.DefaultRange), wanted);
             }
 
             return limits;
@@ -322,14 +322,14 @@ namespace WeaponsOfMassDestruction
                 }
                 else
                 {
-                    BlastShield.Measure(out var width, out var height, out var check);
-                    if (ShelterRules.Place(before.x, before.z, plan.Target.x, plan.Target.z, ShelterRules.MiddleAhead(4d, height), out var x, out var z))
+                    BlastShield.Measure(out var halfWidth, out var depth, out var check);
+                    if (ShelterRules.Place(before.x, before.z, plan.Target.x, plan.Target.z, ShelterRules.MiddleAhead(4d, depth), out var x, out var z))
                     {
                         // The shield takes the ground height under the spot, starting from the
                         // player's height.
                         shelterAt = Targeting.Ground(new Vector3((float)x, before.y, (float)z), out _);
-                        shelterHalf = width;
-                        shelterDepth = height;
+                        shelterHalf = halfWidth;
+                        shelterDepth = depth;
                         message += " Stay behind the shield.";
                         shelterNote = " shield=" + Show(shelterAt) + " " + check;
                     }

@@ -149,40 +149,40 @@ namespace WeaponsOfMassDestruction
 			double ahead = ox * shelter.AxisX + oz * shelter.AxisZ;
 			// This is the distance to either side of the line, from the 2D cross product with the
 			// unit axis.
-			double looming = Math.Abs(oz * shelter.AxisX - ox * shelter.AxisZ);
+			double aside = Math.Abs(oz * shelter.AxisX - ox * shelter.AxisZ);
 
 			// How far behind the shelter's back the point is.
 			double backed = shelter.Distance - shelter.Front - ahead;
 
-			double split;
+			double side;
 			if (ahead <= shelter.Distance)
 			{
 				// Up to the shield the width is constant and the distance runs square
 				// of the line.
-				split = looming - shelter.HalfWidth;
+				side = aside - shelter.HalfWidth;
 			}
 			else
 			{
 				// Past the shield the sides widen in proportion to distance; the
 				// distance is measured square to the widening side.
-				double gentle = shelter.HalfWidth / shelter.Distance;
+				double slope = shelter.HalfWidth / shelter.Distance;
 				// Beyond the shield the side runs through the shooter with slope
 				// HalfWidth/Distance. Dividing by sqrt(1 + slope²) turns the sideways gap into a
 				// square one. With a half-width of 5 at 50, a point 100 ahead and 12 off gives (12
 				// − 10)/√1.01, about 1.99.
-				split = (looming - shelter.HalfWidth * ahead / shelter.Distance)
-					/ Math.Sqrt(1.0 + gentle * gentle);
+				side = (aside - shelter.HalfWidth * ahead / shelter.Distance)
+					/ Math.Sqrt(1.0 + slope * slope);
 			}
 
 			// Outside both the back and a side, the distance is from the corner;
 			// otherwise the greater of the two.
-			if (backed > 0.0 && split > 0.0)
+			if (backed > 0.0 && side > 0.0)
 			{
-				return Math.Sqrt(backed * backed + split * split);
+				return Math.Sqrt(backed * backed + side * side);
 			}
 
 			// Inside, both are negative, and the one nearer zero is the gap to the nearest edge.
-			return Math.Max(backed, split);
+			return Math.Max(backed, side);
 		}
 
 		/// <summary>

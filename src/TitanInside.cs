@@ -153,10 +153,10 @@ namespace WeaponsOfMassDestruction
                 bool stowedFound = false;
                 Vector3 stowedPosition = Vector3.zero;
                 Quaternion stowedRotation = Quaternion.identity;
-                int built = 0, failed = 0, walls = 0, shown = 0, gone = 0;
+                int built = 0, failed = 0, walls = 0, lamps = 0, lights = 0;
                 var notCopied = new List<string>();
 
-                bool boundsFound = false, chopped = false;
+                bool boundsFound = false, floorFound = false;
                 Bounds bounds = default(Bounds);
                 float floor = float.NegativeInfinity;
 
@@ -174,7 +174,7 @@ namespace WeaponsOfMassDestruction
                         Grow(ref bounds, ref boundsFound, made1, sandbox.transform);
                         continue;
                     }
-                    if (part.Prefab == LampPrefab || category == "lamp") { MakeLamp(sandbox.transform, part, layer); shown++; continue; }
+                    if (part.Prefab == LampPrefab || category == "lamp") { MakeLamp(sandbox.transform, part, layer); lamps++; continue; }
 
                     // The stowed marker is where the ramp waits; without it his
                     // place is the first section's.
@@ -207,7 +207,7 @@ namespace WeaponsOfMassDestruction
                     }
 
                     built++;
-                    gone += KeepShort(copy);
+                    lights += KeepShort(copy);
 
                     // "ramp:<n>" counts as stair, and an empty category as other.
                     string kind = category.StartsWith("ramp:", StringComparison.Ordinal) ? "stair" : category.Length > 0 ? category : "other";
@@ -241,7 +241,7 @@ namespace WeaponsOfMassDestruction
 
                         if (kind == "floor")
                         {
-                            chopped = true;
+                            floorFound = true;
                             // The floor is the highest top among all floor-piece colliders.
                             float y = LocalBounds(found[j], sandbox.transform).max.y;
                             floor = Mathf.Max(floor, y);
@@ -249,11 +249,11 @@ namespace WeaponsOfMassDestruction
                     }
                 }
 
-                SeatFound thrown = null;
+                SeatFound throne = null;
                 // The first seat marked 'seat' wins; otherwise the first piece found with a Chair.
-                for (int i = 0; i < seats.Count && thrown == null; i++) { if (seats[i].Marked) { thrown = seats[i]; } }
-                if (thrown == null && seats.Count > 0) { thrown = seats[0]; }
-                if (thrown == null)
+                for (int i = 0; i < seats.Count && throne == null; i++) { if (seats[i].Marked) { throne = seats[i]; } }
+                if (throne == null && seats.Count > 0) { throne = seats[0]; }
+                if (throne == null)
                 {
                     problem = "it has no seat (a piece marked 'seat', or any piece with a Chair)" + (failed > 0 ? "; " + failed + " piece(s) could not be copied (" + string.Join(", ", notCopied.ToArray()) + ")" : "");
                     // Destroying the root also takes the TitanInside component and every copy made
@@ -262,10 +262,10 @@ namespace WeaponsOfMassDestruction
                     return null;
                 }
 
-                made.Seat = thrown.Attach;
-                made.SeatAnimation = string.IsNullOrEmpty(thrown.Animation) ? DefaultSeatAnimation : thrown.Animation;
+                made.Seat = throne.Attach;
+                made.SeatAnimation = string.IsNullOrEmpty(throne.Animation) ? DefaultSeatAnimation : throne.Animation;
                 // The handle is parented to the throne copy, so it moves with it.
-                made.SeatCollider = MakeSeatHandle(thrown.Copy, thrown.Attach);
+                made.SeatCollider = MakeSeatHandle(throne.Copy, throne.Attach);
 
                 // The stair order is the index order, not the blueprint's line order.
                 sections.Sort(delegate(Section a, Section b) { return a.Index.CompareTo(b.Index); });
@@ -307,7 +307,7 @@ namespace WeaponsOfMassDestruction
                 }
                 // Example: floor top at y 1.2 makes the bounds reach at least y 3.05, over the
                 // bounds' centre.
-                if (chopped) { bounds.Encapsulate(new Vector3(bounds.center.x, floor + PlayerHeight, bounds.center.z)); }
+                if (floorFound) { bounds.Encapsulate(new Vector3(bounds.center.x, floor + PlayerHeight, bounds.center.z)); }
                 made.Inside = bounds;
                 made.Pieces = built;
 
@@ -329,11 +329,11 @@ namespace WeaponsOfMassDestruction
                     failed > 0 ? ", " + failed + " NOT copied (" + string.Join(", ", notCopied.ToArray()) + ")" : "",
                     skipped > 0 ? ", " + skipped + " line(s) skipped" : "",
                     walls,
-                    NameOf(thrown.Copy), made.SeatAnimation, FxLocal.Vec(sandbox.transform.InverseTransformPoint(made.Seat.position)),
+                    NameOf(throne.Copy), made.SeatAnimation, FxLocal.Vec(sandbox.transform.InverseTransformPoint(made.Seat.position)),
                     count1, count1 == 0 ? " (none: it does not slide)" : stowedFound ? ", waiting at " + FxLocal.Vec(stowedPosition) : ", waiting at the top section's place",
                     FxLocal.Vec(end),
                     bounds.min.x, bounds.max.x, bounds.min.y, bounds.max.y, bounds.min.z, bounds.max.z,
-                    shown, gone, MaxLightRange);
+                    lamps, lights, MaxLightRange);
 
                 return made;
             }
@@ -636,7 +636,7 @@ namespace WeaponsOfMassDestruction
             // returned.
             if (inside == 0 || count < 1) { return m_sections.Length; }
 
-            count = Mathf.Min(count, 24);
+            count = Mathf.Min(count, TitanRules.MostStairPieces);
 
             // The axis is the last seam of the stock stair, else one down and
             // two along.

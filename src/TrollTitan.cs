@@ -269,7 +269,7 @@ namespace WeaponsOfMassDestruction
 
             float[] feet = new float[FeetX.Length];
             List<float> trunk = new List<float>();
-            float[] sections = new float[24];
+            float[] sections = new float[TitanRules.MostStairPieces];
             List<Candidate> candidates = new List<Candidate>();
             Reasons refused = new Reasons();
             int looked = 0;
@@ -315,7 +315,7 @@ namespace WeaponsOfMassDestruction
 
                     // The stair's end must stay at least 5 m short of the player's position. With
                     // a spot 30 m out and a stair ending 26 m forward, the 4 m left is refused.
-                    if (distance - TitanRules.SectionEnd(onStair - 1) < 5f) { refused.Add("his stair would reach the player"); continue; }
+                    if (distance - TitanRules.SectionEnd(onStair - 1) < TitanRules.StairClearOfSummoner) { refused.Add("his stair would reach the player"); continue; }
 
                     // The middle takes the fitted foot height, not the ground at the centre, so
                     // sunk feet sit at footY.
@@ -363,7 +363,7 @@ namespace WeaponsOfMassDestruction
             // from. The foot drops 1 m per section.
             Vector3 start = middle + face * 4.4f + Vector3.up * 12.2f;
             Vector3 bottom = middle + face * TitanRules.SectionEnd(pieces - 1) + Vector3.up * (12.2f - pieces * 1f);
-            Vector3 mouth = bottom - start;
+            Vector3 stairRun = bottom - start;
             string first = null;
 
             void Look(Vector3 centre, Vector3 half, Quaternion rotation, string where)
@@ -395,7 +395,7 @@ namespace WeaponsOfMassDestruction
             }
 
             // The box lies along the stair from top to foot, 0.5 m longer at each end.
-            Look((start + bottom) * 0.5f, new Vector3(StairBoxHalfWidth, StairBoxHalfHeight, mouth.magnitude * 0.5f + 0.5f), Quaternion.LookRotation(mouth.normalized, Vector3.up), "his stair");
+            Look((start + bottom) * 0.5f, new Vector3(StairBoxHalfWidth, StairBoxHalfHeight, stairRun.magnitude * 0.5f + 0.5f), Quaternion.LookRotation(stairRun.normalized, Vector3.up), "his stair");
             // This box spans 0.5 to 12 m above his feet, so the lowest half metre of ground is not
             // tested.
             Look(new Vector3(middle.x, floor + 0.5f + 5.75f, middle.z), new Vector3(LegsHalfWidth, 5.75f, LegsHalfDepth), turn, "his feet");
@@ -802,7 +802,7 @@ namespace WeaponsOfMassDestruction
         /// <summary>True from the blast-off shudder on.</summary>
         private bool Flying { get { return m_state >= State.Shudder; } }
 
-        private float OrbitSetting { get { return Settings.TitanOrbitHeight != null ? Settings.TitanOrbitHeight.Value : 400f; } }
+        private float OrbitSetting { get { return Settings.TitanOrbitHeight != null ? Settings.TitanOrbitHeight.Value : TitanRules.DefaultOrbitHeight; } }
 
         /// <summary>Degrees a second his hands spin.</summary>
         private static float HandSpinSetting
@@ -2096,7 +2096,7 @@ namespace WeaponsOfMassDestruction
             m_elapsed = 0.0;
         }
 
-        private float WaitSetting { get { return Settings.TitanWait != null ? Settings.TitanWait.Value : 3f; } }
+        private float WaitSetting { get { return Settings.TitanWait != null ? Settings.TitanWait.Value : TitanRules.DefaultWaitMinutes; } }
 
         /// <summary>The handle on his belly opens and shuts him.</summary>
         internal void UseBelly(Player player)
