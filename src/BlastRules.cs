@@ -285,13 +285,13 @@ public static class BlastRules
     /// <summary>What a blast does to a boulder: a small rock faces it as one, a bigger rock needs more pressure.</summary>
     public static BlastFate RockFate(int pieces, float pieceHealth, float pressure)
     {
-        // MinPerFrame is 1 here, so a rock needs at least one piece to be judged at all.
-        if (pieces < MinPerFrame || pieceHealth <= 0f || float.IsInfinity(pieceHealth) ||
+        // A rock needs at least one piece to be judged at all.
+        if (pieces < 1 || pieceHealth <= 0f || float.IsInfinity(pieceHealth) ||
             pressure <= 0f || float.IsInfinity(pressure))
             return BlastFate.Leave;
         // Up to 12 pieces, a rock goes above 2 × piece health. At 24 pieces it needs above 4 ×
         // piece health.
-        float facing = pieces > SmallRockPieces ? pieces / 12f : 1f;
+        float facing = pieces > SmallRockPieces ? pieces / (float)SmallRockPieces : 1f;
         return pressure > SmallRockPressure * pieceHealth * facing ? BlastFate.Remove : BlastFate.Leave;
     }
 
@@ -435,7 +435,7 @@ public static class BlastRules
         float frame = 2f * configured;
         // 0.25 × seconds × 1000 is a quarter of the frame in milliseconds.
         float allowance = deltaSeconds > 0f && !float.IsInfinity(deltaSeconds)
-            ? EffectHeadStart * deltaSeconds * SceneryHealth : 0f;
+            ? 0.25f * deltaSeconds * 1000f : 0f;
         // With setting 4 the result lies in 3..8. A 16 ms frame gives 4 ms, and a 100 ms frame
         // gives 25, held to 8.
         return allowance < floor ? floor : allowance > frame ? frame : allowance;

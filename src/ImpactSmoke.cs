@@ -94,7 +94,7 @@ namespace WeaponsOfMassDestruction
                 Loop(main);
 
                 // Every timing is scaled by this nuke's time scale.
-                float life = ColumnSpeed * tau;
+                float life = ColumnLife * tau;
                 float puff = ColumnPuffPerRadius * radius;
                 main.startLifetime = new ParticleSystem.MinMaxCurve(0.85f * life, life);
                 main.startSpeed = new ParticleSystem.MinMaxCurve(0.85f * ColumnSpeed * growth, ColumnSpeed * growth);

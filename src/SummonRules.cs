@@ -75,11 +75,11 @@ namespace WeaponsOfMassDestruction
 
             // Empty pieces, from "a||b" or a trailing '|', never match, since Matches needs at
             // least one letter.
-            string[] one = phrases.Split('|');
+            string[] pieces = phrases.Split('|');
 
-            for (int i = 0; i < one.Length; i++)
+            for (int i = 0; i < pieces.Length; i++)
             {
-                if (Matches(said, one[i]))
+                if (Matches(said, pieces[i]))
                     return true;
             }
 
@@ -236,11 +236,11 @@ namespace WeaponsOfMassDestruction
                 return Distance(said, phrases);
 
             int best = -1;
-            string[] one = phrases.Split('|');
+            string[] pieces = phrases.Split('|');
 
-            for (int i = 0; i < one.Length; i++)
+            for (int i = 0; i < pieces.Length; i++)
             {
-                int far = Distance(said, one[i]);
+                int far = Distance(said, pieces[i]);
                 if (far >= 0 && (best < 0 || far < best))
                     best = far;
             }
@@ -258,11 +258,11 @@ namespace WeaponsOfMassDestruction
                 return -1;
 
             int best = -1;
-            string[] one = phrases.Split('|');
+            string[] pieces = phrases.Split('|');
 
-            for (int i = 0; i < one.Length; i++)
+            for (int i = 0; i < pieces.Length; i++)
             {
-                int far = Near(said, one[i]);
+                int far = Near(said, pieces[i]);
                 if (far >= 0 && (best < 0 || far < best))
                     best = far;
             }

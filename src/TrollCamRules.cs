@@ -191,7 +191,7 @@ namespace WeaponsOfMassDestruction
                 : sideDegrees < -80f ? -80f : sideDegrees > 80f ? 80f : sideDegrees;
             double a = side * Math.PI / 180.0;
 
-            // Distance 7.2 (4.5 for a big troll) at 20 degrees, with the view point 2 m back,
+            // Distance 7.2 (a big troll's 4.5 x 1.6) at 20 degrees, with the view point 2 m back,
             // gives back 4.77 and right -2.46. A positive side turn therefore puts the camera to
             // the left. Unusable input leaves all three at 0.
             back = (float)(distance * Math.Cos(a) - viewPointDistance);
@@ -227,11 +227,11 @@ namespace WeaponsOfMassDestruction
             float holds = staticSeconds >= StaticSeconds && !float.IsInfinity(staticSeconds)
                 ? staticSeconds : StaticSeconds;
 
-            // Here gone is true once the canvas has opened at all.
-            bool gone = sinceOpen >= 0f;
+            // Here opened is true once the canvas has opened at all.
+            bool opened = sinceOpen >= 0f;
             bool lost = sinceLost >= 0f;
 
-            if (!gone)
+            if (!opened)
                 return new TrollCamState { Phase = lost ? TrollCamPhase.Gone : TrollCamPhase.Waiting, Shown = 0f };
 
             float rising = Ease(sinceOpen / SlideSeconds);

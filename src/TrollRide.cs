@@ -652,17 +652,17 @@ public sealed class TrollRide : MonoBehaviour, IDoodadController
 
         if (m_player == null || m_camera == null) { return; }
 
-        Vector3 back = TrollSub.LookOf(m_player);
+        Vector3 look = TrollSub.LookOf(m_player);
 
         // With no look direction from TrollSub.LookOf, the camera falls back to the seat's
         // forward, so Normalize never works on a zero vector.
-        if (back.sqrMagnitude < 0.0001f) { back = transform.forward; }
+        if (look.sqrMagnitude < 0.0001f) { look = transform.forward; }
 
-        back.Normalize();
+        look.Normalize();
 
         Vector3 him = transform.position;
 
-        Vector3 at = him - back * CamDistance;
+        Vector3 at = him - look * CamDistance;
 
         // above the ground where it is, the game's own convention (he never goes there: the rocket falls with him to the ground)
 
@@ -682,9 +682,9 @@ public sealed class TrollRide : MonoBehaviour, IDoodadController
 
         // The camera looks at a point 4 m past the rider along the view, not at him; if that
         // direction has no length, the camera keeps its rotation.
-        Vector3 toN = him + back * 4f - at;
+        Vector3 toLook = him + look * 4f - at;
 
-        m_camera.SetPositionAndRotation(at, toN.sqrMagnitude > 0.0001f ? Quaternion.LookRotation(toN, Vector3.up) : m_camera.rotation);
+        m_camera.SetPositionAndRotation(at, toLook.sqrMagnitude > 0.0001f ? Quaternion.LookRotation(toLook, Vector3.up) : m_camera.rotation);
 
     }
 

@@ -648,18 +648,18 @@ public static class TrollRocket
         // face and crown now point.
         Quaternion turned = rig.Head.rotation * Quaternion.Inverse(rig.HeadBefore);
         Vector3 ahead = turned * rig.Visual.forward;
-        Vector3 sticking = turned * rig.Visual.up;
+        Vector3 faceUp = turned * rig.Visual.up;
         // His world scale on y. At a scale of 2, the view point stands 3 × 2 = 6 m ahead of the
         // face's middle.
-        float substance = rig.Visual.lossyScale.y;
-        Vector3 centre = rig.Head.position + (sticking * FaceMiddleUp + ahead * FaceMiddleAhead) * substance;
+        float size = rig.Visual.lossyScale.y;
+        Vector3 centre = rig.Head.position + (faceUp * FaceMiddleUp + ahead * FaceMiddleAhead) * size;
 
         GameObject view = new GameObject(FaceViewName);
         view.transform.SetParent(rig.Head, false);
-        view.transform.position = centre + ahead * (FaceViewDistance * substance);
+        view.transform.position = centre + ahead * (FaceViewDistance * size);
         // It looks back at his face, keeping his body's up as up.
         view.transform.rotation = Quaternion.LookRotation(-ahead, rig.Visual.up);
-        return FaceViewDistance * substance;
+        return FaceViewDistance * size;
     }
 
     /// <summary>

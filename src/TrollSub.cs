@@ -42,7 +42,7 @@ namespace WeaponsOfMassDestruction
             new[] { "piece_bathtub", "_Enabled/bubbles" },
             new[] { "piece_cauldron", "HaveFire/bubbles" },
         };
-        private float m_size = 3.5f;
+        private float m_size = SubRules.DefaultSize;
         private string m_built = "";
         private readonly List<Renderer> m_hidden = new List<Renderer>();
         /// <summary>
@@ -293,7 +293,7 @@ namespace WeaponsOfMassDestruction
                     WeaponsOfMassDestructionPlugin.Log.LogInfo("[Sub] not answered (" + source + "): no local player.");
                     return false;
                 }
-                float size = SubRules.Size(Settings.SubSize != null ? Settings.SubSize.Value : 3.5f);
+                float size = SubRules.Size(Settings.SubSize != null ? Settings.SubSize.Value : SubRules.DefaultSize);
                 SubFacts facts = new SubFacts(Settings.SubEnabled == null || Settings.SubEnabled.Value, shouted,
                     ZNet.instance != null && ZNetScene.instance != null && ZoneSystem.instance != null,
                     player.InInterior(), false, false);
@@ -506,11 +506,11 @@ namespace WeaponsOfMassDestruction
                 m_iron = Plain(iron, "WMD_SubIron", new Color(0.17f, 0.16f, 0.15f, 1f));
                 m_dark = Plain(iron, "WMD_SubDark", new Color(0.01f, 0.01f, 0.012f, 1f));
             }
-            int troll2 = figure.Troll.layer;
+            int layer = figure.Troll.layer;
 
             // The neck hole
             Shape(PrimitiveType.Cylinder, m_hull, "WMD_SubNeckHole", m_neckTop + Vector3.up * 0.03f,
-                new Vector3(2f * m_hatchRadius, 0.03f, 2f * m_hatchRadius), m_dark, troll2);
+                new Vector3(2f * m_hatchRadius, 0.03f, 2f * m_hatchRadius), m_dark, layer);
 
             // The neck lid, hinged at its back edge
             m_lidHinge = new GameObject("WMD_SubNeckHinge").transform;
@@ -520,18 +520,18 @@ namespace WeaponsOfMassDestruction
             m_lidHinge.localPosition = m_neckTop + new Vector3(0f, 0.12f * three, -m_hatchRadius);
             Shape(PrimitiveType.Cylinder, m_lidHinge, "WMD_SubNeckLid",
                 new Vector3(0f, 0f, m_hatchRadius), new Vector3(2f * m_hatchRadius, 0.08f * three,
-                    2f * m_hatchRadius), m_iron, troll2);
+                    2f * m_hatchRadius), m_iron, layer);
 
             // The butt hatch: the hole, and two doors that slide apart sideways
             Shape(PrimitiveType.Cube, m_hull, "WMD_SubButtHole", m_buttTop + Vector3.up * 0.03f,
                 new Vector3(2f * m_hatchRadius, 0.04f, 2f * m_hatchRadius),
-                m_dark, troll2);
+                m_dark, layer);
             // Each door is one radius wide and closed they meet over the middle, covering the
             // hole's two radii between them.
             m_buttLeft = Shape(PrimitiveType.Cube, m_hull, "WMD_SubButtLeft", m_buttTop,
-                new Vector3(m_hatchRadius, 0.14f * three, 2f * m_hatchRadius), m_iron, troll2);
+                new Vector3(m_hatchRadius, 0.14f * three, 2f * m_hatchRadius), m_iron, layer);
             m_buttRight = Shape(PrimitiveType.Cube, m_hull, "WMD_SubButtRight", m_buttTop,
-                new Vector3(m_hatchRadius, 0.14f * three, 2f * m_hatchRadius), m_iron, troll2);
+                new Vector3(m_hatchRadius, 0.14f * three, 2f * m_hatchRadius), m_iron, layer);
             // Closed (0) the doors are laid over the hole at once, before the first StepHatches.
             PlaceButtDoors(0f);
 
@@ -595,7 +595,7 @@ namespace WeaponsOfMassDestruction
                 return;
             }
             // His neck as set in the mod's setup (Settings.SubNeck)
-            float stretch = SubRules.Neck(Settings.SubNeck != null ? Settings.SubNeck.Value : 1f);
+            float stretch = SubRules.Neck(Settings.SubNeck != null ? Settings.SubNeck.Value : SubRules.DefaultNeck);
             head.rotation = Quaternion.LookRotation(m_hull.forward, m_hull.up)
                 * Quaternion.Inverse(Quaternion.LookRotation(figure.HeadAhead, figure.HeadUp));
 
@@ -625,7 +625,7 @@ namespace WeaponsOfMassDestruction
                     + m_hull.up * (0.93f * m_size * metre);
             m_faceAt = m_hull.InverseTransformPoint(eyes);
             m_headTopAt = m_hull.InverseTransformPoint(head.position)
-                + Vector3.up * (1.56f * m_size * metre);
+                + Vector3.up * (SubRules.HeadTopReal * m_size * metre);
             m_headNote = Text($"his head stood up, looking ahead (his face {asked:0.0} deg from level after ")
                 + Text($"{pitch:0.0} deg of nod were taken out), on a neck of {height:0.0} m (SubNeck ")
                 + Text($"{stretch:0.0}): his eyes {m_faceAt.y:0.0} m above the water and {m_faceAt.z:0.0} m ")
@@ -834,13 +834,13 @@ namespace WeaponsOfMassDestruction
             // Drag grows with a particle's speed, so the fastest puffs slow down the most.
             drag.multiplyDragByParticleVelocity = true;
 
-            ParticleSystemRenderer smokeBs = copy.GetComponent<ParticleSystemRenderer>();
-            if (smokeBs != null && smokeBs.sharedMaterial != null)
+            ParticleSystemRenderer renderer = copy.GetComponent<ParticleSystemRenderer>();
+            if (renderer != null && renderer.sharedMaterial != null)
             {
-                m_fartMaterial = FxLocal.FarSmoke(smokeBs.sharedMaterial, -1f, -1f);
+                m_fartMaterial = FxLocal.FarSmoke(renderer.sharedMaterial, -1f, -1f);
                 if (m_fartMaterial != null)
                 {
-                    smokeBs.sharedMaterial = m_fartMaterial;
+                    renderer.sharedMaterial = m_fartMaterial;
                 }
             }
             ps.Play();
@@ -995,7 +995,7 @@ namespace WeaponsOfMassDestruction
             {
                 sinkDepth = SubRules.EmergeDepth(since);
                 sinkPitch = SubRules.EmergePitch(since);
-                if (since >= 5f)
+                if (since >= SubRules.EmergeSeconds)
                 {
                     SetPhase(Phase.Approaching);
                 }
@@ -1007,7 +1007,7 @@ namespace WeaponsOfMassDestruction
                 // tipped the other way.
                 sinkPitch = -0.6f * SubRules.EmergePitch(5f - since);
                 // Five seconds after going under he is destroyed; m_gone stops any further step.
-                if (since >= 5f)
+                if (since >= SubRules.DiveSeconds)
                 {
                     m_gone = true;
                     WeaponsOfMassDestructionPlugin.Log.LogInfo(Text($"[Sub] gone under after {now - m_madeAt:0} s: {m_launches} launch(es) from ")
@@ -1125,7 +1125,7 @@ namespace WeaponsOfMassDestruction
             {
                 stop = "nobody to come to";
             }
-            else if (distance - half <= 6f)
+            else if (distance - half <= SubRules.ApproachStop)
             {
                 stop = Text($"his side is {Mathf.Max(0f, distance - half):0} m from the player");
             }
@@ -1558,7 +1558,7 @@ namespace WeaponsOfMassDestruction
         private float Zoomed(float dt)
         {
             float wanted = SubRules.CamDistance(Settings.SubCamDistance != null
-                ? Settings.SubCamDistance.Value : 48f);
+                ? Settings.SubCamDistance.Value : SubRules.DefaultCamDistance);
             // The zoom is static, so it carries over to the next sub; it starts again from the
             // setting only when the setting changes.
             if (float.IsNaN(s_camDistance) || wanted != s_camSetting)
@@ -1660,11 +1660,11 @@ namespace WeaponsOfMassDestruction
             // Pulled back from the pivot by the zoom, and kept above the water and ground
             float distance = Zoomed(dt);
             Vector3 wanted = pivot - sight * distance;
-            float hull = Mathf.Max(m_level, GroundAt(wanted));
+            float floor = Mathf.Max(m_level, GroundAt(wanted));
             // The camera is kept at least 3 m above the water or the ground, whichever is higher.
-            if (wanted.y < hull + 3f)
+            if (wanted.y < floor + 3f)
             {
-                wanted.y = hull + 3f;
+                wanted.y = floor + 3f;
             }
             Quaternion turn = Quaternion.LookRotation(sight, Vector3.up);
             if (m_phase == Phase.Boarding)
@@ -1784,7 +1784,7 @@ namespace WeaponsOfMassDestruction
         /// <summary>The trolls he may have lined up or in the air at a time (SubRules.AtOnce).</summary>
         private static int AtOnce()
         {
-            return SubRules.AtOnce(Settings.SubTrollsAtOnce != null ? Settings.SubTrollsAtOnce.Value : 1);
+            return SubRules.AtOnce(Settings.SubTrollsAtOnce != null ? Settings.SubTrollsAtOnce.Value : SubRules.DefaultAtOnce);
         }
 
         /// <summary>
@@ -1949,7 +1949,7 @@ namespace WeaponsOfMassDestruction
             // then.
             m_lockedUntil = now + wait + 0.5f;
             m_buttCloseAt = now + wait + 1.5f;
-            float step = SubRules.Gap(Settings.SubLaunchGap != null ? Settings.SubLaunchGap.Value : 8f, wait);
+            float step = SubRules.Gap(Settings.SubLaunchGap != null ? Settings.SubLaunchGap.Value : SubRules.DefaultGap, wait);
             m_nextLaunchAt = now + step;
             WeaponsOfMassDestructionPlugin.Log.LogInfo(Text($"[Sub] troll {m_volleyShots} of volley {m_volley:X} goes up out of his butt at ")
                 + Text($"{RocketLauncher.Show(target)}, {Flat(target - transform.position):0} m off; ")
@@ -2165,7 +2165,7 @@ namespace WeaponsOfMassDestruction
             {
                 m_aloneSince = now;
             }
-            else if (now - m_aloneSince > 45f)
+            else if (now - m_aloneSince > SubRules.AloneSeconds)
             {
                 // Gone under after 45 s alone.
                 Dive("nobody came near him for " + 45f.ToString("0", CultureInfo.InvariantCulture) + " s");
