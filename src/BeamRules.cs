@@ -332,7 +332,7 @@ namespace WeaponsOfMassDestruction {
         /// <summary>
         /// This starts at the default, and every later value goes through the setter's clamp.
         /// </summary>
-        private static float beamSeconds = 8f;
+        private static float beamSeconds = DefaultBeamSeconds;
 
         /// <summary>How long the beam stands, kept between the least and the most.</summary>
         public static float BeamSeconds {
@@ -584,9 +584,9 @@ namespace WeaponsOfMassDestruction {
             // pulse lands, Hold + FinaleAfter after the strike, and takes DomeFade.
             if (!(sinceStrike > 0)) return 0;
             double rising = Smooth(sinceStrike / 0.12);
-            double beamEnd = Hold + FinaleAfter;
-            return sinceStrike >= beamEnd
-                ? rising * (1 - Smooth((sinceStrike - beamEnd) / DomeFade))
+            double fadeFrom = Hold + FinaleAfter;
+            return sinceStrike >= fadeFrom
+                ? rising * (1 - Smooth((sinceStrike - fadeFrom) / DomeFade))
                 : rising;
         }
 
@@ -1016,8 +1016,8 @@ namespace WeaponsOfMassDestruction {
                 : new BeamVec(0, 0, 1);
             BeamVec across = (axis - b * BeamVec.Dot(axis, b)).Unit(new BeamVec(0, 0, 1));
             s = side.Finite ? (side - b * BeamVec.Dot(side, b)).Unit(across) : across;
-            BeamVec up = BeamVec.Cross(b, s).Unit(new BeamVec(0, 0, 1));
-            a = BeamVec.Dot(up, ahead) >= 0 ? up : -up;
+            BeamVec forward = BeamVec.Cross(b, s).Unit(new BeamVec(0, 0, 1));
+            a = BeamVec.Dot(forward, ahead) >= 0 ? forward : -forward;
         }
 
         private static double Lerp(double a, double b, double k) {

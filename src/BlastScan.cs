@@ -56,7 +56,7 @@ namespace WeaponsOfMassDestruction
 
                 BlastSettings settings = BlastSettings.Read(blastRadius);
                 // When the setting is not bound yet, the scan runs at a shock speed of 30.
-                float speed = Settings.ShockSpeed != null ? Settings.ShockSpeed.Value : 30f;
+                float speed = Settings.ShockSpeed != null ? Settings.ShockSpeed.Value : ShockFront.DefaultSpeed;
                 string problem;
                 BlastScanResult scan = Scan(center, blastRadius, speed, ref settings, out problem);
                 // A null scan means the job refused to begin, and problem then holds the reason.
@@ -293,38 +293,38 @@ namespace WeaponsOfMassDestruction
             // The tally is indexed as [band, kind, act]. Each size must exceed the largest value
             // of BlastBand, BlastKind and BlastAct, or the increment below throws.
             int[,,] tally = new int[4, 12, 14];
-            int untouched = 0;
-            int spilledAshes = 0;
+            int inUse = 0;
+            int burnt = 0;
             for (int i = 0; i < scan.Targets.Count; i++)
             {
                 BlastTarget target = scan.Targets[i];
-                BlastDecision r;
+                BlastDecision decision;
                 try
                 {
-                    r = recipes.Decide(ref target);
+                    decision = recipes.Decide(ref target);
                 }
                 catch (Exception)
                 {
                     // A decision that throws counts as Nothing in the target's own band, so one
                     // bad object does not end the report.
-                    r = new BlastDecision { Act = BlastAct.Nothing, Band = target.Band };
+                    decision = new BlastDecision { Act = BlastAct.Nothing, Band = target.Band };
                 }
 
                 // Pieces in use are reported as their own count and kept out of the tally.
-                if (r.Act == BlastAct.InUse)
+                if (decision.Act == BlastAct.InUse)
                 {
-                    untouched++;
+                    inUse++;
                     continue;
                 }
 
                 // Burnt targets are counted here and are still tallied under their act below.
-                if (r.Burnt)
+                if (decision.Burnt)
                 {
-                    spilledAshes++;
+                    burnt++;
                 }
 
                 // A decision without a band of its own counts in the target's band.
-                tally[r.Band == default(BlastBand) ? (int)target.Band : (int)r.Band, (int)target.Info.Kind, (int)r.Act]++;
+                tally[decision.Band == default(BlastBand) ? (int)target.Band : (int)decision.Band, (int)target.Info.Kind, (int)decision.Act]++;
             }
 
             CultureInfo C = CultureInfo.InvariantCulture;
@@ -354,7 +354,7 @@ namespace WeaponsOfMassDestruction
             // The tree total includes trees in the band that the blast leaves as they are
             // (Nothing).
             sb.Append(Count(Sum(BlastBand.Damage, BlastKind.Tree, tally, BlastAct.Fell, BlastAct.Remove, BlastAct.Weaken, BlastAct.Nothing), "tree"));
-            sb.AppendFormat(C, " ({0} fall and leave their logs, {1} burn away, {2} weakened; FallenTrees {3}), ", Sum(BlastBand.Damage, BlastKind.Tree, tally, BlastAct.Fell), spilledAshes, Sum(BlastBand.Damage, BlastKind.Tree, tally, BlastAct.Weaken), scan.FallenTreeBudget);
+            sb.AppendFormat(C, " ({0} fall and leave their logs, {1} burn away, {2} weakened; FallenTrees {3}), ", Sum(BlastBand.Damage, BlastKind.Tree, tally, BlastAct.Fell), burnt, Sum(BlastBand.Damage, BlastKind.Tree, tally, BlastAct.Weaken), scan.FallenTreeBudget);
             sb.Append(Count(Sum(BlastBand.Damage, BlastKind.Small, tally, BlastAct.Break, BlastAct.Weaken, BlastAct.Nothing, BlastAct.LeaveRock), "small thing"));
             sb.AppendFormat(C, " ({0} break, {1} weakened), ", Sum(BlastBand.Damage, BlastKind.Small, tally, BlastAct.Break), Sum(BlastBand.Damage, BlastKind.Small, tally, BlastAct.Weaken));
             sb.Append(Count(Sum(BlastBand.Damage, BlastKind.Rock, tally, BlastAct.Remove, BlastAct.LeaveRock, BlastAct.Nothing), "rock"));
@@ -377,7 +377,7 @@ namespace WeaponsOfMassDestruction
             sb.Append(Count(scan.Spared[5], "tamed animal")).Append(", ");
             sb.Append(Count(scan.Spared[6], "ward, portal or bed", "wards, portals and beds")).Append(", ");
             // This count comes from InUse decisions, not from the scan's Spared counts.
-            sb.Append(Count(untouched, "piece")).Append(" in use, ");
+            sb.Append(Count(inUse, "piece")).Append(" in use, ");
             sb.Append(scan.Spared[8].ToString(C)).Append(" never touched");
             if (scan.NeverNames.Count > 0)
             {

@@ -459,7 +459,7 @@ namespace WeaponsOfMassDestruction
             Aim aim = Targeting.FindAim(player);
             // All distances in Place, including Away, are measured from the player's transform
             // position.
-            Vector3 eye = player.transform.position;
+            Vector3 feet = player.transform.position;
 
             if (forLaunch)
             {
@@ -474,10 +474,10 @@ namespace WeaponsOfMassDestruction
                         : "the radius or the MinSafeDistanceFactor setting is not a usable number";
                     return spot;
                 }
-                if (!limits.Far) logic = RocketLauncher.FitToLoaded(eye, aim, logic, blastRadius);
+                if (!limits.Far) logic = RocketLauncher.FitToLoaded(feet, aim, logic, blastRadius);
                 // The point is taken along the aim direction at the decided distance and then put
                 // down on the ground below it.
-                spot.Point = Targeting.Ground(eye + aim.Direction * logic.Distance, out spot.Surface);
+                spot.Point = Targeting.Ground(feet + aim.Direction * logic.Distance, out spot.Surface);
                 switch (logic.Note)
                 {
                     case RangeNote.TooClose: spot.How = string.Format(CultureInfo.InvariantCulture, "too close, moved out to {0:0.#} m", logic.Distance); break;
@@ -491,14 +491,14 @@ namespace WeaponsOfMassDestruction
                 // This branch takes its distance from the configured BlastRadius, not from
                 // blastRadius. wmd_uncrater passes 0 and still gets a usable distance when the
                 // crosshair hits nothing. A MinSafeDistanceFactor below 1.5 counts as 1.5 here.
-                Vector3 wanted = aim.Hit ? aim.Point : eye + aim.Look * LaunchRules.MinSafe(Settings.BlastRadius.Value, Mathf.Max(1.5f, Settings.MinSafeDistanceFactor.Value));
+                Vector3 wanted = aim.Hit ? aim.Point : feet + aim.Look * LaunchRules.MinSafe(Settings.BlastRadius.Value, Mathf.Max(1.5f, Settings.MinSafeDistanceFactor.Value));
                 spot.Point = Targeting.Ground(wanted, out spot.Surface);
                 spot.How = aim.Hit ? "under the crosshair" : "nothing under the crosshair, placed ahead";
             }
 
             spot.Ok = true;
             // Horizontal distance only. An offset of (3, 10, 4) gives 5 m.
-            spot.Away = Flat(spot.Point - eye);
+            spot.Away = Flat(spot.Point - feet);
             return spot;
         }
 

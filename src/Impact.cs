@@ -137,10 +137,10 @@ namespace WeaponsOfMassDestruction
                 bool gentle = global::Settings.ReduceFlashingLights;
                 bool hasListener = FxLocal.TryGetListener(out UnityEngine.Vector3 listener);
                 float viewer = hasListener ? UnityEngine.Vector3.Distance(listener, point) : 0f;
-                float shockSpeed = Settings.ShockSpeed != null ? Settings.ShockSpeed.Value : 30f;
+                float shockSpeed = Settings.ShockSpeed != null ? Settings.ShockSpeed.Value : ShockFront.DefaultSpeed;
                 float arrival = ShockFront.Arrival(viewer, source, shockSpeed);
                 float size = Setting(Settings.ExplosionSize, 1f, 0.25f, 6f);
-                float shockAboveGround = Setting(Settings.ExplosionHeight, 1f, 0.25f, 4f);
+                float heightSetting = Setting(Settings.ExplosionHeight, 1f, 0.25f, 4f);
                 float look = radius * size;
                 bool heldBack = false;
                 float flashSetting = Settings.FlashStrength != null ? Settings.FlashStrength.Value : 1f;
@@ -205,7 +205,7 @@ namespace WeaponsOfMassDestruction
                     }
                 }
 
-                UnityEngine.ParticleSystem school = null;
+                UnityEngine.ParticleSystem column = null;
                 UnityEngine.ParticleSystem ring = null;
                 string columnNote = "left out (particle budget)";
                 string ringNote = "left out (particle budget)";
@@ -215,15 +215,15 @@ namespace WeaponsOfMassDestruction
                     // checked in this order, so the column wins when the budget is tight.
                     if (room - used >= 50)
                     {
-                        school = ImpactSmoke.AddColumn(
-                            go.transform, rig, point, looke, baseTau, shockAboveGround,
+                        column = ImpactSmoke.AddColumn(
+                            go.transform, rig, point, looke, baseTau, heightSetting,
                             out int n, out columnNote);
                         used += n;
                     }
                 }
                 catch (System.Exception e)
                 {
-                    school = null;
+                    column = null;
                     columnNote = "none (" + e.GetType().Name + ": " + e.Message + ")";
                 }
                 try
@@ -278,21 +278,21 @@ namespace WeaponsOfMassDestruction
                     sound.Append(" failed (").Append(e.GetType().Name).Append(": ").Append(e.Message).Append(')');
                 }
 
-                float settingC = Settings.CameraShake != null ? Settings.CameraShake.Value : 1f;
+                float shakeSetting = Settings.CameraShake != null ? Settings.CameraShake.Value : 1f;
                 // Shake falls with the square root of distance, full strength within half a radius
                 // and zero beyond 12 radii; the setting enters as a cube root, so 0.125 gives half
                 // the shake.
                 float hit = hasListener && viewer <= ShakeRangeRadii * radius
                     ? Mathf.Min(1f, Mathf.Sqrt(radius / Mathf.Max(viewer, 0.5f * radius)))
                     : 0f;
-                float scale = settingC > 0.001f && FxLocal.IsFinite(settingC)
-                    ? hit * Mathf.Pow(settingC, 1f / 3f)
+                float scale = shakeSetting > 0.001f && FxLocal.IsFinite(shakeSetting)
+                    ? hit * Mathf.Pow(shakeSetting, 1f / 3f)
                     : 0f;
                 // The rumble lasts until it has faded to zero at its fade rate, about 13 s times
                 // the ground time constant.
                 float rumble = ShakeRumble / ShakeRumbleFade * groundTau;
                 float arrivalEnds = arrival + rumble;
-                float columnEnds = school != null ? 25f * baseTau : 0f;
+                float columnEnds = column != null ? 25f * baseTau : 0f;
                 var plan = new ImpactRig.Plan
                 {
                     Point = point,
@@ -305,7 +305,7 @@ namespace WeaponsOfMassDestruction
                         6f, 90f),
                     Fireball = fireball.transform,
                     RiseFrom = FireballStart * looke,
-                    RiseHeight = RiseHeight * looke * shockAboveGround,
+                    RiseHeight = RiseHeight * looke * heightSetting,
                     RiseSeconds = RiseSeconds,
                     RiseDelay = RiseDelay,
                     Flash = flash,
@@ -313,7 +313,7 @@ namespace WeaponsOfMassDestruction
                     Glow = glow,
                     GlowPeak = GlowPeak * (gentle ? GentleLights : 1f),
                     GlowSeconds = GlowSeconds * baseTau,
-                    Column = school,
+                    Column = column,
                     ColumnFrom = 0.4f * baseTau,
                     ColumnUntil = 15f * baseTau,
                     Ring = ring,
@@ -347,7 +347,7 @@ namespace WeaponsOfMassDestruction
                     ": looks like a blast of " + FxLocal.Num(looke, 1) + " m (x" + FxLocal.Num(looke / radius, 2) +
                     "; ExplosionSize " + FxLocal.Num(size, 2) +
                     (heldBack ? ", held back for a viewer " + FxLocal.Num(viewer, 1) + " m away" : "") +
-                    "; ExplosionHeight " + FxLocal.Num(shockAboveGround, 2) +
+                    "; ExplosionHeight " + FxLocal.Num(heightSetting, 2) +
                     "), effects " + placed.ToString() + "/" + Layers.Length.ToString() + " [" + log + "], " +
                     used.ToString() + " particles of " + ParticleBudget.ToString() + ", tidied [" +
                     tidy.BlobsOff + " blob system(s) off, " + tidy.StreaksTamed + " streak system(s) tamed, " +
@@ -366,7 +366,7 @@ namespace WeaponsOfMassDestruction
                     sound + "], shake tremor " + FxLocal.Num(ShakeTremor * scale, 2) +
                     " then jolt " + FxLocal.Num(ShakeJolt * scale, 2) + " then rumble " +
                     FxLocal.Num(ShakeRumble * scale, 2) + " for " + FxLocal.Num(rumble, 0) +
-                    " s (setting " + FxLocal.Num(settingC, 2) + "), player " +
+                    " s (setting " + FxLocal.Num(shakeSetting, 2) + "), player " +
                     (player != null ? FxLocal.Num(UnityEngine.Vector3.Distance(player.transform.position, point), 1) + " m away" : "none") +
                     ", gone in " + FxLocal.Num(plan.Lifetime, 0) + " s");
             }
@@ -682,7 +682,7 @@ namespace WeaponsOfMassDestruction
                 var keys = new UnityEngine.GradientAlphaKey[ageOf.Length + 1];
                 // In gentle mode the curve is normalised by its lower ceiling, so the halo still
                 // reaches full alpha in its soft pulse.
-                float ceiling = gentle ? 0.28f : 1f;
+                float ceiling = gentle ? ImpactFlash.GentleTop : 1f;
                 for (int i = 0; i < ageOf.Length; i++)
                 {
                     keys[i] = new UnityEngine.GradientAlphaKey(

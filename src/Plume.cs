@@ -354,7 +354,7 @@ namespace WeaponsOfMassDestruction {
 					+ ", relight " + (relightSeen ? "seen" : "not seen")
 					+ ", whistle " + (whistlesPlayed > 0 ? "played" : "not played")
 					+ (trail != null
-						? ", trail " + trail.PeakAlive + " of at most " + 500
+						? ", trail " + trail.PeakAlive + " of at most " + PlumeTrail.SmokeCap
 							+ " puffs + " + trail.PuffsThrown
 							+ " in the cut and relight balls, hangs " + FxLocal.Num(trail.Life, 1) + " s"
 						: ", no trail")
@@ -841,13 +841,13 @@ namespace WeaponsOfMassDestruction {
 						groundDistance - 0.5F));
 				// Trail mode: 0 before any phase and in the burning phases, 1 in the coast (0 with
 				// FullTrailOverTheTop), 2 in the descent.
-				var driveRate = !hasPhase
+				var trailMode = !hasPhase
 					? 0
 					: phase == FlightPhase.Coast
 						? (FullTrailOverTheTop ? 0 : 1)
 						: phase == FlightPhase.Descent ? 2 : 0;
 				trail.Drive(transform.position + transform.forward * spill, transform.rotation, t, wash, hasGround,
-					groundPoint, groundNormal, driveRate);
+					groundPoint, groundNormal, trailMode);
 			}
 
 			UpdateEngine(t, now);

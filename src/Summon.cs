@@ -182,12 +182,12 @@ namespace WeaponsOfMassDestruction
                 if (big) source = source + ", the stack of four";
                 facts.Indoors = player.InInterior();
                 long callerId = player.GetPlayerID();
-                int sold = TrollDelivery.UnderWay(callerId);
+                int underWay = TrollDelivery.UnderWay(callerId);
                 int inFlight = RocketFlight.InFlight;
-                int sleeping = Blast.Pending;
-                facts.DeliveryUnderWay = sold > 0;
+                int pending = Blast.Pending;
+                facts.DeliveryUnderWay = underWay > 0;
                 // Blasts still to come count as a rocket in the air.
-                facts.RocketInTheAir = inFlight > 0 || sleeping > 0;
+                facts.RocketInTheAir = inFlight > 0 || pending > 0;
                 facts.SecondsSinceLast = SinceLast(player);
                 // When the setting is not bound, the cooldown defaults to one minute.
                 facts.CooldownMinutes = Settings.SummonCooldown != null ? Settings.SummonCooldown.Value : 1f;
@@ -227,8 +227,8 @@ namespace WeaponsOfMassDestruction
                         "[Summon] not answered (" + source + ", " + SummonRules.Tag(decision.Refusal)
                         + "): enabled=" + facts.Enabled + " shouted=" + shouted + " staff known=" + facts.StaffKnown
                         + " carries one=" + facts.CarriesStaff + " indoors=" + facts.Indoors
-                        + " deliveries under way=" + sold + " rockets in flight=" + inFlight
-                        + " blasts to come=" + sleeping + " since last="
+                        + " deliveries under way=" + underWay + " rockets in flight=" + inFlight
+                        + " blasts to come=" + pending + " since last="
                         + (double.IsNaN(facts.SecondsSinceLast) ? "never" : facts.SecondsSinceLast.ToString("F0", CultureInfo.InvariantCulture) + " s")
                         + " cooldown=" + facts.CooldownMinutes.ToString("0.##", CultureInfo.InvariantCulture)
                         + " min (wait " + decision.WaitSeconds.ToString("F0", CultureInfo.InvariantCulture) + " s)"

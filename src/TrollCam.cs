@@ -114,7 +114,7 @@ namespace WeaponsOfMassDestruction
             GameObject host = null;
             try
             {
-                TrollCamSide window = (TrollCamSide)(Settings.TrollCamWindow != null ? Settings.TrollCamWindow.Value : 0);
+                TrollCamSide window = Settings.TrollCamWindow != null ? Settings.TrollCamWindow.Value : 0;
                 if (window == TrollCamSide.Off || model == null || model.Head == null)
                 {
                     return null;
@@ -143,7 +143,7 @@ namespace WeaponsOfMassDestruction
                     return null;                          // no camera of the game's to take settings from
                 }
 
-                float size = TrollCamRules.Size(Settings.TrollCamSize != null ? Settings.TrollCamSize.Value : 0.26f);
+                float size = TrollCamRules.Size(Settings.TrollCamSize != null ? Settings.TrollCamSize.Value : TrollCamRules.DefaultSize);
                 bool single = order.Shot == OrbitShot.Single;
                 // A volley needs a volley id, more than one troll, and no stack.
                 bool volleying = !single && order.Volley != 0L && !order.Stack;
@@ -246,7 +246,7 @@ namespace WeaponsOfMassDestruction
 
                 cam.Listen();
                 s_current = cam;
-                WeaponsOfMassDestructionPlugin.Log.LogInfo(Text($"[TrollCam] ready: a window of {cut.Width:F0} x {cut.Height:F0} px on the {(window == TrollCamSide.Left ? "left" : "right")} of a {Screen.width} x {Screen.height} screen (TrollCamSize {size:F2}), its picture {picWidth} x {picHeight} at {FieldOfView:F0} deg, 30 a second at most; {cam.m_lookNote}; it opens when he has risen; the camera {TrollCamRules.DistanceFor(Settings.TrollCamDistance != null ? Settings.TrollCamDistance.Value : 4.5f, cam.m_big):F1} m in front of his face (TrollCamDistance; the view point is at 3.0 m)")
+                WeaponsOfMassDestructionPlugin.Log.LogInfo(Text($"[TrollCam] ready: a window of {cut.Width:F0} x {cut.Height:F0} px on the {(window == TrollCamSide.Left ? "left" : "right")} of a {Screen.width} x {Screen.height} screen (TrollCamSize {size:F2}), its picture {picWidth} x {picHeight} at {FieldOfView:F0} deg, 30 a second at most; {cam.m_lookNote}; it opens when he has risen; the camera {TrollCamRules.DistanceFor(Settings.TrollCamDistance != null ? Settings.TrollCamDistance.Value : TrollCamRules.DefaultDistance, cam.m_big):F1} m in front of his face (TrollCamDistance; the view point is at 3.0 m)")
                     + (cam.m_big ? Text($", {TrollCamRules.SideFor(true):F0} deg round to his side: the big troll, in his own metres") : "")
                     + (racing ? Text($"; when the stack comes apart it grows by TrollCamSplitGrow and shows two pictures of {paneWidth} x {paneHeight}: the top troll's face, and a wide shot of the four arcs from the side (no fog), 24 a second each and one a frame at most") : "")
                     + (chasing ? Text($"; the troll submarine's troll, one at a time: grown by TrollCamSplitGrow ({Grow():F2}) and split from the start into two pictures of {paneWidth} x {paneHeight}, his face and the view from 10 m behind his butt, 6 m to his right and 5 m up, looking ahead along his flight (no fog; 0.8 s of his explosion), 24 a second each and one a frame at most") : ""));
@@ -286,7 +286,7 @@ namespace WeaponsOfMassDestruction
                 cam.useGUILayout = false;
                 cam.m_volley = order.Volley;
                 cam.m_side = side;
-                cam.m_size = TrollCamRules.Size(Settings.TrollCamSize != null ? Settings.TrollCamSize.Value : 0.26f);
+                cam.m_size = TrollCamRules.Size(Settings.TrollCamSize != null ? Settings.TrollCamSize.Value : TrollCamRules.DefaultSize);
                 cam.m_noise = MakeNoise();
                 cam.m_eyes = new Eye[4];
                 cam.m_owed = new float[4];
@@ -437,8 +437,8 @@ namespace WeaponsOfMassDestruction
             if (m_state.Phase == TrollCamPhase.Live && shown > 0)
             {
                 // One pane: 30 pictures a second; four panes: 15 each and two a frame at most.
-                int k = m_gridAt < 0f ? TrollCamRules.EyesDue(m_owed, m_drawing, dt, 30f, 1)
-                    : TrollCamRules.EyesDue(m_owed, m_drawing, dt, 15f, 2);
+                int k = m_gridAt < 0f ? TrollCamRules.EyesDue(m_owed, m_drawing, dt, TrollCamRules.MaxPicturesPerSecond, 1)
+                    : TrollCamRules.EyesDue(m_owed, m_drawing, dt, TrollCamRules.VolleyPicturesPerSecond, TrollCamRules.VolleyMostPerFrame);
                 for (int i = 0; i < m_eyes.Length; i++)
                 {
                     if ((k & (1 << i)) != 0 && m_eyes[i] != null) PlaceOnFace(m_eyes[i]);
@@ -497,7 +497,7 @@ namespace WeaponsOfMassDestruction
 
         private static float Grow()
         {
-            return TrollCamRules.SplitGrow(Settings.TrollCamSplitGrow != null ? Settings.TrollCamSplitGrow.Value : 1.2f);
+            return TrollCamRules.SplitGrow(Settings.TrollCamSplitGrow != null ? Settings.TrollCamSplitGrow.Value : TrollCamRules.DefaultSplitGrow);
         }
 
         private static float Gap()
@@ -633,7 +633,7 @@ namespace WeaponsOfMassDestruction
             if (m_landedAt >= 0f && m_lostAt < 0f)
             {
                 // The view from behind runs 0.8 s past the landing, unless it froze sooner.
-                bool past = behind.LostAt >= 0f || now - m_landedAt >= 0.8f;
+                bool past = behind.LostAt >= 0f || now - m_landedAt >= TrollCamRules.ChaseAfterglow;
                 if (past)
                 {
                     LoseEye(behind);
@@ -656,7 +656,7 @@ namespace WeaponsOfMassDestruction
                 // After the landing the camera behind him draws only if it was placed before. It
                 // stays where it last stood.
                 m_drawing[1] = behind.LostAt < 0f && behind.Camera != null && (m_chasePlaced || m_landedAt < 0f);
-                due = TrollCamRules.EyesDue(m_owed, m_drawing, dt, 24f, 1);
+                due = TrollCamRules.EyesDue(m_owed, m_drawing, dt, TrollCamRules.PairPicturesPerSecond, TrollCamRules.PairMostPerFrame);
 
                 if ((due & 1) != 0) PlaceOnFace(face);
                 // PlaceChase returning false means the camera has never been placed, so its
@@ -709,7 +709,7 @@ namespace WeaponsOfMassDestruction
             float floor = ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f;
             float ground;
             if (ZoneSystem.instance != null && ZoneSystem.instance.GetGroundHeight(position, out ground) && ground > floor) floor = ground;
-            floor += 2f;
+            floor += TrollCamRules.ChaseClearance;
             if (position.y < floor) position.y = floor;
 
             Vector3 look = aim - position;
@@ -888,7 +888,7 @@ namespace WeaponsOfMassDestruction
         /// </summary>
         private void Frame(Transform body, out float back, out float right, out float turn)
         {
-            float distance = Settings.TrollCamDistance != null ? Settings.TrollCamDistance.Value : 4.5f;
+            float distance = Settings.TrollCamDistance != null ? Settings.TrollCamDistance.Value : TrollCamRules.DefaultDistance;
 
             // His height, relative to a normal troll's.
             float scale = body != null ? body.lossyScale.y : 1f;
@@ -931,7 +931,7 @@ namespace WeaponsOfMassDestruction
             }
             double camX, camY, camZ, atX, atY, atZ;
             if (!TrollCamRules.WideShot(m_px, m_py, m_pz, n, m_heading.x, m_heading.z,
-                60.0, m_wideAspect, 1.2f, 120.0,
+                TrollCamRules.WideFieldOfView, m_wideAspect, TrollCamRules.WideMargin, TrollCamRules.WideLeast,
                 out camX, out camY, out camZ, out atX, out atY, out atZ)) return;
             Vector3 camera = new Vector3((float)camX, (float)camY, (float)camZ);
             Vector3 look = new Vector3((float)atX, (float)atY, (float)atZ);
@@ -1026,7 +1026,7 @@ namespace WeaponsOfMassDestruction
                         // The wide camera is moved whenever it may draw, not only when its picture
                         // is due, so its easing keeps pace with time.
                         if (m_drawing[1]) PlaceWide(wide, dt);
-                        due = TrollCamRules.EyesDue(m_owed, m_drawing, dt, 24f, 1);
+                        due = TrollCamRules.EyesDue(m_owed, m_drawing, dt, TrollCamRules.PairPicturesPerSecond, TrollCamRules.PairMostPerFrame);
                         if ((due & 1) != 0) PlaceOnFace(face);
                         m_frames++;
                         m_splitFrames++;
@@ -1056,10 +1056,10 @@ namespace WeaponsOfMassDestruction
         /// </summary>
         private void NoteFace()
         {
-            Eye t = m_eyes.Length > 0 ? m_eyes[0] : null;
+            Eye face = m_eyes.Length > 0 ? m_eyes[0] : null;
             // A picture is owed to the ring only when the face camera really draws this frame. A
             // frozen face, a missing camera or a replay that already failed owe nothing.
-            m_ringOwed = !m_replayFailed && t != null && t.Camera != null && t.Camera.enabled && t.LostAt < 0f;
+            m_ringOwed = !m_replayFailed && face != null && face.Camera != null && face.Camera.enabled && face.LostAt < 0f;
             m_ringOwedAt = Time.unscaledTime;
         }
 
@@ -1081,8 +1081,8 @@ namespace WeaponsOfMassDestruction
                     if (m_ring == null || m_ring[0] == null || m_ring[0].width != eye.Picture.width || m_ring[0].height != eye.Picture.height)
                     {
                         FreeRing();
-                        m_ring = new RenderTexture[24];
-                        m_ringAt = new float[24];
+                        m_ring = new RenderTexture[TrollCamRules.ReplayKept];
+                        m_ringAt = new float[TrollCamRules.ReplayKept];
                         for (int i = 0; i < m_ring.Length; i++)
                         {
                             m_ring[i] = new RenderTexture(eye.Picture.width, eye.Picture.height, 0, RenderTextureFormat.ARGB32)
@@ -1143,7 +1143,7 @@ namespace WeaponsOfMassDestruction
                 if (lastAt - m_ringAt[i] <= 0.501f) m_replay.Add(i);
             }
             // Fewer than three pictures make no replay, and the window shows noise instead.
-            if (m_replay.Count < 3)
+            if (m_replay.Count < TrollCamRules.ReplayLeast)
             {
                 m_replay.Clear();
                 return;
@@ -1164,7 +1164,7 @@ namespace WeaponsOfMassDestruction
             // The window's hold after loss is 0.6 s, plus however far the replay runs past the
             // loss. For example, lost at 10 s with the replay ending at 12 s gives 0.6 + 2 = 2.6
             // s.
-            return m_lostAt >= 0f && m_replayEnd > m_lostAt ? 0.6f + (m_replayEnd - m_lostAt) : 0.6f;
+            return m_lostAt >= 0f && m_replayEnd > m_lostAt ? TrollCamRules.StaticSeconds + (m_replayEnd - m_lostAt) : TrollCamRules.StaticSeconds;
         }
 
         /// <summary>
@@ -1241,7 +1241,7 @@ namespace WeaponsOfMassDestruction
             if (m_eyes[0].LostAt < 0f && (m_eyes[0].View == null || m_landed[0])) LoseEye(m_eyes[0]);
             if (allDown && m_lastLanding < 0f) m_lastLanding = now;
             // The wide shot freezes 3 s after the last troll landed.
-            if (m_lastLanding >= 0f && now - m_lastLanding >= 3f) LoseEye(m_eyes[1]);
+            if (m_lastLanding >= 0f && now - m_lastLanding >= TrollCamRules.WideAfterglow) LoseEye(m_eyes[1]);
             // With both frozen, the launch as a whole is down and the window starts its hold.
             if (m_eyes[0].LostAt >= 0f && m_eyes[1].LostAt >= 0f) Lost();
         }
@@ -1329,7 +1329,7 @@ namespace WeaponsOfMassDestruction
             if (m_ended) return;
             m_ended = true;
             // The count covers pictures of panes already released plus those still there.
-            int released = m_releasedPictures;
+            int totalPictures = m_releasedPictures;
             foreach (Eye e in m_eyes)
             {
                 if (e == null) continue;
@@ -1337,7 +1337,7 @@ namespace WeaponsOfMassDestruction
                 {
                     e.Camera.enabled = false;           // not rendering while it is being taken away
                 }
-                released += e.Pictures;
+                totalPictures += e.Pictures;
             }
             try
             {
@@ -1347,7 +1347,7 @@ namespace WeaponsOfMassDestruction
                 // Rates are given only past 0.05 s, so a near-zero time does not divide into a
                 // huge figure.
                 string pictures = m_frames > 0 && openSeconds > 0.05f
-                    ? Text($"{released} picture(s) in {openSeconds:F1} s ({released / openSeconds:F0} a second) over {m_frames} game frame(s) ({m_frames / openSeconds:F0} a second)")
+                    ? Text($"{totalPictures} picture(s) in {openSeconds:F1} s ({totalPictures / openSeconds:F0} a second) over {m_frames} game frame(s) ({m_frames / openSeconds:F0} a second)")
                     : "it never showed a picture";
                 if (m_volley != 0L)
                 {
