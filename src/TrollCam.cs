@@ -504,7 +504,7 @@ namespace WeaponsOfMassDestruction
         {
             // The gap scales with screen height and is never under 2 px. That gives 3 px at 1080,
             // 4 px at 1440 (4.0) and 2 px at 720.
-            return Mathf.Max(2f, Mathf.Round(FrameWidth * Screen.height / 1080f));
+            return Mathf.Max(2f, Mathf.Round(TrollCamRules.PaneGap * Screen.height / 1080f));
         }
 
         /// <summary>
